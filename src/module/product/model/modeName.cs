@@ -1,0 +1,9 @@
+namespace lorverel.module.product.model {
+
+    public class modeName {
+        public string name { get; set; }
+
+        public modeName() { }
+
+    }
+}

@@ -1,0 +1,4 @@
+namespace lorverel.net.webview {
+    public class X5WebView : DWebView {
+    }
+}
