@@ -5,7 +5,6 @@ using System.Security.Policy;
 using System.Windows;
 using System.Windows.Input;
 using System.Windows.Threading;
-using lorverel.db;
 using lorverel.module.runnable;
 using lorverel.net;
 using lorverel.net.HttpRequester;

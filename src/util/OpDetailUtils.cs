@@ -1,5 +1,4 @@
 using System;
-using lorverel.module.manual_conditioning.model;
 using lorverel.module.member.model;
 using lorverel.module.order.model;
 using lorverel.module.order.@event;

@@ -7,7 +7,6 @@ using lorverel.module.order;
 using lorverel.module.order.model;
 using lorverel.module.setting;
 using lorverel.view;
-using lorverel.view.dialog.input;
 using lorverel.view.dialog;
 using lorverel.module.shop;
 using lorverel.net;

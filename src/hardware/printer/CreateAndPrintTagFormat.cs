@@ -1,17 +1,10 @@
-using MUABLS.net.mqttclient;
 using Newtonsoft.Json.Linq;
 using RestSharp;
 using lorverel.module.database.dbhelper;
-using lorverel.module.download;
-using lorverel.module.product.callback;
-using lorverel.module.product.controller;
 using lorverel.module.product.model;
 using lorverel.module.setting;
 using lorverel.module.shop;
-using lorverel.module.weigh;
 using lorverel.net;
-using lorverel.net.dns;
-using lorverel.net.httpclient;
 using lorverel.net.result;
 using lorverel.net.util;
 using lorverel.util;

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Windows;
 using Newtonsoft.Json;
 using RestSharp;
-using lorverel.net.exception;
 using lorverel.net.util;
 using lorverel.module.shop;
 using lorverel.module.setting;

@@ -1,7 +1,6 @@
 using lorverel.net.Result;
 using lorverel.module.shop.model;
 using System.Collections.Generic;
-using lorverel.helper;
 
 namespace lorverel.net.result
 {

@@ -1,10 +1,8 @@
 using lorverel.net.Result;
 using lorverel.module.order.model;
-using lorverel.module.payment.model;
 using lorverel.module.product.model;
 using lorverel.module.promotion.model;
 using lorverel.module.shop.model;
-using lorverel.module.table.model;
 using lorverel.util;
 
 namespace lorverel.net.result

@@ -2,11 +2,9 @@ using System.Collections.Generic;
 using System.Windows.Documents;
 using lorverel.net.Result;
 using lorverel.module.order.model;
-using lorverel.module.payment.model;
 using lorverel.module.product.model;
 using lorverel.module.promotion.model;
 using lorverel.module.shop.model;
-using lorverel.module.table.model;
 using lorverel.module.promotion.promotionactivity;
 using lorverel.util;
 

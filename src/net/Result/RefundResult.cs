@@ -1,7 +1,6 @@
 using lorverel.module.coupon;
 using lorverel.module.member.model;
 using lorverel.module.shoppingcard;
-using lorverel.module.sku;
 using lorverel.net.Result;
 
 namespace lorverel.net.result

@@ -3,7 +3,6 @@ using System.Windows;
 using System.Windows.Controls;
 using lorverel.module.member;
 using lorverel.module.member.model;
-using lorverel.module.user;
 using lorverel.util;
 using lorverel.view.control;
 

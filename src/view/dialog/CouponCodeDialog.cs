@@ -1,5 +1,4 @@
 using HandyControl.Controls;
-using MUABLS.util;
 using RestSharp;
 using System;
 using System.Collections.Generic;

@@ -9,7 +9,6 @@ using lorverel.module.shop;
 using lorverel.net.util;
 using lorverel.util;
 using lorverel.view.dialog.InputDialog;
-using lorverel.view.transient;
 
 namespace lorverel.view.dialog
 {

@@ -1,4 +1,3 @@
-using HandyControl.Tools;
 using System;
 using System.ComponentModel;
 using System.Linq;

@@ -8,7 +8,6 @@ using lorverel.model.hotkey;
 using lorverel.net;
 using lorverel.net.HttpRequester;
 using lorverel.net.result;
-using lorverel.model.userinfo;
 using lorverel.module.product;
 using lorverel.module.product.model;
 using lorverel.module.runnable;

@@ -9,7 +9,6 @@ using lorverel.net.result;
 using lorverel.util;
 using Brushes = System.Windows.Media.Brushes;
 using System.Windows.Media.Animation;
-using lorverel.view.dialog.function;
 using lorverel.module.runnable.task.result;
 
 namespace lorverel.view.dialog

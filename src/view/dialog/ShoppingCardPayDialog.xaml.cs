@@ -1,13 +1,11 @@
 using System;
 using System.Windows.Input;
-using lorverel.data;
 using lorverel.hardware.reader;
 using lorverel.model;
 using lorverel.module.order.model;
 using lorverel.module.runnable;
 using lorverel.module.runnable.task;
 using lorverel.module.runnable.task.result;
-using lorverel.module.setting.shop;
 using lorverel.module.shop;
 using lorverel.module.shoppingcard;
 using lorverel.net;

@@ -15,7 +15,6 @@ using System.Windows.Media.Imaging;
 using lorverel.module.product.model;
 using lorverel.module.runnable.task;
 using lorverel.module.shop;
-using lorverel.module.user;
 using lorverel.net;
 using lorverel.net.HttpRequester;
 using lorverel.net.result;

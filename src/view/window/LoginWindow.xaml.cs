@@ -1,5 +1,4 @@
 using HandyControl.Controls;
-using HandyControl.Tools;
 using System;
 using System.Drawing;
 using System.Drawing.Imaging;

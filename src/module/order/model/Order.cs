@@ -1,7 +1,5 @@
 using log4net;
 using Newtonsoft.Json;
-using OfficeOpenXml.FormulaParsing.Excel.Functions.Math;
-using OfficeOpenXml.FormulaParsing.Exceptions;
 using System;
 using System.Collections.Generic;
 using System.Linq;

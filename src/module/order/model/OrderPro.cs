@@ -4,7 +4,6 @@ using System.Data;
 using System.Globalization;
 using System.Linq;
 using System.Security.Cryptography;
-using lorverel.data;
 using lorverel.module.product.model;
 using lorverel.module.shop.model;
 using lorverel.util;

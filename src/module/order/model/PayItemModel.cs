@@ -1,7 +1,6 @@
 using System;
 using System.Windows.Input;
 using System.Windows.Media;
-using lorverel.data;
 using lorverel.module.setting.model;
 using lorverel.util;
 

@@ -8,7 +8,6 @@ using lorverel.module.product.model;
 using lorverel.module.promotion.promotionactivity;
 using lorverel.module.shop;
 using lorverel.util;
-using lorverel.util.loginfo;
 
 namespace lorverel.module.promotion.promotionplan
 {

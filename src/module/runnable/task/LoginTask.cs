@@ -1,6 +1,5 @@
 using lorverel.module.database.dbhelper;
 using lorverel.module.order;
-using lorverel.module.orderno;
 using lorverel.module.product;
 using lorverel.module.setting;
 using lorverel.module.shop;

@@ -1,8 +1,6 @@
 using lorverel.module.database.dbhelper;
 using lorverel.module.database.dbhelper.tablemodel;
 using lorverel.module.order.model;
-using lorverel.module.orderno;
-using lorverel.module.promotion.promotion.model;
 using lorverel.module.promotion.promotionactivity;
 using lorverel.module.shop;
 using lorverel.module.shop.model;

@@ -1,12 +1,8 @@
 using System;
-using lorverel.common.base_types;
 using lorverel.module.member;
 using lorverel.module.product;
-using lorverel.module.product.task;
 using lorverel.module.runnable.task.result;
 using lorverel.module.setting;
-using lorverel.module.setting.@enum;
-using lorverel.module.user;
 using lorverel.net;
 using lorverel.net.HttpRequester;
 using lorverel.net.result;

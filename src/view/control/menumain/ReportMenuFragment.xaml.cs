@@ -11,7 +11,6 @@ using lorverel.module.webview;
 using lorverel.net.HttpRequester;
 using lorverel.net.result;
 using lorverel.util;
-using lorverel.view.fragment;
 
 namespace lorverel.view.control.menumain
 {

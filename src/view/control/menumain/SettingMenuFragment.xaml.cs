@@ -7,9 +7,7 @@ using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Media;
 using HandyControl.Data;
-using HandyControl.Tools.Extension;
 using Microsoft.Web.WebView2.Core;
-using lorverel.@base;
 using lorverel.@global;
 using lorverel.hardware.printer;
 using lorverel.module.database.dbhelper;
@@ -28,7 +26,6 @@ using TextBlock = System.Windows.Controls.TextBlock;
 using Frame = lorverel.module.webview.Frame;
 using lorverel.module.runnable.task;
 using lorverel.module.runnable.task.result;
-using lorverel.toolbox;
 
 namespace lorverel.view.control.menumain
 {

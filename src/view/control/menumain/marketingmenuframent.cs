@@ -1,8 +1,6 @@
 using System;
 using System.Linq;
 using System.Windows;
-using lorverel.module.menu;
-using lorverel.net.interfaces;
 using lorverel.net.result;
 using lorverel.util;
 using lorverel.view.dialog;

@@ -1,8 +1,6 @@
 using System;
 using System.Linq;
 using System.Windows;
-using lorverel.module.menu;
-using lorverel.net.interfaces;
 using lorverel.net.result;
 using lorverel.util;
 using lorverel.view.dialog;
@@ -10,8 +8,6 @@ using lorverel.module.setting;
 using RestSharp;
 using lorverel.net;
 using lorverel.net.HttpRequester;
-using lorverel.net.result.listbean;
-using lorverel.module.printer;
 using lorverel.module.runnable;
 using lorverel.module.runnable.task;
 using lorverel.module.webview;

@@ -5,8 +5,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using lorverel.model;
-using lorverel.model.runnable;
-using lorverel.model.runnable.order.pay;
 using lorverel.module.member.model;
 using lorverel.module.order;
 using lorverel.module.order.@event;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Windows;
 using HandyControl.Controls;
-using lorverel.model.payconfig;
 using lorverel.module.order.model;
 using lorverel.util;
 

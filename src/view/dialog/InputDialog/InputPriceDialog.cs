@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Windows;
-using lorverel.model.payconfig;
 using lorverel.module.order.model;
 using lorverel.module.shop;
 using lorverel.util;

@@ -1,6 +1,5 @@
 using System;
 using System.Windows;
-using lorverel.model.payconfig;
 using lorverel.module.order.model;
 using lorverel.util;
 

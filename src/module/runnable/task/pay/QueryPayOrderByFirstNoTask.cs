@@ -2,11 +2,9 @@ using System;
 using lorverel.module.order.model;
 using lorverel.module.shop;
 using lorverel.net;
-using lorverel.net.function;
 using lorverel.net.HttpRequester;
 using lorverel.net.result;
 using lorverel.util;
-using lorverel.util.syviriopay;
 
 namespace lorverel.module.runnable.task.pay
 {

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using lorverel.hardware.printer;
 using lorverel.module.database.dbhelper;
-using lorverel.module.printer;
 using lorverel.util;
 using lorverel.hardware.printer.model;
 using lorverel.view.dialog;

@@ -10,13 +10,10 @@ using lorverel.module.setting;
 using lorverel.module.shop;
 using lorverel.net;
 using lorverel.net.HttpRequester;
-using lorverel.net.pay.model;
 using lorverel.net.result;
 using lorverel.view.control.keyboard;
 using lorverel.view.dialog;
 using lorverel.view.window;
-using lorverel.view.window.network;
-using lorverel.view.window.settings.module;
 using lorverel.util;
 namespace lorverel.view.control.menumain.mainwindow
 {

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Input;
 using lorverel.module;
-using lorverel.module.notify;
 using lorverel.module.runnable;
 using lorverel.module.shop;
 using lorverel.module.shop.model;

@@ -5,7 +5,6 @@ using System.Windows.Input;
 
 using lorverel.util;
 
-using lorverel.view.widget;
 
 namespace lorverel.view.control.menumain.setting
 {

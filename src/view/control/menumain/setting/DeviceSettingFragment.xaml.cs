@@ -20,7 +20,6 @@ using lorverel.module.runnable;
 using lorverel.module.runnable.task;
 using lorverel.module.runnable.task.result;
 using lorverel.module.setting;
-using lorverel.module.setting_paper;
 using lorverel.sync_scale;
 using lorverel.util;
 using lorverel.view.dialog;
