@@ -104,7 +104,7 @@ public class Global
         /// Receipt text is encoded as GBK; characters GBK lacks come out as the encoding's
         /// replacement character.
         /// </summary>
-        public static readonly Encoding TICKET_ENCODING = Encoding.GetEncoding("gbk");
+        public static readonly Encoding TICKET_ENCODING = CodePagesEncodingProvider.Instance.GetEncoding("gbk");
         public static bool IsShowProCostAuthority = true;
 
         public static bool sOfflineMode = false;

@@ -383,12 +383,12 @@ namespace lorverel.net {
         /// <summary>
         /// 聚合码支付url
         /// </summary>
-        public static string APPLY_SYVIRIO_QRCODE = "https://open-pretran.syviriotech.com/api/ttSaas/getQrCodeUrl";
+        public static string APPLY_SYVIRIO_QRCODE = Gateway("https://open-pretran.syviriotech.com") + "/api/ttSaas/getQrCodeUrl";
 
         /// <summary>
         /// 查询聚合码状态 
         /// </summary>
-        public static string QUERY_QRCODE_STATUS = "https://open-pretran.syviriotech.com/api/ttSaas/queryQrcodeStatus";
+        public static string QUERY_QRCODE_STATUS = Gateway("https://open-pretran.syviriotech.com") + "/api/ttSaas/queryQrcodeStatus";
 
         /// <summary>
         /// 获取天阙登录信息
@@ -399,7 +399,12 @@ namespace lorverel.net {
         /// 天阙api
         /// </summary>
         static string tq(string url) {
-            return "https://terminalapi.syviriotech.com/" + url;
+            return Gateway("https://terminalapi.syviriotech.com") + "/" + url;
+        }
+
+        // 设置了 api_host 时支付网关也走该地址
+        static string Gateway(string host) {
+            return string.IsNullOrEmpty(DomainUtils.API_HOST) ? host : DomainUtils.API_HOST;
         }
 
         static string Tp5(string method) {

@@ -252,7 +252,7 @@ namespace lorverel.util
 
                 if (!Debug.debug)
 
-                    net.util.Reporter.Get().putDetail(opLog);
+                    net.Reporter.Get().putDetail(opLog);
 
             }
 

@@ -11,7 +11,7 @@ namespace lorverel.util
         /// Converts grams into the given sale unit. An empty or unknown unit returns the grams
         /// unchanged, so 1500 g becomes 1.5 for kg, 3 for 斤 and 30 for 两.
         /// </summary>
-        public static float getWeightByUnit(float gWeight, string unit) {
+        public static float getWeightByUnit(this float gWeight, string unit) {
 
             if (TextUtils.isEmpty(unit))
 
@@ -65,7 +65,7 @@ namespace lorverel.util
 
 
 
-        public static bool isUnitOfWeight(string unit) {
+        public static bool isUnitOfWeight(this string unit) {
 
             if (TextUtils.isEmpty(unit)) {
 

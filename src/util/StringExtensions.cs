@@ -78,6 +78,31 @@ namespace lorverel.util
             return value.Split(cs, StringSplitOptions.RemoveEmptyEntries);
 
         }
+
+        /// <summary>
+        /// 转换为int型，空或无法解析时为0
+        /// </summary>
+        public static int ParseInt(this string str) => DecimalUtils.ParseInt(str);
+
+        /// <summary>
+        /// JSON字符串转对象，解析失败时为默认值
+        /// </summary>
+        public static T FromJson<T>(this string json, bool ignoreError = false) => JsonUtils.FromJson<T>(json, ignoreError);
+
+        /// <summary>
+        /// 对象转JSON字符串。无法序列化的对象（如带循环引用的网络响应）取其ToString，供日志使用时不抛异常
+        /// </summary>
+        public static string ToJson(this object obj)
+        {
+            try
+            {
+                return JsonUtils.ToJson(obj);
+            }
+            catch (Newtonsoft.Json.JsonException)
+            {
+                return obj?.ToString();
+            }
+        }
     }
 
 }

@@ -1,6 +1,12 @@
 using HandyControl.Controls;
 using HandyControl.Data;
 using System;
+using System.Linq;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+using System.Windows.Media;
+using System.Windows.Threading;
 
 namespace lorverel.view
 {
@@ -85,6 +91,75 @@ namespace lorverel.view
             {
                 // Ignore
             }
+        }
+
+        /// <summary>
+        /// 在当前窗口的指定位置提示, waitTime 为秒
+        /// </summary>
+        public static void Success(string msg, ToastPosition position, int waitTime = 2)
+        {
+            ShowAt(msg, position, waitTime, Brushes.SeaGreen);
+        }
+
+        public static void Waring(string msg, ToastPosition position, int waitTime = 2)
+        {
+            ShowAt(msg, position, waitTime, Brushes.DarkOrange);
+        }
+
+        /// <summary>
+        /// 在激活的窗口(没有则主窗口)上弹出提示, 到时自动关闭
+        /// </summary>
+        private static void ShowAt(string msg, ToastPosition position, int waitTime, Brush background)
+        {
+            var app = Application.Current;
+            if (app == null) return;
+            app.Dispatcher.Invoke(() =>
+            {
+                var owner = app.Windows.OfType<System.Windows.Window>().FirstOrDefault(w => w.IsActive) ?? app.MainWindow;
+                if (owner == null || !owner.IsVisible) return;
+                var notice = new Border
+                {
+                    Background = background,
+                    CornerRadius = new CornerRadius(4),
+                    Padding = new Thickness(16, 10, 16, 10),
+                    Child = new TextBlock
+                        { Text = msg, Foreground = Brushes.White, FontSize = 16, TextWrapping = TextWrapping.Wrap }
+                };
+                notice.Measure(new Size(owner.ActualWidth, double.PositiveInfinity));
+                var size = notice.DesiredSize;
+                double top;
+                switch (position)
+                {
+                    case ToastPosition.TOP:
+                        top = 40;
+                        break;
+                    case ToastPosition.CENTER:
+                        top = (owner.ActualHeight - size.Height) / 2;
+                        break;
+                    default:
+                        top = owner.ActualHeight - size.Height - 80;
+                        break;
+                }
+
+                var popup = new Popup
+                {
+                    Child = notice,
+                    AllowsTransparency = true,
+                    StaysOpen = true,
+                    PlacementTarget = owner,
+                    Placement = PlacementMode.Relative,
+                    HorizontalOffset = (owner.ActualWidth - size.Width) / 2,
+                    VerticalOffset = top,
+                    IsOpen = true
+                };
+                var timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(Math.Max(1, waitTime)) };
+                timer.Tick += (o, e) =>
+                {
+                    timer.Stop();
+                    popup.IsOpen = false;
+                };
+                timer.Start();
+            });
         }
 
         /// <summary>

@@ -18,6 +18,15 @@ namespace HandyControl.Data
         public string Message { get; set; }
         public int WaitTime { get; set; } = 6;
     }
+
+    /// <summary>The kind of text a HandyControl TextBox holds.</summary>
+    public enum TextType
+    {
+        Common,
+        Number,
+        Int,
+        Digits
+    }
 }
 
 
@@ -25,7 +34,11 @@ namespace HandyControl.Controls
 {
     public class Window : System.Windows.Window { }
 
-    public class TextBox : System.Windows.Controls.TextBox { }
+    public class TextBox : System.Windows.Controls.TextBox
+    {
+        /// <summary>The kind of text the box holds; this stand-in only keeps the value.</summary>
+        public HandyControl.Data.TextType TextType { get; set; } = HandyControl.Data.TextType.Common;
+    }
 
     public class ComboBox : System.Windows.Controls.ComboBox { }
 

@@ -167,7 +167,7 @@ namespace lorverel.hardware.printer
                                     // last quarter. The x offset is halved for both bars and text.
                                     if ("显示".Equals(printProductBarCode))
                                     {
-                                        var w2 = new ZXing.BarcodeWriter
+                                        var w2 = new util.BarcodeBitmapWriter
                                         {
                                             Format = ZXing.BarcodeFormat.EAN_13,
                                             Options = new ZXing.Common.EncodingOptions
@@ -187,7 +187,7 @@ namespace lorverel.hardware.printer
                                     }
                                     else
                                     {
-                                        var w2 = new ZXing.BarcodeWriter
+                                        var w2 = new util.BarcodeBitmapWriter
                                         {
                                             Format = ZXing.BarcodeFormat.EAN_13,
                                             Options = new ZXing.Common.EncodingOptions
@@ -404,7 +404,7 @@ namespace lorverel.hardware.printer
                             // else, including empty, draws the bars at full element height.
                             if (StringExtensions.NotEmpty(printProductBarCode) && printProductBarCode.Equals("显示"))
                             {
-                                var w2 = new ZXing.BarcodeWriter
+                                var w2 = new util.BarcodeBitmapWriter
                                 {
                                     Format = ZXing.BarcodeFormat.EAN_13,
                                     Options = new ZXing.Common.EncodingOptions
@@ -423,7 +423,7 @@ namespace lorverel.hardware.printer
                             }
                             else
                             {
-                                var w2 = new ZXing.BarcodeWriter
+                                var w2 = new util.BarcodeBitmapWriter
                                 {
                                     Format = ZXing.BarcodeFormat.EAN_13,
                                     Options = new ZXing.Common.EncodingOptions
@@ -546,7 +546,7 @@ namespace lorverel.hardware.printer
                 string proQgp = product.qgp;
                 string mDate = product.packageDate;
                 int printNum = product.printNum;
-                var writer = new ZXing.BarcodeWriter
+                var writer = new util.BarcodeBitmapWriter
                 {
                     Format = ZXing.BarcodeFormat.EAN_13,
                     Options = new ZXing.Common.EncodingOptions

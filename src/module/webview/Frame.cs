@@ -3,6 +3,7 @@
 using System.Runtime.InteropServices;
 using lorverel.hardware;
 using lorverel.module.setting;
+using lorverel.net;
 using lorverel.net.util;
 using lorverel.util;
 #endregion

@@ -15,6 +15,9 @@ namespace lorverel.net.util {
 
         private static readonly Map<string, List<string>> DomainMap = new Map<string, List<string>>();
 
+        // ini 键 api_host（lorsalia_lorverel_config.ini）：设置后所有接口、支付网关和推送都走该地址
+        public static readonly string API_HOST = Config.Get("api_host").TrimEnd('/');
+
         static DomainUtils() {
             var data = LocalData.Get<Map<string, List<string>>>("DOMAIN_MAP");
             if (data != null) DomainMap = data;
@@ -23,6 +26,7 @@ namespace lorverel.net.util {
                 HOST_TP5 = "http://192.168.0.201:9701";
                 HOST_LORSALIA = "http://192.168.0.200:8080";
             }
+            if (API_HOST.NotEmpty()) HOST_WWJ = HOST_TP5 = HOST_LORSALIA = API_HOST;
         }
 
         public static string SwitchAvailableHost(string url) {

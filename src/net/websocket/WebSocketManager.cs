@@ -55,6 +55,9 @@ namespace lorverel.net.websocket {
             mapParam.Put("shop_id", shop.id);
 
             String url = BASE_URL;
+            // 设置了 api_host 时推送也走该地址（http -> ws, https -> wss）
+            var apiHost = lorverel.net.util.DomainUtils.API_HOST;
+            if (!string.IsNullOrEmpty(apiHost)) url = "ws" + apiHost.Substring(4) + "/ws";
             if (mapParam.Count > 0) {
                 url += "?";
                 String paramStr = mapParam.Aggregate("", (current, pair) => current + "&" + pair.Key + "=" + pair.Value);
@@ -107,13 +110,16 @@ namespace lorverel.net.websocket {
                 }
             };
 
-            mWebSocket.ConnectAsync();
+            // WebSocketSharp's ConnectAsync/CloseAsync use delegate BeginInvoke, which .NET (Core) does not support
+            var webSocket = mWebSocket;
+            System.Threading.Tasks.Task.Run(() => webSocket.Connect());
         }
 
         public void Disconnect() {
             mNeedReconnect = false;
             mCountRetry = 0;
-            mWebSocket?.CloseAsync();
+            var webSocket = mWebSocket;
+            if (webSocket != null) System.Threading.Tasks.Task.Run(() => webSocket.Close());
         }
 
         public void Open() {

@@ -70,7 +70,7 @@ namespace lorverel.view.control
             txtDialog.ShowDialog();
         }
 
-        protected void PostDelay(Action action, int delay = 100, bool runOnUIThead = true)
+        protected void PostDelay(Action action, long delay = 100, bool runOnUIThead = true)
         {
             Timer timer = new Timer(delay);
             timer.Elapsed += (o, e) =>

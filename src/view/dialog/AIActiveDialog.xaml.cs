@@ -3,9 +3,10 @@ using System;
 using System.Windows;
 using System.Windows.Input;
 using lorverel.hardware.scale.aiscale;
-using lorverel.model.hotkey;
+using lorverel.hotkey;
 using lorverel.module.product.model;
 using lorverel.util;
+using Keyboard = System.Windows.Input.Keyboard;
 using StringExtensions = lorverel.util.StringExtensions;
 
 namespace lorverel.view.dialog

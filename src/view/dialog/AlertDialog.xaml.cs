@@ -1,7 +1,7 @@
 using System;
 using System.Windows;
 using System.Windows.Input;
-using lorverel.model.hotkey;
+using lorverel.hotkey;
 using lorverel.util;
 
 namespace lorverel.view.dialog {

@@ -3,7 +3,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using lorverel.hardware.reader;
-using lorverel.model.hotkey;
+using lorverel.hotkey;
 using lorverel.module.runnable;
 using lorverel.module.shop;
 using lorverel.util;

@@ -7,7 +7,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
-using lorverel.model.hotkey;
+using lorverel.hotkey;
 using lorverel.module.coupon;
 using lorverel.module.order;
 using lorverel.module.order.model;

@@ -6,6 +6,7 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using lorverel.module.order.model.hanguporder;
 using lorverel.module.shop;
+using lorverel.net;
 using lorverel.net.util;
 using lorverel.util;
 using lorverel.view.dialog.InputDialog;

@@ -5,7 +5,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Input;
-using lorverel.model.hotkey;
+using lorverel.hotkey;
 using lorverel.module.order;
 using lorverel.net.result;
 using lorverel.util;
@@ -73,7 +73,7 @@ namespace lorverel.view.dialog
 
         private void EditOnPreviewKeyDown(object sender, KeyEventArgs e)
         {
-            HotKeyManager.Get().Handle(this, e);
+            HotKeyManager.Get().Handle(this, e, true);
         }
 
         public void SetListener(Action<List<MTAndDyPro>> action)

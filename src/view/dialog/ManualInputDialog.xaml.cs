@@ -23,7 +23,7 @@ namespace lorverel.view.dialog
             Map<Key, Action> map = new Map<Key, Action>();
             // Backspace from the physical keyboard goes to the same handler as the on-screen key.
             map.Put(Key.Back, OnClickBackspace, KeyAlreadyExistAction.REPLACE);
-            model.hotkey.HotKeyManager.Get().Register(this, map);
+            hotkey.HotKeyManager.Get().Register(this, map);
             crlKeyboard.SetListener(this);
         }
 

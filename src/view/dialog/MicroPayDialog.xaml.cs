@@ -6,7 +6,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using lorverel.hardware.scangun;
-using lorverel.model.hotkey;
+using lorverel.hotkey;
 using lorverel.module.order.model;
 using lorverel.module.runnable;
 using lorverel.module.runnable.task;

@@ -5,7 +5,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using Newtonsoft.Json;
 using RestSharp;
-using lorverel.model.hotkey;
+using lorverel.hotkey;
 using lorverel.module.member.model;
 using lorverel.module.runnable;
 using lorverel.module.runnable.task;

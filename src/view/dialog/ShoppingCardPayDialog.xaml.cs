@@ -1,7 +1,6 @@
 using System;
 using System.Windows.Input;
 using lorverel.hardware.reader;
-using lorverel.model;
 using lorverel.module.order.model;
 using lorverel.module.runnable;
 using lorverel.module.runnable.task;

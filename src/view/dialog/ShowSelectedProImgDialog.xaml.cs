@@ -8,6 +8,7 @@ using lorverel.net;
 using lorverel.net.HttpRequester;
 using lorverel.net.result;
 using lorverel.util;
+using Window = System.Windows.Window;
 
 namespace lorverel.view.dialog
 {

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Controls;
 using System.Windows.Input;
-using lorverel.model;
 using lorverel.module.product.model;
 using lorverel.module.shop;
 using lorverel.net;

@@ -4,7 +4,7 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
 using lorverel.@global;
-using lorverel.model.hotkey;
+using lorverel.hotkey;
 using lorverel.module.runnable;
 using lorverel.module.runnable.task;
 using lorverel.module.runnable.task.result;
@@ -758,7 +758,7 @@ namespace lorverel.view.window
             paramsMap.Put("roleName", tqInfoP.roleName);
             paramsMap.Put("refundAuth", tqInfoP.refundAuth);
             paramsMap.Put("phone", tqInfoP.phone);
-            var getSqbShopInfoResult = HttpRequester.HttpRequester.PostSync<GetSqbShopInfoResult>(ApiClient.SYVIRIO_GOTO_LOGIN, paramsMap, 10);
+            var getSqbShopInfoResult = net.HttpRequester.HttpRequester.PostSync<GetSqbShopInfoResult>(ApiClient.SYVIRIO_GOTO_LOGIN, paramsMap, 10);
             if (getSqbShopInfoResult.IsSucceed())
             {
                 shopid = getSqbShopInfoResult.result.shop_id;

@@ -28,7 +28,6 @@ using lorverel.net.util;
 using lorverel.net.websocket;
 using lorverel.util;
 using lorverel.view.control.menumain;
-using static lorverel.util.VersionUtil;
 using Application = System.Windows.Application;
 using Growl = HandyControl.Controls.Growl;
 using lorverel.global;
@@ -87,7 +86,7 @@ namespace lorverel.view.window
             LoadScale();  //加载电子秤
             InitializeComponent();
             DisableWpfTabletSupport();
-            InputLanguageManager.SetEnglishInputLanguage(); //设置应用的输入语言为英语
+            util.InputLanguageManager.SetEnglishInputLanguage(); //设置应用的输入语言为英语
         }
 
 
@@ -400,7 +399,7 @@ namespace lorverel.view.window
             map.Put("_search", JsonUtils.ToJson(where));
 
             //查询低库存商品
-            HttpRequester.Post<GetPssStockStockListResult>(ApiClient.GET_STOCK_WARN_LIST, map, OnSuccess: data =>
+            HttpRequester.Post<GetPssStockStockListResult>(ApiClient.GET_STOCK_WARN_LIST, map, success: data =>
             {
                 if (isClosed) return;
                 if (data.IsSucceed())
@@ -411,7 +410,7 @@ namespace lorverel.view.window
                 {
                     Toast.WaringGlobal(data.getErrMsg(), 2);
                 }
-            }, OnError: null);
+            }, err: null);
         }
 
         /// <summary>
@@ -705,9 +704,7 @@ namespace lorverel.view.window
                         break;
 
                     case "会员":
-                        // The 会员 page is built as MemberMenuFragment, so this cast to
-                        // MemberMenuFragmentV2 is made against a different type.
-                        MemberMenuFragmentV2 membe = (MemberMenuFragmentV2)mCurFragment;
+                        MemberMenuFragment membe = (MemberMenuFragment)mCurFragment;
                         membe.HandleKeyDown(e.Key);
                         e.Handled = true;
                         break;
@@ -1015,7 +1012,7 @@ namespace lorverel.view.window
                 // The logout request is sent without waiting for or checking its result, and the
                 // window closes right away.
                 if (!Global.sOfflineMode)
-                    HttpRequester.Post<BaseResult>(ApiClient.LOGOUT_DIRECT, null, OnSuccess: null, OnError: null);
+                    HttpRequester.Post<BaseResult>(ApiClient.LOGOUT_DIRECT, null, success: null, err: null);
                 Close();
             });
         }

@@ -8,7 +8,6 @@ using System.Windows.Input;
 using lorverel.hardware.led;
 using lorverel.hardware.scangun;
 using lorverel.hotkey;
-using lorverel.model.hotkey;
 using lorverel.module.member.model;
 using lorverel.module.order;
 using lorverel.module.order.@event;
@@ -22,6 +21,7 @@ using lorverel.module.setting;
 using lorverel.module.shop;
 using lorverel.module.shop.model;
 using lorverel.@global;
+using lorverel.net;
 using lorverel.net.util;
 using lorverel.util;
 using lorverel.view.dialog;
@@ -219,7 +219,7 @@ namespace lorverel.view.window
         //快捷键
         protected override void OnKeyDown(KeyEventArgs e) {
             base.OnKeyDown(e);
-            HotKeyManager.Get().Handle(mEventBus, e);
+            HotKeyManager.Get().Handle(mEventBus, e, true);
         }
 
         protected override bool OnEscKeyDown() {
@@ -281,7 +281,7 @@ namespace lorverel.view.window
                 });
             }
             
-            var autoPayMethod = mOrder?.pay_list.Any((method) => method.type.Equals("优惠") && method.Name.Equals("抹零"))!.Value;
+            var autoPayMethod = (mOrder?.pay_list.Any((method) => method.type.Equals("优惠") && method.Name.Equals("抹零")))!.Value;
             var needAlert = (bool)autoPayMethod!;
             var pays = mOrder!.GetPayTypePayMethod();
             // With no real payments, only an auto-added rounding line ("抹零") needs undoing before

@@ -7,6 +7,7 @@ using lorverel.module.coupon;
 using lorverel.module.database.dbhelper;
 using lorverel.module.member.model;
 using lorverel.module.order.@event;
+using lorverel.module.product.model;
 using lorverel.module.promotion.model;
 using lorverel.module.promotion.promotionactivity;
 using lorverel.module.shop;
@@ -45,6 +46,13 @@ namespace lorverel.module.order.model
         public List<Product> need_refund_pro_list = new List<Product>();
         public List<PayMethod> pay_list = new List<PayMethod>();
         public bool IsDiscount = false;
+
+        /// <summary>
+        /// True while recountDiscountPrice runs: a line it splits off through OrderManager.addPro is
+        /// added without starting another recount.
+        /// </summary>
+        [JsonIgnore]
+        public bool IsRecounting { get; private set; }
 
         public bool IsRefundOrder()
         {
@@ -257,6 +265,7 @@ namespace lorverel.module.order.model
          * 重统计折扣
          */
         public void recountDiscountPrice(){
+            IsRecounting = true;
             float discount = 0;
             float gift     = 0;
             float vip_diff = 0;
@@ -737,6 +746,7 @@ namespace lorverel.module.order.model
             {
                 pay_list.Add(PayMethod.NewProMassRetailPriceDiffPrice(DecimalUtils.Trim(mass_retail_diff, 2)));
             }
+            IsRecounting = false;
         }
 
         /// <summary>

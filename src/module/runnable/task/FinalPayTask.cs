@@ -162,15 +162,15 @@ namespace lorverel.module.runnable.task {
 			//增加支付用于打印小票
 			var shoppingCardPay = 0f;
 			var shoppingCardGiftPay = 0f;
-			var cardNo = "";
+			var giftCardNo = "";
 			var balanceStr = "";
 			foreach (var pay in list) {
 				if (pay.name.Equals("购物卡赠送金")) {
 					shoppingCardGiftPay += pay.price;
-					cardNo = pay.card_no;
+					giftCardNo = pay.card_no;
 				} else {
 					shoppingCardPay += pay.price;
-					cardNo = pay.card_no;
+					giftCardNo = pay.card_no;
 				}
 			}
 			// The separate per-card payments are folded into one "购物卡" payment for the receipt,
@@ -255,7 +255,7 @@ namespace lorverel.module.runnable.task {
 				payMethodGift.balance = balanceStr;
 			}
 			payMethodGift.pay_no = res.result.no;
-			payMethodGift.card_no = cardNo;
+			payMethodGift.card_no = giftCardNo;
 			payMethodGift.paid = true;
 			RunOnUIThread(() => { ActionOnAddPay?.Invoke(payMethodGift); });
 		}

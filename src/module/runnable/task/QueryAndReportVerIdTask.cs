@@ -28,7 +28,7 @@ namespace lorverel.module.runnable.task
         {
             // Both versions default to empty when nothing has been stored yet.
             var promotionVerId = LocalData.Get("PROMOTION_VER_ID", "");
-            var productVerId = LocalData.Get<string>("PRO_VER_ID_TEMP", "");
+            var productVerId = LocalData.Get("PRO_VER_ID_TEMP", "");
             ParamsMap httpMap = Map();
             // The server is sent the next product version, stored plus one; with nothing stored, a
             // value of 0 would give "1".

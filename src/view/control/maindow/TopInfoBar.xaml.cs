@@ -4,6 +4,7 @@ using System.Timers;
 using System.Windows;
 using lorverel.hardware;
 using lorverel.module.shop;
+using lorverel.net;
 using lorverel.net.util;
 using lorverel.util;
 using Application = System.Windows.Forms.Application;

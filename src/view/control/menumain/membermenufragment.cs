@@ -46,6 +46,15 @@ public partial class MemberMenuFragment : BaseUserControl
         
     }
     
+    /// <summary>
+    /// Keys typed on the 会员 page belong to the web page: focus goes to it, so the key reaches it.
+    /// </summary>
+    public void HandleKeyDown(System.Windows.Input.Key key)
+    {
+        if (!webView.IsKeyboardFocusWithin)
+            webView.Focus();
+    }
+
     private async void InitializeAsync()
     {
         try

@@ -2,7 +2,7 @@ using System;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using lorverel.model.hotkey;
+using lorverel.hotkey;
 using lorverel.module.member.model;
 using lorverel.module.order;
 using lorverel.module.order.@event;

@@ -5,7 +5,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using lorverel.hotkey;
-using lorverel.model.hotkey;
 using lorverel.module.member.model;
 using lorverel.module.order.@event;
 using lorverel.module.order.model;

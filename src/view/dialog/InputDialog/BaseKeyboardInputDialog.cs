@@ -4,7 +4,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
-using lorverel.model.hotkey;
+using lorverel.hotkey;
 using lorverel.net;
 using lorverel.net.HttpRequester;
 using lorverel.net.result;

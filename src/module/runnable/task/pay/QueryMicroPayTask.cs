@@ -164,7 +164,7 @@ namespace lorverel.module.runnable.task.pay
                 MicroPayResult result = null;
                 try
                 {
-                    result = HttpRequester.HttpRequester.PostSync<MicroPayResult>(ApiClient.OFF_LINE_QUERY, map);
+                    result = net.HttpRequester.HttpRequester.PostSync<MicroPayResult>(ApiClient.OFF_LINE_QUERY, map);
                 }
                 catch (Exception e)
                 {

@@ -243,7 +243,7 @@ namespace lorverel.view.control.menumain.mainwindow
                     pro.gift_from = "普通赠送";
                     // The product is built without a barcode, so this report shows an empty
                     // barcode.
-                    net.util.Reporter.Get().SetProAsGift("设为赠品，商品" + pro.name + "，条码：" + pro.bar_code + "，数量" + pro.num);
+                    net.Reporter.Get().SetProAsGift("设为赠品，商品" + pro.name + "，条码：" + pro.bar_code + "，数量" + pro.num);
                 }
                 else
                 {
@@ -254,7 +254,7 @@ namespace lorverel.view.control.menumain.mainwindow
                     {
                         pro.is_gift = true;
                         pro.gift_from = "普通赠送";
-                        net.util.Reporter.Get().SetProAsGift("设为赠品，商品" + pro.name + "，条码：" + pro.bar_code + "，数量" + pro.num);
+                        net.Reporter.Get().SetProAsGift("设为赠品，商品" + pro.name + "，条码：" + pro.bar_code + "，数量" + pro.num);
                     });
                     arDialog.ShowDialog();
                 }

@@ -111,7 +111,7 @@ namespace lorverel.view.control.menumain.reportmenu
                 ParamsMap paramsMap = new ParamsMap();
                 paramsMap.Put("start_date", begin_date);
                 paramsMap.Put("end_date", end_date);
-                HttpRequester.HttpRequester.Post<GetStorePaySummaryResylt>(ApiClient.STORE_PAY_SUMMARY, paramsMap, (data) =>
+                net.HttpRequester.HttpRequester.Post<GetStorePaySummaryResylt>(ApiClient.STORE_PAY_SUMMARY, paramsMap, (data) =>
                 {
                     // On a failed result the list is left as it was rather than cleared.
                     if (!data.IsSucceed())

@@ -228,13 +228,13 @@ namespace lorverel.view.control.menumain.reportmenu
                 // placeholder is shown.
                 if (PieSeriesCollection != null && PieSeriesCollection.Count > 0)
                 {
-                    gChart.Visibility = System.Windows.Visibility.Hidden;
-                    Chart.Visibility = System.Windows.Visibility.Visible;
+                    gFanDiagram.Visibility = System.Windows.Visibility.Hidden;
+                    pcFanDiagram.Visibility = System.Windows.Visibility.Visible;
                 }
                 else
                 {
-                    gChart.Visibility = System.Windows.Visibility.Visible;
-                    Chart.Visibility = System.Windows.Visibility.Hidden;
+                    gFanDiagram.Visibility = System.Windows.Visibility.Visible;
+                    pcFanDiagram.Visibility = System.Windows.Visibility.Hidden;
                 }
                 pcFanDiagram.Series = PieSeriesCollection;
             });
@@ -313,13 +313,13 @@ namespace lorverel.view.control.menumain.reportmenu
                 // The placeholder shown here depends on whether the hourly result has any rows.
                 if (stats != null && stats.Count > 0)
                 {
-                    gFanDiagram.Visibility = System.Windows.Visibility.Hidden;
-                    pcFanDiagram.Visibility = System.Windows.Visibility.Visible;
+                    gChart.Visibility = System.Windows.Visibility.Hidden;
+                    Chart.Visibility = System.Windows.Visibility.Visible;
                 }
                 else
                 {
-                    gFanDiagram.Visibility = System.Windows.Visibility.Visible;
-                    pcFanDiagram.Visibility = System.Windows.Visibility.Hidden;
+                    gChart.Visibility = System.Windows.Visibility.Visible;
+                    Chart.Visibility = System.Windows.Visibility.Hidden;
                 }
                 // The new series collection replaces the old one on every refresh. The values list
                 // was built fresh in this callback.

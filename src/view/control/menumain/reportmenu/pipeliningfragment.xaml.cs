@@ -358,7 +358,7 @@ namespace lorverel.view.control.menumain.reportmenu
 
 
 
-                HttpRequester.HttpRequester.Post<OrderListResult>(ApiClient.GET_ORDER_LIST, map, data =>
+                net.HttpRequester.HttpRequester.Post<OrderListResult>(ApiClient.GET_ORDER_LIST, map, data =>
                 {
                     // The callback can arrive after the control is closed. Touching its controls
                     // then is skipped.

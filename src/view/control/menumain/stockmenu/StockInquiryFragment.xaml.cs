@@ -288,7 +288,7 @@ public partial class StockInquiryFragment: BaseUserControl, IKeyboardEventListen
       // Permission "404" controls stock receiving; the adjust, count and alert actions below check
       // "405", "406" and "402".
       if (module.shop.ShopConfigUtils.Get()
-                .GetStaffAuth(permission: "404"))
+                .GetStaffAuth("404"))
       {
         var dialog = new AdjustProductStockDialog(pro, "商品入库",
                               Window.GetWindow(this));
@@ -320,7 +320,7 @@ public partial class StockInquiryFragment: BaseUserControl, IKeyboardEventListen
           DataContext: Product pro
         })
         return;
-      if (module.shop.ShopConfigUtils.Get().GetStaffAuth(permission: "405"))
+      if (module.shop.ShopConfigUtils.Get().GetStaffAuth("405"))
       {
         var dialog = new AdjustProductStockDialog(pro, "库存调整",
                               Window.GetWindow(this));
@@ -351,7 +351,7 @@ public partial class StockInquiryFragment: BaseUserControl, IKeyboardEventListen
         })
         return;
       if (module.shop.ShopConfigUtils.Get()
-                .GetStaffAuth(permission: "406"))
+                .GetStaffAuth("406"))
       {
         var dialog = new AdjustProductStockDialog(pro, "库存盘点",
                               Window.GetWindow(this));
@@ -382,7 +382,7 @@ public partial class StockInquiryFragment: BaseUserControl, IKeyboardEventListen
         })
         return;
       if (module.shop.ShopConfigUtils.Get()
-                .GetStaffAuth(permission: "402"))
+                .GetStaffAuth("402"))
       {
         new EarlyWarningDialog(pro, Window.GetWindow(this)).ShowDialog();
       }
