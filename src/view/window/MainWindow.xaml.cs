@@ -156,6 +156,7 @@ namespace lorverel.view.window
             ReplaceFragment("收银");
             SyncProServison();//定时查询商品库版本
             WebSocketManager.Get().RegisterWatcher(this);
+            OpDetailUtils.Get().RegisterEventWatcher();
             AutomaticOrder();
             var date = DateTime.Now;
             // Seconds until the next whole minute, so the one-minute timer ticks on the minute.
