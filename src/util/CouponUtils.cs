@@ -50,7 +50,7 @@ namespace lorverel.util
             if (!string.IsNullOrEmpty(week_days))
             {
                 var day = (int) DateTime.Now.DayOfWeek;
-                day = day == 1 ? 7 : day - 1;
+                day = day == 0 ? 7 : day;
                 if (!week_days.Contains(day + "")) Err("该券在当前时间不可用");
             }
 

@@ -68,6 +68,7 @@ namespace lorverel.util
             // within the same second therefore overwrites the first.
             hangUpOrder.hang_up_id = time;
             hangUpOrder.hangup_no = order.getHangUpNoStr();
+            ShopConfigUtils.Get().saveHangUpNo(order.getSerialNoInt());
             hangUpOrder.order_no = order.getNo();
             mMapHangupOrder.Put(time, hangUpOrder);
             Reporter.Get().put("挂单", "挂起订单：" + JsonUtils.ToJson(hangUpOrder));

@@ -23,6 +23,8 @@ namespace lorverel.util
                 return;
             var dao=Dao();
             sMapCache.PutAll(dao.InitAndQueryData());
+            // Logs and the daily serial number read the shop id through Get("SHOP_ID").
+            sMapCache.Put(LocalDataKey.SHOP_ID, shopId);
         }
         
         /// <summary>

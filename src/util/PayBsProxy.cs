@@ -569,7 +569,7 @@ namespace lorverel.util
 
                 if (!baseResult.IsSucceed()) {
 
-                    throw new TaskException("积分退款失败：" + baseResult.errmsg, "1");
+                    throw new TaskException("积分退款失败：" + baseResult.getErrMsg(), "1");
 
                 }
 

@@ -217,7 +217,12 @@ public sealed partial class Api {
             Log("op_detail", r, r.Json("data"));
             return L(new JsonObject { ["task_id"] = r["task_id"] });
         });
-        Lor("Audit/Log/reportTaskProgress", r => { Log("task_progress", r); return L(new JsonObject { ["task_id"] = r["task_id"] }); });
+        Lor("Audit/Log/reportTaskProgress", r => {
+            // the first report of an upload (no task_id yet) opens a task: a new numeric id
+            var id = r["task_id"] != "" ? r["task_id"] : (st.Logs.Count(l => S(l["kind"]) == "task_progress" && S(l["task_id"]) == "") + 1).ToString();
+            Log("task_progress", r);
+            return L(new JsonObject { ["task_id"] = id });
+        });
         // the local flash-buy service is a paid service the stand-in never opens
         Wwj("getServiceSurplus", r => W(new JsonObject { ["open"] = false, ["surplus"] = "0" }));
         Wwj("activateServiceByCode", r => throw new ApiError("激活码无效"));
@@ -246,12 +251,14 @@ public sealed partial class Api {
         Lor("Product/Product/fetchDiffProList", r => {
             CheckShop(r["shop_id"]);
             int from = r.Int("version_begin", 0), to = r.Int("version_end", st.ProVersion);
-            var ids = st.ProChanges.Where(c => c.ver > from && c.ver <= to).Select(c => c.proid).ToHashSet();
+            // version_begin is the first version wanted (the till sends the version it holds plus one)
+            var ids = st.ProChanges.Where(c => c.ver >= from && c.ver <= to).Select(c => c.proid).ToHashSet();
             return L(Arr(st.Products.OfType<JsonObject>().Where(p => ids.Contains(S(p["proid"])))));
         });
         Wwj("productUpdateVersion", r => {
-            var from = r.Int("pro_version_id", st.ProVersion);
-            var ids = st.ProChanges.Where(c => c.ver > from).Select(c => c.proid).Distinct();
+            // pro_version_id is the next version the till wants (the one it holds plus one)
+            var from = r.Int("pro_version_id", st.ProVersion + 1);
+            var ids = st.ProChanges.Where(c => c.ver >= from).Select(c => c.proid).Distinct();
             return W(new JsonObject {
                 ["latest_version_id"] = st.ProVersion.ToString(), ["promotion_version_id"] = st.PromotionVersion.ToString(),
                 ["pro_update_time"] = Now(),

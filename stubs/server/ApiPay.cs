@@ -143,9 +143,9 @@ public sealed partial class Api {
         });
         Wwj("updateBonus", r => {
             var m = st.Member(r.Need("card_no", "会员卡号")) ?? throw new ApiError("会员不存在");
-            var num = r.Dec("bonus_num");
-            if (D(m["bonus"]) < num) throw new ApiError("积分不足");
-            m["bonus"] = D(m["bonus"]) - num;
+            var num = r.Dec("bonus_num"); // a change: FinalPayTask sends minus the points it deducts
+            if (D(m["bonus"]) + num < 0) throw new ApiError("积分不足");
+            m["bonus"] = D(m["bonus"]) + num;
             return W(new JsonObject { ["bonus"] = S(m["bonus"]), ["wallet"] = M(D(m["cash_balance"]) + D(m["present_wallet"])) });
         });
         Tp5("shoppingCard/getCardById", r => {
@@ -482,6 +482,9 @@ public sealed partial class Api {
                 if (S(o["staff_id"]) == "" && staff != null) o["staff_id"] = S(staff["id"]);
                 o["status"] = "已完成";
                 if (S(o["finish_time"]) == "") o["finish_time"] = Now();
+                // the till sends its times as unix seconds (FinishOrderTask); kept as dates like the rest of the store
+                foreach (var k in new[] { "finish_time", "create_time" })
+                    if (long.TryParse(S(o[k]), out var secs)) o[k] = DateTimeOffset.FromUnixTimeSeconds(secs).LocalDateTime.ToString("yyyy-MM-dd HH:mm:ss");
                 if (S(o["create_time"]) == "") o["create_time"] = S(o["finish_time"]);
                 if (S(o["vip_no"]) == "" && o["member"] is JsonObject m) o["vip_no"] = S(m["vip_no"]);
                 foreach (var l in Lines(o)) Stock(S(l["proid"]), -Qty(l));
@@ -498,7 +501,20 @@ public sealed partial class Api {
         Wwj("synchroOrder", Sync);
         Wwj("offlinePaySyncOrder", Sync);
         Wwj("historyOrderDetail", r => {
-            var o = st.Order(r.Need("no", "订单号")) ?? throw new ApiError("订单不存在");
+            var o = st.Order(r.Need("no", "订单号"));
+            // a refund / void number: the refund order, its lines and payments negative, related to the sale
+            if (o == null && st.Refunds.FirstOrDefault(x => S(x["refund_no"]) == r["no"]) is { } rf)
+                return W(new JsonObject { ["order"] = new JsonObject {
+                    ["id"] = S(rf["refund_no"]), ["no"] = S(rf["refund_no"]), ["type"] = "退货单", ["status"] = S(rf["kind"]),
+                    ["create_time"] = S(rf["create_time"]), ["relation_no"] = S(rf["no"]), ["price"] = M(-D(rf["price"])),
+                    ["original_price"] = M(-D(rf["price"])), ["change_price"] = "0.00", ["is_refund_order"] = 1, ["has_refund"] = 0,
+                    ["staff_no"] = S(st.StaffBy(S(rf["staff_id"]))?["no"]), ["shop_name"] = S(st.Shop["name"]), ["remark"] = "",
+                    ["prolist"] = Arr(((JsonArray)rf["prolist"]).OfType<JsonObject>().Select(l => new JsonObject {
+                        ["proid"] = S(l["proid"]), ["name"] = S(l["name"]), ["num"] = "-" + S(l["num"]), ["price"] = S(l["price"]), ["type"] = "普通" })),
+                    ["paymethod_list"] = Arr(((JsonArray)rf["pay"]).OfType<JsonObject>().Select(p => new JsonObject {
+                        ["name"] = S(p["name"]), ["type"] = "支付", ["pay_no"] = S(p["pay_no"]), ["price"] = M(-D(p["refund_price"])) }))
+                } });
+            if (o == null) throw new ApiError("订单不存在");
             return W(new JsonObject { ["order"] = OrderOut(o) });
         });
         routes["/FastOrderApi/refund"] = r => {

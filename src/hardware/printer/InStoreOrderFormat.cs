@@ -140,12 +140,12 @@ namespace lorverel.hardware.printer
 
             //统计样式
             textFormatUtil.addLineElement("合计：", 1f)
-                .addLineElement(order.price, 1f, 2);
+                .addLineElement(order.original_price, 1f, 2);
             sb.Append(textFormatUtil.endLine());
 
             //实付
             textFormatUtil.addLineElement("实收：", 1f)
-                .addLineElement(order.original_price, 1f, 2);
+                .addLineElement(order.price, 1f, 2);
             sb.Append(textFormatUtil.endLine());
 
             //折扣部分

@@ -3,6 +3,7 @@ using System.Linq;
 using lorverel.module.order.@event;
 using lorverel.module.order.model;
 using lorverel.module.promotion.promotionactivity;
+using lorverel.module.promotion.promotionplan;
 using lorverel.module.shop;
 using lorverel.util;
 
@@ -86,6 +87,8 @@ namespace lorverel.module.order
             OrderPro target = pro;
             lock (mOrder)
             {
+                // 促销计划(特价方案)的价格记为差价和方案号，先于合并，与已记方案价的同一行相同
+                PromotionUtils.get().onSale(pro);
                 OrderPro same = merge ? mOrder.pro_list.FirstOrDefault(item => IsSameLine(item, pro)) : null;
                 if (same != null)
                 {
@@ -240,12 +243,14 @@ namespace lorverel.module.order
         }
 
         /// <summary>
-        /// 两行是否为同一商品同一优惠(OrderPro.Equals)；没有商品 id 的行(无码商品)从不合并
+        /// 两行是否为同一商品同一优惠(OrderPro.Equals)；没有商品 id 的行(无码商品)从不合并，
+        /// 差价不同的行(第二件特价拆出的那件、促销计划价)也不合并，OrderPro.Equals 不比较差价
         /// </summary>
         private static bool IsSameLine(OrderPro a, OrderPro b)
         {
             if (ReferenceEquals(a, b)) return false;
             if (string.IsNullOrEmpty(a.ProId) || string.IsNullOrEmpty(b.ProId)) return false;
+            if (!a.SecondSpecialPriceDiffPrice.Equals(b.SecondSpecialPriceDiffPrice) || !a.PromotionDiffPrice.Equals(b.PromotionDiffPrice)) return false;
             if (a.StyleId == null || b.StyleId == null || a.Remark == null || b.Remark == null) return false;
             if (a.PromotionPlanNo == null || b.PromotionPlanNo == null || a.PromotionId == null || b.PromotionId == null) return false;
             return a.Equals(b);

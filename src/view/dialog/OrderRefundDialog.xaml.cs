@@ -513,7 +513,7 @@ namespace lorverel.view.dialog
                 var count = SetPriceValue(DecimalUtils.Trim(refundPay.price, 2));
                 if (!DecimalUtils.Trim(count, 2).Equals(0f))
                     refundPay.RefundPrice = count;
-                lvProList.Items.Refresh();
+                lvPayList.Items.Refresh();
             }
 
             e.Handled = true;

@@ -561,7 +561,7 @@ namespace lorverel.view.window
                 PayBsProxy.LoginMember(this, member => {
                     var maxLoginTimes = ShopConfigUtils.Get().GetMaxMemberLoginTimes();
                     if (maxLoginTimes.NotEmpty()) {
-                        if (DecimalUtils.parse2fen(maxLoginTimes) > member.getLoginTimes()) {
+                        if (DecimalUtils.ParseInt(maxLoginTimes) > member.getLoginTimes()) {
                             mOrder.LoginMember(member);
                             RefreshUI();
                         } else {
@@ -571,7 +571,7 @@ namespace lorverel.view.window
                                 var memberOverLoginTimesPswDialog = new MemberOverLoginTimesPswDialog(
                                         () => {
                                             mOrder.LoginMember(member);
-                                            mEventBus.NotifyForMemberLogout(member);
+                                            mEventBus.NotifyForMemberLogin(member);
                                             RefreshUI();
                                         }
                                     );
@@ -582,7 +582,7 @@ namespace lorverel.view.window
                         }
                     } else {
                         mOrder.LoginMember(member);
-                        mEventBus.NotifyForMemberLogout(member);
+                        mEventBus.NotifyForMemberLogin(member);
                         RefreshUI(); 
                     }
                 });

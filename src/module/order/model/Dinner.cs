@@ -21,12 +21,12 @@ namespace lorverel.module.order.model
         public string create_time { get; set; }
 
         /// <summary>
-        /// 合计
+        /// 实收(优惠后)
         /// </summary>
         public string price { get; set; }
 
         /// <summary>
-        /// 实收
+        /// 合计(优惠前)
         /// </summary>
         public string original_price { get; set; }
         public List<WaitDealOrderPro> prolist { get; set; } = new List<WaitDealOrderPro>();

@@ -30,7 +30,7 @@ namespace lorverel.module.runnable.task
             int failed = 0;
             string failOrder = "";
 
-            // One map is reused for all orders; keys are overwritten on each round.
+            // One map is reused for all orders; each round sets order_list and sets or clears sync_type.
             ParamsMap map = Map();
 
             int orderCount = mListOfflineOrders.Count;
@@ -49,6 +49,8 @@ namespace lorverel.module.runnable.task
 
                 if (order.isManuallyAffirm)
                     map.Put("sync_type", "confirm");
+                else
+                    map.Remove("sync_type");
 
                 OfflineOrderDao offlineOrderDao = DaoManager.Get().OfflineOrderDao();
 

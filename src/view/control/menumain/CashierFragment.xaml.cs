@@ -390,7 +390,7 @@ namespace lorverel.view.control.menumain
             if (Utils.IsPayAuthCode(code) && mOrderMng.GetPros().Count > 0 &&
                 GlobalSetting.Get().CashierSetting.IsShoppingcartAutopay)
             {
-                OpenPayWindow("刷码支付", code);
+                OpenPayWindow("刷码支付", code, window => window.GoToPay());
                 return;
             }
 

@@ -339,9 +339,9 @@ namespace lorverel.view.control.paywindow
                     {
                         float rate = data.data["rate"].ToFloat();
                         float unpaidPrice = mOrder.getUnpaidPrice();
-                        // Points are converted to money as bonus × rate. The deduction is capped
-                        // at the unpaid amount, and the points charged are rate × limit.
-                        float bouns = (member.bonus * rate).Trim(4);
+                        // rate is points per yuan: points are worth bonus / rate. The deduction is
+                        // capped at the unpaid amount, and the points charged are rate × limit.
+                        float bouns = (member.bonus / rate).Trim(4);
                         float limit = Math.Min(unpaidPrice, bouns);
                         float needBonus = rate * limit;
                         var dialog = new AlertDialog((Window)null);

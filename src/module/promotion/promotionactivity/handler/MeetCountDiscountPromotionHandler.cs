@@ -241,6 +241,7 @@ namespace lorverel.module.promotion.promotionactivity.handler
                     if (isDiscountWithAmoutType || DecimalExtensions.ToDecimal(count, 4) >= DecimalExtensions.ToDecimal(count1, 4))
                     {
                         SetDiscount(pro, rate1, "满件折扣");
+                        count -= count1;
                     }
                     else
                     {

@@ -212,9 +212,7 @@ namespace lorverel.module.runnable.task.pay {
             var list = new List<Pro>();
             if (prolist != null && prolist.Count > 0)
                 list.AddRange(prolist.Select(orderPro => new Pro(orderPro)));
-            // The list of Pro built above is not what gets serialized; the original prolist is
-            // passed to ToJson instead.
-            return JsonUtils.ToJson(prolist);
+            return JsonUtils.ToJson(list);
         }
 
         /// <summary>

@@ -112,7 +112,7 @@ namespace lorverel.module.runnable.task.refund
                         }
                         else if (!result_.IsSucceed())
                         {
-                            Error("积分退款失败：" + result_.errmsg);
+                            Error("积分退款失败：" + result_.getErrMsg());
                         }
 
                         Member memberB = mOrder.member;
