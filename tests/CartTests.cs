@@ -1,3 +1,4 @@
+using System.Text.Json.Nodes;
 using lorverel.module.database.dbhelper;
 using lorverel.module.member.model;
 using lorverel.module.order;
@@ -7,6 +8,7 @@ using lorverel.module.product.model;
 using lorverel.module.promotion.promotionactivity;
 using lorverel.module.promotion.promotionplan;
 using lorverel.module.runnable.task;
+using lorverel.module.setting;
 using lorverel.module.shop;
 using lorverel.util;
 using Xunit;
@@ -64,7 +66,7 @@ static class CartTill
     public const string Banana = "2000602";          // 香蕉 6.60/千克, 散称
 }
 
-/// <summary>Jobs 16-25: scan into the cart, weighed goods, codeless goods, editing, deleting, hang up and fetch back.</summary>
+/// <summary>Jobs 16-25 and 28: scan into the cart, weighed goods, codeless goods, editing, deleting, hang up and fetch back, quick settle.</summary>
 [Collection("backend")]
 public class CartTests
 {
@@ -252,6 +254,39 @@ public class CartTests
 
         var first = int.Parse(numbers[0].Trim('第', '笔', '挂', '单'));
         Assert.Equal(new[] { $"第{first}笔挂单", $"第{first + 1}笔挂单" }, numbers);
+    }
+
+    // ---- job 28: quick settle (QuickPayOrderRragment.OnClickConfirm: an amount booked without goods) ----
+
+    [Fact]
+    public void QuickSettleBooksAnAmountWithoutGoods()
+    {
+        var order = CartTill.Cart().GetOrder();
+        GlobalSetting.Get().DeviceSetting.OrderFinishIsPrintReceive = false;
+        order.pay_list.Add(new PayMethod { name = "微信收款码记账", price = 12.5f, paid = true });
+        order.isQuickPayOrder = true;
+        order.remark = "无商品记账订单";
+        var no = order.getNo();
+
+        var result = new FinishOrderTask(order).Exec();
+        OrderManager.Get().Clear();
+
+        Assert.True(result.IsSucceed, result.ErrMsg);
+        JsonNode synced = null;
+        WaitFor(() => (string)(synced = Stand("FastApi/historyOrderDetail", ("no", no)))["errcode"] == "0");
+        var kept = synced["order"];
+        Assert.Equal("无商品记账订单", (string)kept["remark"]);
+        Assert.Empty(kept["prolist"].AsArray());
+        Assert.Contains(kept["paymethod_list"].AsArray(), p => (string)p["name"] == "微信收款码记账" && decimal.Parse(p["price"].ToString()) == 12.5m);
+    }
+
+    /// <summary>Asks the stand-in directly (checks only).</summary>
+    static JsonNode Stand(string path, params (string, string)[] form)
+    {
+        using var http = new HttpClient();
+        var res = http.PostAsync(new StubServerFixture().Host + "/" + path,
+            new FormUrlEncodedContent(form.Select(f => new KeyValuePair<string, string>(f.Item1, f.Item2)))).GetAwaiter().GetResult();
+        return JsonNode.Parse(res.Content.ReadAsStringAsync().GetAwaiter().GetResult());
     }
 
     static void WaitFor(Func<bool> done, int seconds = 10)

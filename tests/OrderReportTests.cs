@@ -261,6 +261,25 @@ public class OrderReportTests
         Assert.False(new RefundByOrderTask(order).Exec().IsSucceed);          // nothing to refund
     }
 
+    /// <summary>
+    /// Job 113 (refund and gifts ask for it): ApplyForRightDialog looks the right up in the login's AUTH_LIST and the
+    /// other staff up by number, then asks GET_STAFF_AUTH with that staff's password.
+    /// </summary>
+    [Theory]
+    [InlineData("退货", "888888", "ok")]
+    [InlineData("赠品", "888888", "denied")]     // staff 002 lacks this right: success without a result
+    [InlineData("退货", "000000", "密码错误")]
+    public void BorrowedRightNeedsTheOtherStaffsPasswordAndRight(string right, string pwd, string outcome)
+    {
+        NetPrinter.Login();
+        var auth = AuthManager.Get().getAuthByName(right);
+        var staff = lorverel.module.shop.ShopConfigUtils.Get().GetStaffByNo("002");
+
+        var res = ReportApi.Post<GetAuthResult>("GET_STAFF_AUTH", ("staffId", staff.id), ("pwd", pwd), ("module_no", auth.no));
+
+        Assert.Equal(outcome, !res.IsSucceed() ? res.getErrMsg() : res.result == null ? "denied" : "ok");
+    }
+
     [Theory]
     [InlineData("30.00", "3", "2", "20.00")]      // receivable 30 for 3: 2 back are 20
     [InlineData("10.00", "3", "1", "3.33")]       // rounded to the cent

@@ -193,6 +193,30 @@ public class PaymentTests : IClassFixture<TillLogin>
         Assert.NotEqual(no, OrderManager.Get().GetOrder().getNo());
     }
 
+    [Fact]
+    public void FinishedOrderCarriesTheShoppeCodeOfTheAmountPaid()
+    {
+        var list = ShopConfigUtils.Get().GetShopConfigList();
+        var old = list.shoppe_code;
+        try
+        {
+            list.shoppe_code = "1234567";
+            var order = Till.NewSale();
+            Till.Scan(Till.Chocolate);
+            Till.Pay(order, "现金支付", 58);
+
+            Assert.True(new FinishOrderTask(order).Exec().IsSucceed);
+
+            // counter code + amount in fen (5 digits) + EAN-13 check digit
+            Assert.Equal("1234567058009", order.shoppe_code);
+        }
+        finally
+        {
+            list.shoppe_code = old;
+            OrderManager.Get().Clear();
+        }
+    }
+
     // ---- job 46: scan the customer's code, pending then paid ----
 
     [Fact]

@@ -35,6 +35,7 @@ sealed class NetPrinter : IDisposable
     public (byte[] Raw, string Text) Next(string mark, int timeoutMs = 15000)
     {
         var until = DateTime.Now.AddMilliseconds(timeoutMs);
+        var skipped = new List<string>();
         while (DateTime.Now < until)
         {
             var accept = mListener.AcceptTcpClientAsync();
@@ -44,8 +45,9 @@ sealed class NetPrinter : IDisposable
             client.GetStream().CopyTo(ms);
             var text = Plain(ms.ToArray());
             if (text.Contains(mark)) return (ms.ToArray(), text);
+            skipped.Add(text);
         }
-        throw new TimeoutException("no ticket with " + mark);
+        throw new TimeoutException("no ticket with " + mark + "; other tickets: " + string.Join(" | ", skipped));
     }
 
     public void Dispose() => mListener.Stop();
@@ -102,9 +104,10 @@ public class PrintingTests
         using var printer = new NetPrinter();
         GlobalSetting.Get().DeviceSetting.PrintSpe = "58mm";
         var order = NetPrinter.CashSale();
+        var no = order.getNo();     // numbered before it is handed on, as FinishOrderTask does
 
         PrintManager.Get().PrintOrderTicket(order);
-        var (raw, text) = printer.Next(order.getNo());
+        var (raw, text) = printer.Next(no);
 
         Assert.Equal(new byte[] { 0x1B, 0x40 }, raw.Take(2).ToArray());       // ESC @ first
         var lines = text.Split('\n');
@@ -120,6 +123,37 @@ public class PrintingTests
         Assert.Contains("现金支付:14.50", text);
         Assert.Contains("收银员：001", text);
         Assert.Contains("件数：2", text);
+    }
+
+    /// <summary>Job 73: the settings page's test receipt (SettingMenuFragment "ticketPrintTest") is an order built by hand.</summary>
+    [Fact]
+    public void SettingsPageTestReceiptPrints()
+    {
+        NetPrinter.Login();
+        using var printer = new NetPrinter();
+        GlobalSetting.Get().DeviceSetting.PrintSpe = "58mm";
+        var order = new Order
+        {
+            pro_list = new List<OrderPro>
+            {
+                new() { Name = "测试商品", Num = 1, Price = 50, UnitName = "个" },
+                new() { Name = "散称测试", Num = 2, Price = 25, UnitName = "kg" }
+            },
+            pay_list = new List<PayMethod> { new() { name = "现金支付", paid = true, price = 100 } }
+        };
+        order.finish_time = order.create_time = DateUtils.getTimeStampSeconds().ToString();
+        order.remark = "测试打印";
+        var no = order.getNo();
+
+        var task = new PrintTicketByOrderTask(order).Exec();
+        var lines = printer.Next(no).Text.Split('\n');
+        File.WriteAllLines("/tmp/test73.txt", lines);
+
+        Assert.True(task.IsSucceed, task.ErrMsg);
+        Assert.Contains("订单备注：测试打印", lines);
+        Assert.Contains(lines, l => l.TrimStart().StartsWith("2/kg") && l.EndsWith("25.00   50.00"));
+        Assert.Contains(lines, l => l.StartsWith("实价合计：") && l.EndsWith("100.00"));
+        Assert.Contains("现金支付:100.00", lines);
     }
 
     /// <summary>Jobs 83/101: an accepted in-store order (dinner_detail of ORDER_DELIVERY_OP) is laid out here and printed.</summary>
@@ -289,8 +323,9 @@ public class PrintingTests
     {
         NetPrinter.Login();
         var g = GlobalSetting.Get();
+        var (ip, port) = (g.DeviceSetting.NetPrinterIp, g.DeviceSetting.NetPrinterPort);
         g.DeviceSetting.PrintSpe = "80mm";
-        g.DeviceSetting.NetPrinterIp = "192.168.1.50";
+        g.DeviceSetting.NetPrinterIp = "127.0.0.2";
         g.DeviceSetting.NetPrinterPort = 9101;
         g.DeviceSetting.ReceiptBottoInfo = "谢谢惠顾";
         g.CashierSetting.EraseUnit = 2;
@@ -302,7 +337,7 @@ public class PrintingTests
         g = GlobalSetting.Get();
 
         Assert.Equal("80mm", g.DeviceSetting.PrintSpe);
-        Assert.Equal("192.168.1.50", g.DeviceSetting.NetPrinterIp);
+        Assert.Equal("127.0.0.2", g.DeviceSetting.NetPrinterIp);
         Assert.Equal(9101, g.DeviceSetting.NetPrinterPort);
         Assert.Equal("谢谢惠顾", g.DeviceSetting.ReceiptBottoInfo);
         Assert.Equal(2, g.CashierSetting.EraseUnit);
@@ -310,6 +345,7 @@ public class PrintingTests
         Assert.True(g.ThirdPartySetting.IsAutoAcceptOrder);
         Assert.Equal("无", g.DeviceSetting.ScaleBrand);           // never set: the model's default
         g.DeviceSetting.ReceiptBottoInfo = "";
+        (g.DeviceSetting.NetPrinterIp, g.DeviceSetting.NetPrinterPort) = (ip, port);
         g.CashierSetting.IsShowMemberCardNo = false;
         g.ThirdPartySetting.IsAutoAcceptOrder = false;
     }

@@ -459,6 +459,8 @@ public class PromotionTests : IDisposable
         CartTill.Scan(CartTill.Cola, 2);
         Order.pay_list.Add(new PayMethod("微信收款码记账", 6f, 6f));
         var no = Order.getNo();
+        // no receipt printed here (job 10's switch): the stored receipt is what this looks at
+        lorverel.module.setting.GlobalSetting.Get().DeviceSetting.OrderFinishIsPrintReceive = false;
 
         var result = new FinishOrderTask(Order).Exec();
 

@@ -86,8 +86,9 @@ namespace lorverel.util
             }
             if (list == null || list.Count == 0) return;
 
-            // 同一订单号的多笔支付并入同一张订单
+            // 同一订单号的多笔支付并入同一张订单；上传成功后只删除并入了的那几行，同一订单仍在支付中的留待下次
             var uploadMap = new Dictionary<string, SyncOrderModel>();
+            var uploadIds = new List<int>();
             foreach (var exceptionOrder in list)
             {
                 MicroPayResult result = null;
@@ -106,7 +107,7 @@ namespace lorverel.util
                 if (!result.IsSucceed())
                 {
                     LogHelper.Info("异常订单未付款，删除：" + exceptionOrder.no + "，支付单号：" + exceptionOrder.payNo + "，" + result.errmsg);
-                    dao.DeleteByNo(exceptionOrder.no);
+                    dao.DeleteById(exceptionOrder.id);
                     continue;
                 }
 
@@ -116,12 +117,13 @@ namespace lorverel.util
                     if (model == null)
                     {
                         LogHelper.Warn("异常订单内容无法解析，删除：" + exceptionOrder.no);
-                        dao.DeleteByNo(exceptionOrder.no);
+                        dao.DeleteById(exceptionOrder.id);
                         continue;
                     }
                     if (model.pay_list == null) model.pay_list = new List<PayMethod>();
                     uploadMap[exceptionOrder.no] = model;
                 }
+                uploadIds.Add(exceptionOrder.id);
 
                 if (model.pay_list.Any(pay => pay.pay_no != null && pay.pay_no.Equals(result.pay_no))) continue;
                 var payMethod = new PayMethod
@@ -155,7 +157,7 @@ namespace lorverel.util
             }
             if (res != null && res.IsSucceed())
             {
-                dao.DeleteByNo(uploadMap.Keys.ToArray());
+                dao.DeleteById(uploadIds.ToArray());
                 LogHelper.Info("异常订单上传成功：" + string.Join(",", uploadMap.Keys));
             }
             else

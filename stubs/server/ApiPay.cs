@@ -571,23 +571,81 @@ public sealed partial class Api {
             return W(new JsonObject { ["list"] = C(page["data"]), ["total"] = st.A("plans").Count });
         });
 
-        // ---- takeout / online orders (kept in Deliveries; none until one is posted) ----
-        Wwj("orderDeliveryList", r => W(new JsonObject { ["List"] = Arr(Search(st.Deliveries, r)) }));
-        Wwj("mailNotify", r => W(new JsonObject {
-            ["order_num"] = st.Deliveries.Count(d => S(d["status"]) == "待接单").ToString(),
-            ["order_delivery_nos"] = string.Join(",", st.Deliveries.Where(d => S(d["status"]) == "待接单").Select(d => S(d["no"]))),
-            ["order_dinner_nos"] = ""
-        }));
-        JsonNode Op(Req r) {
-            var d = st.Deliveries.FirstOrDefault(x => S(x["no"]) == r.Need("no", "订单号")) ?? throw new ApiError("订单不存在");
-            d["status"] = r["op"] switch { "accept" => "已接单", "refuse" or "cancel" => "已取消", "finish" => "已完成", "send" => "配送中", var s => s == "" ? S(d["status"]) : s };
-            return W();
+        // ---- takeout / online orders (kept in Deliveries, seeded from "deliveries"; 待确认 = waiting to be accepted) ----
+        JsonObject Delivery(string no) => st.Deliveries.FirstOrDefault(x => S(x["no"]) == no) ?? throw new ApiError("订单不存在：" + no);
+        List<string> Waiting(bool dinner) => st.Deliveries
+            .Where(d => S(d["status"]) == "待确认" && (S(d["type"]) == "店内订单") == dinner).Select(d => S(d["no"])).ToList();
+        // the print lines the till prints as they come (PrintData commands: text, line, 2str, 4str, cut)
+        JsonArray DeliveryPrint(JsonObject d) {
+            JsonArray Row(params string[] cols) => new(cols.Select(c => (JsonNode)c).ToArray());
+            var rows = new JsonArray(Row("text", "#" + S(d["day_serial_num"]) + " " + S(d["type"]), "大号", "1"),
+                Row("text", "订单编号：" + S(d["no"]), "", "1"), Row("text", "下单时间：" + S(d["create_time"]), "", "1"),
+                Row("line"), Row("4str", "商品", "数量", "单价", "金额"));
+            foreach (var p in (d["product_list"] as JsonArray ?? new JsonArray()).OfType<JsonObject>())
+                rows.Add(Row("4str", S(p["name"]), S(p["num"]), S(p["product_price"]), S(p["total_price"])));
+            rows.Add(Row("line"));
+            rows.Add(Row("2str", "配送费", S(d["delivery_price"])));
+            rows.Add(Row("2str", "包装费", S(d["package_price"])));
+            rows.Add(Row("2str", "优惠", S(d["discount_price"])));
+            rows.Add(Row("2str", "实付", S(d["price"])));
+            rows.Add(Row("text", "收货人：" + S(d["name"]) + " " + S(d["tel"]), "", "1"));
+            rows.Add(Row("text", "地址：" + S(d["address"]), "", "1"));
+            rows.Add(Row("text", "备注：" + S(d["remark"]), "", "1"));
+            rows.Add(Row("cut"));
+            return rows;
         }
-        Wwj("orderDeliveryOp", Op);
-        Wwj("fastMallOrderOp", Op);
+        Wwj("orderDeliveryList", r => W(new JsonObject { ["List"] = Arr(Search(st.Deliveries, r).Where(d =>
+            (r["status"] == "" || S(d["status"]) == r["status"]) &&
+            (r["keyword"] == "" || new[] { "no", "tel", "code", "day_serial_num", "name" }.Any(k => S(d[k]).Contains(r["keyword"]))))) }));
+        Wwj("mailNotify", r => W(new JsonObject {
+            ["order_num"] = (Waiting(false).Count + Waiting(true).Count).ToString(),
+            ["order_delivery_nos"] = string.Join(",", Waiting(false)),
+            ["order_dinner_nos"] = string.Join(",", Waiting(true))
+        }));
+        // no: one order number or a comma-separated list (accept all sends "d1,d2," with the dinner numbers after the comma)
+        Wwj("orderDeliveryOp", r => {
+            var op = r.Need("op", "操作");
+            var orders = r.Need("no", "订单号").Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).Select(Delivery).ToList();
+            if (op == "confirm") {
+                var waiting = orders.Where(d => S(d["status"]) == "待确认").ToList();
+                if (waiting.Count == 0) throw new ApiError("没有待接的订单");
+                var res = new JsonObject { ["third_detail"] = new JsonArray(), ["delivery_detail"] = new JsonArray(), ["dinner_detail"] = new JsonArray() };
+                foreach (var d in waiting) {
+                    d["status"] = "制作中";
+                    if (S(d["type"]) == "店内订单")
+                        ((JsonArray)res["dinner_detail"]).Add(new JsonObject {
+                            ["no"] = S(d["no"]), ["day_serial_num"] = S(d["day_serial_num"]), ["table_no"] = S(d["table_no"]),
+                            ["create_time"] = S(d["create_time"]), ["price"] = S(d["price"]), ["original_price"] = S(d["original_price"]),
+                            ["prolist"] = C(d["product_list"]) ?? new JsonArray(), ["pay_detail"] = new JsonArray(), ["discount_detail"] = new JsonArray() });
+                    else
+                        ((JsonArray)res[S(d["type"]) == "第三方订单" ? "third_detail" : "delivery_detail"]).Add(
+                            new JsonObject { ["no"] = S(d["no"]), ["type"] = S(d["type"]), ["print_data"] = DeliveryPrint(d) });
+                }
+                return W(res);
+            }
+            var next = op switch {
+                "delivery" or "mall_self_delivery" or "mall_dd_delivery" => "配送中",
+                "finishdelivery" or "mall_finish_delivery" or "mall_order_verifiy" or "mall_aftersale_reject" => "已完成",
+                "mall_complete_stock" => "待提货",
+                "mall_order_cancel" => "已取消",
+                "mall_aftersale_agree" => "已退款",
+                _ => throw new ApiError("不支持的操作：" + op)
+            };
+            foreach (var d in orders) {
+                d["status"] = next;
+                if (r["remakr"] != "") d["cancel_reason"] = r["remakr"];
+            }
+            return W();
+        });
+        // same-city retail (open platform): accept, cancel, finish one order
+        Wwj("fastMallOrderOp", r => {
+            var d = Delivery(r.Need("no", "订单号"));
+            d["status"] = r["op"] switch { "confirm" => "配送中", "cancel" => "已取消", "finish" => "已完成", var op => throw new ApiError("不支持的操作：" + op) };
+            return W();
+        });
         Wwj("orderDetail", r => {
-            var d = st.Deliveries.FirstOrDefault(x => S(x["no"]) == r.Need("no", "订单号")) ?? throw new ApiError("订单不存在");
-            return W(new JsonObject { ["order"] = C(d), ["cancel_data"] = new JsonArray(), ["print_data"] = new JsonArray() });
+            var d = Delivery(r.Need("no", "订单号"));
+            return W(new JsonObject { ["order"] = C(d), ["cancel_data"] = C(st.A("cancel_reasons")), ["print_data"] = DeliveryPrint(d) });
         });
         Wwj("getMallUnPrintNos", r => W(new JsonObject { ["list"] = new JsonArray() }));
     }

@@ -32,7 +32,7 @@ public sealed class Store {
     public readonly List<JsonObject> Handovers = new();
     public readonly List<JsonObject> Logs = new();             // op logs, crash logs, cash-operation logs
     public readonly List<JsonObject> ConfirmOrders = new();    // orders awaiting the cashier's confirmation
-    public readonly List<JsonObject> Deliveries = new();       // online/takeout orders
+    public readonly List<JsonObject> Deliveries = new();       // online/takeout orders (seed "deliveries")
     public readonly List<JsonObject> IssuedCoupons = new();
     public readonly Dictionary<string, JsonObject> StockOrders = new(); // purchase / stock-edit / stock-check orders
     public readonly Dictionary<string, string> Sessions = new();       // token -> staff id
@@ -49,7 +49,9 @@ public sealed class Store {
         foreach (var f in Directory.GetFiles(dir, "*.json").OrderBy(f => f))
             foreach (var kv in JsonNode.Parse(File.ReadAllText(f)).AsObject().ToList())
                 seed[kv.Key] = kv.Value?.DeepClone();
-        return new Store { Seed = seed };
+        var store = new Store { Seed = seed };
+        store.Deliveries.AddRange(store.A("deliveries").OfType<JsonObject>());
+        return store;
     }
 
     public string NextNo(string prefix) =>

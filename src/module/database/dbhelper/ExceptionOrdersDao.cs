@@ -100,5 +100,29 @@ namespace lorverel.module.database.dbhelper
                 LogHelper.Error(ex, "DeleteExceptionOrderByNo异常：" + JsonUtils.ToJson(nos));
             }
         }
+
+        public void DeleteById(params int[] ids)
+        {
+            try
+            {
+                lock (locker)
+                {
+                    SQLiteConnection conn = GetConn();
+                    foreach (int id in ids)
+                    {
+                        SQLiteCommand command = new SQLiteCommand(conn)
+                        {
+                            CommandText = "DELETE FROM  " + TableName() + " WHERE id = @id"
+                        };
+                        command.Parameters.AddWithValue("@id", id);
+                        command.ExecuteNonQuery();
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                LogHelper.Error(ex, "DeleteExceptionOrderById异常：" + JsonUtils.ToJson(ids));
+            }
+        }
     }
 }

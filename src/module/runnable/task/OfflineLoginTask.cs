@@ -32,6 +32,9 @@ namespace lorverel.module.runnable.task
             if (IsEmpty(_staffNo)) Error("员工号或手机号不能为空","1");
             if (IsEmpty(_password)) Error("密码不能为空","1");
             string md5 = EncryptUtils.MD5(_password);
+            // 重新构造单实例：Dao 构造时才建表，换了店铺也要在本店的库里建表
+            ShopConfigUtils.SetEmpty();
+            DaoManager.SetEmpty();
             LocalData.Init(_shopId);
             List<LocalStaffInfo> listInfo = DaoManager.Get().LocalStaffInfoDao().QueryAll(_shopId);
             if (!(listInfo != null && listInfo.Count > 0)) Error("没有当前店铺的离线数据","1");
@@ -54,6 +57,7 @@ namespace lorverel.module.runnable.task
             LocalData.Put("Sign", md5);
             LocalData.Put("PSW", _password);
             LocalData.Put("STAFF_NO", _staffNo);
+            ShopConfigUtils.Get().saveStaffInfo(ShopConfigUtils.Get().GetStaffByNo(_staffNo));
             ShopConfigUtils.Get().saveShop(info.shopInfo.shop);
             ShopConfigUtils.Get().saveShopConfig(info.shopInfo.shop_conf);
             LocalData.Put("SESSIONS_ID", info.sessionsid);
