@@ -149,6 +149,28 @@ public class CartTests
         Assert.Equal(num, ProductUtils.getWeightByUnit(1500f, unit), 3);
     }
 
+    // ---- job 18: loose goods picked by group (ProductCateInfoFragment -> CashierFragment.AddProduct) ----
+
+    [Fact]
+    public void LooseGoodsPickedByGroupTakeTheScaleWeight()
+    {
+        var cart = CartTill.Cart();
+        CartTill.Pro(CartTill.Banana);
+
+        Assert.True(LoadNocodeProListUtil.LoadNocodeProList());
+        var fruit = ProPool.Get().GetProListByGroupId("1");
+        Assert.Equal(new[] { "红富士苹果", "香蕉" }, fruit.Select(p => p.name));
+        Assert.Equal(new[] { "红富士苹果", "西红柿" }, ProPool.Get().GetProListByGroupId("-1").Select(p => p.name)); // 常用
+
+        // the pick, with a steady reading of 1250 g
+        var product = ProPool.Get().GetProByProId(fruit[1].proid).Copy();
+        product.num = DecimalUtils.Format3(DecimalUtils.Trim(ProductUtils.getWeightByUnit(1250f, product.unit_name), 3));
+        cart.addPro(new OrderPro(product), false);
+
+        Assert.Equal(1.25f, cart.GetPros()[0].Num);
+        Assert.Equal(8.25f, cart.GetOrder().getTotalPrice());
+    }
+
     // ---- jobs 21, 22: edit a line (quantity, price, gift), delete, clear ----
 
     [Fact]

@@ -117,8 +117,12 @@ public class OrderReportTests
         var (_, text) = printer.Next(res.refund_no);
         Assert.Contains("(退货单)", text);
         Assert.Contains("关联单号：" + order.no, text);
-        Assert.Contains("可口可乐500ml", text);
+        Assert.Contains("可口可乐500ml/6901234567890", text.Split('\n'));
+        Assert.Contains(text.Split('\n'), l => l.TrimStart().StartsWith("-1/瓶") && l.EndsWith("-3.00"));
         Assert.Contains("现金支付:-3.00", text);
+        // the lines add up to what was paid back: 实收 stands once, under the cashier, not in the totals block
+        Assert.Contains("实收：-3.00", text.Split('\n'));
+        Assert.DoesNotContain(text.Split('\n'), l => l.StartsWith("实收：") && l.Contains("  "));
     }
 
     /// <summary>Job 61 after a gateway refund: the slip is printed from the dialog's local map (PrintTQrderByMap).</summary>

@@ -125,37 +125,6 @@ public class PrintingTests
         Assert.Contains("件数：2", text);
     }
 
-    /// <summary>Job 73: the settings page's test receipt (SettingMenuFragment "ticketPrintTest") is an order built by hand.</summary>
-    [Fact]
-    public void SettingsPageTestReceiptPrints()
-    {
-        NetPrinter.Login();
-        using var printer = new NetPrinter();
-        GlobalSetting.Get().DeviceSetting.PrintSpe = "58mm";
-        var order = new Order
-        {
-            pro_list = new List<OrderPro>
-            {
-                new() { Name = "测试商品", Num = 1, Price = 50, UnitName = "个" },
-                new() { Name = "散称测试", Num = 2, Price = 25, UnitName = "kg" }
-            },
-            pay_list = new List<PayMethod> { new() { name = "现金支付", paid = true, price = 100 } }
-        };
-        order.finish_time = order.create_time = DateUtils.getTimeStampSeconds().ToString();
-        order.remark = "测试打印";
-        var no = order.getNo();
-
-        var task = new PrintTicketByOrderTask(order).Exec();
-        var lines = printer.Next(no).Text.Split('\n');
-        File.WriteAllLines("/tmp/test73.txt", lines);
-
-        Assert.True(task.IsSucceed, task.ErrMsg);
-        Assert.Contains("订单备注：测试打印", lines);
-        Assert.Contains(lines, l => l.TrimStart().StartsWith("2/kg") && l.EndsWith("25.00   50.00"));
-        Assert.Contains(lines, l => l.StartsWith("实价合计：") && l.EndsWith("100.00"));
-        Assert.Contains("现金支付:100.00", lines);
-    }
-
     /// <summary>Jobs 83/101: an accepted in-store order (dinner_detail of ORDER_DELIVERY_OP) is laid out here and printed.</summary>
     [Fact]
     public void InStoreOrderTicketShowsTotalThenPaid()

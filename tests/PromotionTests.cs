@@ -129,6 +129,23 @@ public class PromotionTests : IDisposable
         Assert.Equal(applies ? "特价促销" : "未打折", mCart.GetPros()[0].DiscountFrom);
     }
 
+    [Theory]
+    [InlineData(1f, 0.6f)]
+    [InlineData(0f, 0f)]
+    public void DailyLimitComesFromTheMembersLeftQuantity(float left, float discount)
+    {
+        Load("特价活动", "\"condition_type\":\"product\",\"limited_range_purchase\":\"每天\",\"pro_result\":[" + Cola + ",\"price\":\"2.40\",\"per_order_limit\":5}]");
+        var member = CartTill.Member();
+        member.activity_product_left_num = JsonUtils.FromJson<List<lorverel.module.member.model.LimitSurplus>>(
+            "[{\"activity_id\":\"9001\",\"bar_code\":\"6901234567890\",\"left_num\":" + left + "}]");
+        Order.LoginMember(member);
+
+        mCart.addPro(new OrderPro(CartTill.Pro(CartTill.Cola)) { Num = 2 });
+
+        Assert.Equal(discount, Pay("打折"));
+        Assert.Equal(2f, mCart.GetPros().Sum(p => p.Num));
+    }
+
     [Fact]
     public void HandPricedAndGiftLinesTakeNoPromotion()
     {
@@ -348,6 +365,24 @@ public class PromotionTests : IDisposable
         var gift = Assert.Single(mCart.GetGiftPros());
         Assert.Equal(("雪碧500ml", 1f, true), (gift.Name, gift.Num, gift.IsGift));
         Assert.Equal(6f, Order.getUnpaidPrice());
+    }
+
+    [Fact]
+    public void BuyTwoOfACategoryGroupGetAGift()
+    {
+        CartTill.Pro(CartTill.Sprite);
+        // category 111 with its group 111, 112 (碳酸饮料, 饮用水): any two of them
+        Load("搭赠促销", "\"condition_type\":\"category\",\"condition_list\":[{\"id\":\"111\",\"per_order_limit\":2,\"subset_cat_ids\":[\"111\",\"112\"]}]," +
+                         "\"pro_result\":[" + Sprite + ",\"num\":1,\"group_id\":\"1\"}]");
+
+        CartTill.Scan(CartTill.Cola);
+        CartTill.Scan(CartTill.Biscuit);
+        Assert.Empty(mCart.GetGiftPros());
+
+        CartTill.Scan(CartTill.Water);
+        var gift = Assert.Single(mCart.GetGiftPros());
+        Assert.Equal(("雪碧500ml", 1f), (gift.Name, gift.Num));
+        Assert.Equal(new[] { "可口可乐500ml", "矿泉水550ml" }, mCart.GetPros().Where(p => p.PromotionId == "9001").Select(p => p.Name));
     }
 
     [Fact]

@@ -510,7 +510,9 @@ public sealed partial class Api {
                     ["original_price"] = M(-D(rf["price"])), ["change_price"] = "0.00", ["is_refund_order"] = 1, ["has_refund"] = 0,
                     ["staff_no"] = S(st.StaffBy(S(rf["staff_id"]))?["no"]), ["shop_name"] = S(st.Shop["name"]), ["remark"] = "",
                     ["prolist"] = Arr(((JsonArray)rf["prolist"]).OfType<JsonObject>().Select(l => new JsonObject {
-                        ["proid"] = S(l["proid"]), ["name"] = S(l["name"]), ["num"] = "-" + S(l["num"]), ["price"] = S(l["price"]), ["type"] = "普通" })),
+                        ["proid"] = S(l["proid"]), ["name"] = S(l["name"]), ["num"] = "-" + S(l["num"]), ["price"] = S(l["price"]),
+                        ["bar_code"] = S(st.Product(S(l["proid"]))?["bar_code"]), ["unit_name"] = S(st.Product(S(l["proid"]))?["unit_name"]),
+                        ["type"] = S(st.Product(S(l["proid"]))?["type"]) is { Length: > 0 } t ? t : "普通" })),
                     ["paymethod_list"] = Arr(((JsonArray)rf["pay"]).OfType<JsonObject>().Select(p => new JsonObject {
                         ["name"] = S(p["name"]), ["type"] = "支付", ["pay_no"] = S(p["pay_no"]), ["price"] = M(-D(p["refund_price"])) }))
                 } });

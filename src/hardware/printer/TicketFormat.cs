@@ -439,6 +439,7 @@ namespace lorverel.hardware.printer
                 float proPrice = DecimalUtils.Trim(DecimalUtils.Trim(col5) * DecimalUtils.Trim(weight, 3), 6);
                 if (pro.total_receivable_amount.NotEmpty())
                     proPrice = DecimalUtils.Trim(pro.total_receivable_amount);
+                proItemPrice += proPrice;
 
                 switch (serialType)
                 {

@@ -59,6 +59,7 @@ namespace lorverel.view.dialog
         {
             mOrder = order;
             mOrderNo = order.getNo();
+            mPriceUnpaid = order.getUnpaidPrice();
             InitializeComponent();
         }
 
@@ -315,7 +316,7 @@ namespace lorverel.view.dialog
                         JsonObject couponParams = new JsonObject()
                         {
                             ["coupon_id"] = method.coupon_id,
-                            ["code"] = tbInput.Text,
+                            ["code"] = tbInput1.Text,
                             ["verify_token"] = _mMtAndDyVoucher.verify_token,
                             ["coupon_list"] = coupon
                         };
@@ -370,7 +371,7 @@ namespace lorverel.view.dialog
                     JsonObject couponParams = new JsonObject()
                     {
                         ["coupon_id"] = method.coupon_id,
-                        ["code"] = tbInput.Text,
+                        ["code"] = tbInput1.Text,
                         ["verify_token"] = _mMtAndDyVoucher.verify_token,
                         ["coupon_list"] = coupon
                     };
@@ -791,7 +792,7 @@ namespace lorverel.view.dialog
                     }
                     mHold = true;
                     string shopId1 = ShopConfigUtils.Get().GetShopId();
-                    ParamsMap param2 = new ParamsMap().Put("code", code).Put("shop_id", shopId1).Put("type", "抖音");
+                    ParamsMap param2 = new ParamsMap().Put("code", code).Put("shop_id", shopId1).Put("type", "美团");
                     HttpRequester.Post<QueryMTAndDYCouponResult>(ApiClient.QUERY_MEITUAN_COUPON, param2, data =>
                     {
                         try

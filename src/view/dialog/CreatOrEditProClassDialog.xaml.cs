@@ -55,9 +55,9 @@ public partial class CreatOrEditProClassDialog : BaseDialog, IKeyboardEventListe
             }
             else
             {
-                // Creating a child under a group: the suggestion is the parent code followed by
-                // the highest child code plus one. For example, parent "1" with highest child
-                // "105" gives "1" + "106" = "1106".
+                // Creating a child under a group: child codes already start with the parent
+                // code, so the suggestion is the highest child code plus one. For example, parent
+                // "1" with highest child "105" gives "106".
                 var listClass = mProGeneralities?.child;
                 if (listClass?.Count > 0)
                 {
@@ -68,7 +68,7 @@ public partial class CreatOrEditProClassDialog : BaseDialog, IKeyboardEventListe
                     }
 
                     if (max != "0")
-                        tbClassCode.Text = mProGeneralities.code + (max.ParseInt() + 1).ToString();
+                        tbClassCode.Text = (max.ParseInt() + 1).ToString();
                 }
                 else
                 {

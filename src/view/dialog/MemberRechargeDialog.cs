@@ -170,7 +170,7 @@ namespace lorverel.view.dialog
             }
             if ((mCurTextBox == etPayValue || (mCurTextBox == null
                                                && etChargeValue.Text.NotEmpty()
-                                               && etChargeValue.Text.NotEmpty()))
+                                               && etPayValue.Text.NotEmpty()))
                 && mMember != null)
             {
                 if (mCurPayItem.Name.Equals("刷码支付"))
@@ -354,7 +354,7 @@ namespace lorverel.view.dialog
                 ToastWaring("请先录入会员后再绑定", 2);
                 return;
             }
-            ParamsMap map = Map("vip_no", member.card_no).Put("card_id", id);
+            ParamsMap map = Map("vip_no", member.vip_no).Put("card_id", id);
             HttpRequester.Post<BaseResult>(ApiClient.BIND_MEMBER_CARD, map, delegate (BaseResult data)
             {
                 if (data.IsSucceed())

@@ -252,9 +252,6 @@ namespace lorverel.view.dialog
                     pay.type.Equals("支付") && pay.direct_payment != 0 && pay.name != "余额支付" && pay.pay_no.NotEmpty()))
                 {
                     mTQListPay.Add(new lorverel.module.order.model.RefundPay(pay));
-                    // Only the first qualifying direct-channel payment is taken, so mTQListPay
-                    // never holds more than one entry.
-                    break;
                 }
 
                 listZZ.AddRange(mOrder.paymethod_list.Where(payMethod => payMethod.type.Equals("支付")).Select(payMethod => new lorverel.module.order.model.RefundPay(payMethod)));

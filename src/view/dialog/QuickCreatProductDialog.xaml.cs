@@ -37,6 +37,10 @@ namespace lorverel.view.dialog
             mGetQuickCreatProList = new GetQuickCreatProList();
             crlKeyboard.SetListener(this);
             crlKeyboard.SetFnText("清空");
+            var map = new Map<Key, Action>();
+            map.Put(Key.Up, OnUp, KeyAlreadyExistAction.REPLACE);
+            map.Put(Key.Down, OnDown, KeyAlreadyExistAction.REPLACE);
+            HotKeyManager.Get().Register(this, map);
             // The scanned code fills the barcode box, and the template lookup starts at once with
             // that code.
             tbProBoard.Text = mCode;
@@ -59,6 +63,7 @@ namespace lorverel.view.dialog
             });
 
 
+            tbProBoard.GotFocus += OnGetFocus;
             tbProName.GotFocus += OnGetFocus;
             tbProSellingPrice.GotFocus += OnGetFocus;
             // Only the two price boxes run the over-limit check on blur; stock and name do not.
@@ -148,7 +153,7 @@ namespace lorverel.view.dialog
             }
             
             // 条码
-            string barCode = mCode;
+            string barCode = tbProBoard.Text;
             // 商品名称
             string proName = tbProName.Text;
             // 分类ID
@@ -184,7 +189,7 @@ namespace lorverel.view.dialog
                     {
                         ToastSuccess("快速建档成功");
                         //保存商品到本地数据
-                        SaveProInLocation(mCode);
+                        SaveProInLocation(barCode);
                         // The success toast stays visible for 3 seconds before the dialog closes.
                         PostDelay(Close, 3000, true);
                     }

@@ -316,6 +316,7 @@ namespace lorverel.view.window
             };
 
             if (StringExtensions.NotEmpty(mType) && mType.Equals("普通")) OnClickStandard();
+            else if (StringExtensions.NotEmpty(mType) && mType.Equals("非标")) OnClickNonstandard();
 
             if (mProduct == null)
             {

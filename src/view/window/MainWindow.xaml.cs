@@ -899,6 +899,8 @@ namespace lorverel.view.window
             base.OnActivated(e);
             // Growl messages attach to this window's panel only while it is active.
             Growl.SetGrowlParent(GrowlPanel, true);
+            // A forced logout pushed while the window was inactive is carried out now.
+            if (forceLogoutFlag) ForceLogout();
             // Refreshes the receipt icon when the window comes back, since settings pages can
             // change the flag meanwhile.
             if (GlobalSetting.Get().DeviceSetting.OrderFinishIsPrintReceive)

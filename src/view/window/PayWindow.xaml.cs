@@ -563,6 +563,7 @@ namespace lorverel.view.window
                     if (maxLoginTimes.NotEmpty()) {
                         if (DecimalUtils.ParseInt(maxLoginTimes) > member.getLoginTimes()) {
                             mOrder.LoginMember(member);
+                            mEventBus.NotifyForMemberLogin(member);
                             RefreshUI();
                         } else {
                             //是否超出最高登录限制

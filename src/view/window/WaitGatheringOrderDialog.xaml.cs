@@ -93,9 +93,8 @@ namespace lorverel.view.window
             LvOrder.Focus();
             int selectIndex = LvOrder.SelectedIndex;
             int itemCount = LvOrder.Items.Count;
-            // SelectedIndex never reaches Count, so this never stops it; past the last row the
-            // index becomes Count and the list drops its selection.
-            if (selectIndex == itemCount) return;
+            // Already on the last row: stay put.
+            if (selectIndex == itemCount - 1) return;
             if (selectIndex < itemCount) selectIndex++;
             LvOrder.SelectedIndex = selectIndex;
             OnAutoScrollToCurrentItem(LvOrder, selectIndex);

@@ -197,6 +197,7 @@ namespace lorverel.view.control.paywindow
                                 float rate = DecimalUtils.Trim(v / 10f, 3);
                                 mOrder.Discount(rate, false, "整单打折");
                                 Reporter.Get().discountForOrder(rate);
+                                ActionAfterDiscount?.Invoke("打折", rate);
                                 break;
                             case "整单议价":
                                 // All per-item pricing is removed first, so the bargained total

@@ -217,8 +217,7 @@ namespace lorverel.view.control.menumain.mainwindow
             else if (rbtWeighty.IsChecked.GetValueOrDefault())
             {
                 pro.type = "散称";
-                // This unit name is stored as written and differs from the 公斤 radio label.
-                pro.unit_name = "千斤";
+                pro.unit_name = "公斤";
             }
 
             // Weighed units may only be confirmed while the scale reads steady; pieces and a zero

@@ -368,7 +368,7 @@ namespace lorverel.view.control.menumain.mainwindow
             {
                 // Permission checks run only when the quantity actually changed, allowing for
                 // 0.001.
-                if (Math.Abs(tbQuantity.Text.Trim(2) - mOrderProNum) >= 0.001)
+                if (Math.Abs(num - mOrderProNum) >= 0.001)
                 {
                     if (num > pro.OriginalNum)
                     {
@@ -598,7 +598,7 @@ namespace lorverel.view.control.menumain.mainwindow
                             }
                             else
                             {
-                                Toast.Waring("时价商品修改单价本地数据保存失败：" + data.getErrMsg());
+                                Toast.Waring("时价商品修改单价本地数据保存失败：" + listener.ErrMsg);
                             }
                         });
                     }), null);

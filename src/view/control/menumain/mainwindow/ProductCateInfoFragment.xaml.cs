@@ -245,6 +245,7 @@ namespace lorverel.view.control.menumain.mainwindow
         }
         private void SearchTextChange(object sender, TextChangedEventArgs e)
         {
+            att();
         }
 
         /**
@@ -440,14 +441,14 @@ namespace lorverel.view.control.menumain.mainwindow
         private void ReplaceProductList(List<NoCodePro> getProListByCateId)
         {
             if (getProListByCateId == null) getProListByCateId = new List<NoCodePro>();
-            // The first call swaps the ItemsSource from the initial slice to mProduct. Later calls
-            // clear and refill that same list in place, and Items.Refresh redraws it because a
+            // The ItemsSource is set back to mListProduct (it may show the initial slice or search
+            // results), which is cleared and refilled in place; Items.Refresh redraws it because a
             // List raises no change events.
             if (mListProduct == null)
             {
                 mListProduct = new List<NoCodePro>();
-                lbProductList.ItemsSource = mListProduct;
             }
+            lbProductList.ItemsSource = mListProduct;
             mListProduct.Clear();
             mListProduct.AddRange(getProListByCateId);
             lbProductList.Items.Refresh();
@@ -523,8 +524,9 @@ namespace lorverel.view.control.menumain.mainwindow
                 GetNonstCateListResult result = HttpRequester.PostSync<GetNonstCateListResult>(ApiClient.GET_NONST_AND_ARDGROUP_LIST);
                 if (result.IsSucceed()) LocalData.PutObj("NOT_CODE_CATE_LIST", result.result);
 
-                // Refresh only redraws the lists that are already bound. The newly stored
-                // categories do not reach _proGeneralitiesList, which is filled only in InitData.
+                // The category list is rebuilt from the newly stored categories.
+                InitData();
+                lvCateList.ItemsSource = _proGeneralitiesList;
                 lvCateList.Items.Refresh();
                 lbProductList.Items.Refresh();
             }
@@ -552,9 +554,8 @@ namespace lorverel.view.control.menumain.mainwindow
                 // Only the first page of matches is shown, at most PageSize items, and no page
                 // count is worked out.
                 if (resultList != null && resultList.Count > PageSize) resultList = resultList.GetRange(0, PageSize);
-                // Search results replace the ItemsSource with a separate list. The next
-                // ReplaceProductList call only refills mListProduct, so it does not bring that
-                // list back to the screen.
+                // Search results replace the ItemsSource with a separate list; the next
+                // ReplaceProductList call puts mListProduct back.
                 lbProductList.ItemsSource = resultList;
                 lbProductList.Items.Refresh();
 

@@ -23,7 +23,7 @@ namespace lorverel.view.control.menumain.mainwindow
         /// </summary>
         private Order mOrder;
         private OrderManager mOrderMng;
-        private string mNowType = "现金收款";
+        private string mNowType = "现金支付";
 
         /// <summary>
         /// Called with false and null when the panel is closed, and with true and a copy of the

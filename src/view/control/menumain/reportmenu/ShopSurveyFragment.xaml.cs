@@ -83,8 +83,8 @@ namespace lorverel.view.control.menumain.reportmenu
                 rbAgoDay.IsChecked = rbNowDay.IsChecked = rbNowMonth.IsChecked = false;
                 var now = System.DateTime.Today;
                 // This moves back to the Monday of the current week. For example, on a Wednesday,
-                // DayOfWeek is 3, so the offset is -3 + 1 = -2.
-                var weekOfFirstDay = now.AddDays(-(int)now.DayOfWeek + 1);
+                // DayOfWeek is 3, so the offset is -2; on a Sunday (0) it is -6.
+                var weekOfFirstDay = now.AddDays(-(((int)now.DayOfWeek + 6) % 7));
                 BeginDatePicker.SelectedDate = weekOfFirstDay;
                 EndDatePicker.SelectedDate = now;
                 args.Handled = true;
@@ -175,7 +175,7 @@ namespace lorverel.view.control.menumain.reportmenu
                 if (!data.IsSucceed()) return;
                 var summaryResult = data.result;
                 tbVipCount.Text = summaryResult.total_member_count;
-                tbCreatVipCount.Text = "+" + summaryResult.new_card_count;
+                tbCreatVipCount.Text = "+" + summaryResult.new_member_count;
                 tbShopingCartCount.Text = summaryResult.total_shoppingcard_count;
                 tbCreatShopingCartCount.Text = "+" + summaryResult.new_card_count;
                 tbVipAmount.Text = summaryResult.vip_recharge_amount;
@@ -189,7 +189,7 @@ namespace lorverel.view.control.menumain.reportmenu
                 var totalvipandshopcard = data.result;
                 tbVipResidueAmount.Text = totalvipandshopcard.vip_wallet;
                 tbVipTotalAmount.Text = totalvipandshopcard.vip_recharge_amount;
-                tbVipAmountPay.Text = totalvipandshopcard.vip_wallet;
+                tbVipAmountPay.Text = totalvipandshopcard.vip_consume_amount;
                 tbShoppingCardResidueAmount.Text = totalvipandshopcard.shopping_card_wallet;
                 tbShoppingCardTotalAmount.Text = totalvipandshopcard.shopping_card_recharge_amount;
                 tbShoppngCardAmountPay.Text = totalvipandshopcard.shopping_card_consume_amount;

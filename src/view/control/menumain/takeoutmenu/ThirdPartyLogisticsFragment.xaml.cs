@@ -137,10 +137,8 @@ namespace lorverel.view.control.menumain.takeoutmenu
             HttpRequester.Post<WaitDealOrderNotifyResult>(ApiClient.MAIL_NOTIFY, parmas, notify =>
             {
                 if (!notify.IsSucceed()) return;
-                // The two number lists are joined with a comma even when one is empty, so a single
-                // empty side still leaves a non-empty string such as ",123" and the confirm
-                // request is sent.
-                var ids = notify.order_delivery_nos + "," + notify.order_dinner_nos;
+                // The two number lists are joined with a comma, leaving out an empty side.
+                var ids = string.Join(",", new[] { notify.order_delivery_nos, notify.order_dinner_nos }.Where(no => no.NotEmpty()));
                 // Nothing pending means no confirm request is made and nothing is printed.
                 if (ids.IsEmpty()) return;
                 var parm = Map().Put("no", ids).Put("op", "confirm");
