@@ -29,7 +29,7 @@ namespace lorverel.module.webview
                 auto = GlobalSetting.Get().DeviceSetting.OrderFinishIsPrintReceive ? "true" : "false",
                 extra_linefeed = GlobalSetting.Get().DeviceSetting.ExtraFeedLineCount.ToString(),
                 bottom_text = GlobalSetting.Get().DeviceSetting.ReceiptBottoInfo,
-                loose_goods_show_num = GlobalSetting.Get().DeviceSetting.DisplayUnits
+                loose_goods_show_num = GlobalSetting.Get().DeviceSetting.DisplayUnits == "是" ? "true" : "false"
             };
             string ticketProSuffix = LocalData.Get("TICKET_PRO_SUFFIX","");
             // An unknown or empty suffix value falls back to 0, the same as "否".
