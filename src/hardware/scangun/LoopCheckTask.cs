@@ -50,9 +50,10 @@ namespace lorverel.hardware.scangun
                     }
                 }
             }
-            // Clears the buffer after reading so the next scan starts empty.
+            // Reads the whole buffer (keys that came after the last pass, or before the first one
+            // when Enter ends the code early, are kept), then clears it so the next scan starts empty.
             mIsActive = false;
-            mStringBuilder?.Clear();
+            lock (this) { result = mStringBuilder.ToString(); mStringBuilder.Clear(); }
             return result;
         }
 

@@ -88,8 +88,10 @@ namespace lorverel.module.runnable
                 {
 					var task = queue[0];
 					// The finishing callback removes the task and starts the next one, so tasks in
-					// one tag run one after another.
+					// one tag run one after another. It holds the tag's lock as Add2Stack does, so a
+					// task added while the last one finishes is neither lost nor started twice.
 					task?.RunOnStack(() => {
+                        lock (queueTag)
                         {
 							queue.Remove(task);
 							CheckAndRunStack(queueTag);
