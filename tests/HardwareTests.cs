@@ -5,10 +5,12 @@ using System.Runtime.InteropServices;
 using System.Text;
 using lorverel.hardware.led;
 using lorverel.hardware.scale;
+using lorverel.hardware.scale.aiscale;
 using lorverel.hardware.scale.aiscale.sfai;
 using lorverel.hardware.scale.dj;
 using lorverel.hardware.scangun;
 using lorverel.module.runnable.task.result;
+using lorverel.module.setting;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -135,7 +137,8 @@ sealed class PseudoSerialPort : IDisposable
     public void Dispose() => close(mMaster);
 }
 
-public class HardwareTests
+[Collection("backend")]
+public class HardwareTests : IClassFixture<TillLogin>
 {
     // ---------------- 17. weighed goods: 顶尖 (DJ) IS1 callback ----------------
 
@@ -181,14 +184,14 @@ public class HardwareTests
         var scan = new ScanBuffer();
         scan.SetInterval(10000);   // only the Enter key can end the code within the wait below
 
-        // ScanGunHelper.Analysis: an inactive buffer is reset, then each key's text is appended (keys ~10 ms apart)
+        // ScanGunHelper.Analysis: an inactive buffer is reset, then each key's text is appended. The keys come
+        // in one burst, as queued TextInput events do when the UI thread was busy during the scan.
         void Type(params string[] keys)
         {
             foreach (var key in keys)
             {
                 if (!scan.Active()) scan.Reset();
                 scan.Append(key);
-                Thread.Sleep(10);
             }
         }
         Type("6901", "234", "567890", "\r");
@@ -255,6 +258,7 @@ public class HardwareTests
     static JObject Answer(JObject req, string activeState) => (int)req["cmd"] switch
     {
         210 => new JObject { ["status"] = 0, ["message"] = "Success" },
+        202 => new JObject { ["status"] = 1, ["message"] = "激活码无效" },   // the stand-in refuses every licence
         203 => new JObject { ["status"] = 0, ["message"] = activeState },
         200 => new JObject
         {
@@ -267,18 +271,23 @@ public class HardwareTests
     };
 
     [Fact]
-    public void SfaiOpensCameraThenRecognisesOnlyLoadsAboveTheThreshold()
+    public void AiScaleConnectsOpensCameraThenRecognisesOnlyLoadsAboveTheThreshold()
     {
         using var service = new SfaiService(req => Answer(req, "activated"));
-        var ai = new Sfai();
+        GlobalSetting.Get().DeviceSetting.ScaleBrand = "无";   // any brand but 佰伦斯 uses the Sfai service
+        var ai = AiScaleManager.Get();
 
-        ai.init(false);
-        Assert.True(ai.InitResult());
+        // CashierFragment.LoadSetting with AI switched on: connect, then the licence gate
+        ai.Init();
+        Assert.True(ai.IsAIActive());
         Assert.True(service.Frames.TryDequeue(out var camera));
         Assert.Equal("FEEE_{\"cmd\":210,\"cameraId\":0}_EEEF", camera);
+        Assert.True(service.Frames.TryDequeue(out var active));
+        Assert.Equal("FEEE_{\"cmd\":203}_EEEF", active);
 
-        Assert.Null(ai.aiMatch(false, 5));   // below 10 g: nothing is asked
-        var res = ai.aiMatch(false, 350);
+        // AIScaleDiscernFragment.OnGet
+        Assert.Null(ai.AiMatch(false, 5));   // below 10 g: nothing is asked
+        var res = ai.AiMatch(false, 350);
 
         Assert.True(service.Frames.TryDequeue(out var match));
         Assert.Equal("FEEE_{\"cmd\":200,\"topK\":5}_EEEF", match);
@@ -300,5 +309,26 @@ public class HardwareTests
 
         Assert.Equal(active, ai.isActive());
         Assert.Contains("FEEE_{\"cmd\":203}_EEEF", service.Frames);
+    }
+
+    [Theory]
+    [InlineData("LIC-8888-0001")]
+    [InlineData("")]
+    public void SfaiActivationSendsTheShopAndLicenceAndKeepsTheServicesRefusal(string license)
+    {
+        using var service = new SfaiService(req => Answer(req, "unactivated"));
+        var shop = lorverel.module.shop.ShopConfigUtils.Get().GetShop();
+
+        var res = new Sfai().active("S1001", license);
+
+        Assert.False(res.IsSuccess());
+        Assert.Equal("激活码无效", res.message);
+        Assert.True(service.Frames.TryDequeue(out var frame));
+        var data = JObject.Parse(frame[5..^5]);
+        Assert.Equal(202, (int)data["cmd"]);
+        Assert.Equal(license, (string)data["data"]["license"]);
+        Assert.Equal("S1001", (string)data["data"]["storeNo"]);
+        Assert.Equal(shop.company_id, (string)data["data"]["merchant"]);
+        Assert.Equal(shop.name, (string)data["data"]["shopName"]);
     }
 }

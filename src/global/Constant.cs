@@ -142,6 +142,7 @@ public class Global
                 new SideMenuDataSoure("会员"),
                 new SideMenuDataSoure("营销"),
                 new SideMenuDataSoure("外卖"),
+                new SideMenuDataSoure("更多"),
                 new SideMenuDataSoure("设置")
             };
         }

@@ -139,7 +139,7 @@ namespace lorverel.util
                     payMethod.price = DecimalUtils.Trim(result.price, 2);
                 model.pay_list.Add(payMethod);
                 if (string.IsNullOrEmpty(model.finish_time))
-                    model.finish_time = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
+                    model.finish_time = DateUtils.getTimeStampSeconds().ToString();
                 LogHelper.Info($"异常订单查单已付款{payMethod.name}，订单号{exceptionOrder.no}，支付单号{payMethod.pay_no}，金额：{payMethod.price}");
             }
 

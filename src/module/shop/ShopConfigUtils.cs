@@ -182,7 +182,7 @@ namespace lorverel.module.shop
         public int createHangUpNo()
         {
             var date = DateTime.Now.ToString("yyyy-MM-dd");
-            var shopid = LocalData.Get("HANGUP_NO", "");
+            var shopid = LocalData.Get("SHOP_ID", "");
             // The key includes today's date, so numbering restarts at 1 each day; e.g.
             // "2024-05-01" + shop id.
             var hangKey = date + shopid;
@@ -196,7 +196,7 @@ namespace lorverel.module.shop
         public void saveHangUpNo(int serial_no)
         {
             var date = DateTime.Now.ToString("yyyy-MM-dd");
-            var shopid = LocalData.Get("HANGUP_NO", "");
+            var shopid = LocalData.Get("SHOP_ID", "");
             var hangKey = date + shopid;
             Config.Set(hangKey, serial_no.ToString(), "lorsalia_lorverel");
         }

@@ -159,7 +159,9 @@ namespace lorverel.view.control.menumain
                 HideSide();
             }
 
-            // AI recognition shows only while it is switched on and its licence is active.
+            // AI recognition shows only while it is switched on and its licence is active; the
+            // recognition service is connected first (Init does nothing once it has succeeded).
+            if (GlobalSetting.Get().AiSetting.SetOpenAI) AiScaleManager.Get().Init();
             if (GlobalSetting.Get().AiSetting.SetOpenAI && AiScaleManager.Get().IsAIActive())
                 ShowAIScale();
             else if (mFragAIScale != null && crlSideContainer.Children.Contains(mFragAIScale))
