@@ -82,11 +82,6 @@ namespace lorverel.hardware.printer.util
             }
         }
 
-        public static bool SendStringToPrinter(string printerName, string text)
-        {
-            return SendByteData(printerName, lorverel.global.Global.TICKET_ENCODING.GetBytes(text));
-        }
-
         /// <summary>
         /// 通过打印机的钱箱口打开钱箱（ESC p）
         /// </summary>

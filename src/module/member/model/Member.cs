@@ -10,8 +10,6 @@ namespace lorverel.module.member.model
     /// </summary>
     public class Member
     {
-        public string id { get; set; }
-
         /// <summary>
         /// 会员号
         /// </summary>
@@ -50,7 +48,6 @@ namespace lorverel.module.member.model
         /// </summary>
         public string update_bonus { get; set; }
         public string grade_id { get; set; }
-        public string grade_name { get; set; }
 
         /// <summary>
         /// 会员折扣, 0~1, 1 或空为不打折

@@ -142,10 +142,5 @@ namespace lorverel.module.order.@event
         {
             Notify(watcher => watcher.OnManualClear(order));
         }
-
-        public void NotifyForPayError(PayMethod payMethod, string msg)
-        {
-            Notify(watcher => watcher.OnPayError(payMethod, msg));
-        }
     }
 }
