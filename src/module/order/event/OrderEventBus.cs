@@ -10,13 +10,11 @@ namespace lorverel.module.order.@event
     /// 订单事件总线(单例)：收银台当前订单的变化(会员登录/登出、加减改商品、收款、结账、清空)
     /// 通知给所有登记的 OrderEventWatcher(客显 LedUtils、操作日志 OpDetailUtils、收银页等)。
     /// </summary>
-    public class OrderEventBus
+    public class OrderEventBus : EventBus<OrderEventWatcher>
     {
         private static OrderEventBus sInstance;
 
-        private readonly List<OrderEventWatcher> mListWatcher = new List<OrderEventWatcher>();
-
-        private OrderEventBus()
+        private OrderEventBus() : base("订单事件通知异常")
         {
         }
 
@@ -25,19 +23,7 @@ namespace lorverel.module.order.@event
             return sInstance ?? (sInstance = new OrderEventBus());
         }
 
-        /// <summary>
-        /// 同一个观察者只登记一次
-        /// </summary>
-        public void Register(OrderEventWatcher watcher)
-        {
-            if (watcher == null) return;
-            lock (mListWatcher)
-            {
-                if (!mListWatcher.Contains(watcher)) mListWatcher.Add(watcher);
-            }
-        }
-
-        public void Unregister(OrderEventWatcher watcher)
+        public override void Unregister(OrderEventWatcher watcher)
         {
             if (watcher == null) return;
             bool removed;
@@ -51,7 +37,7 @@ namespace lorverel.module.order.@event
         /// <summary>
         /// 注销全部观察者(主窗口关闭时)
         /// </summary>
-        public void Clear()
+        public override void Clear()
         {
             List<OrderEventWatcher> watchers;
             lock (mListWatcher)
@@ -62,29 +48,6 @@ namespace lorverel.module.order.@event
             foreach (var watcher in watchers)
             {
                 watcher.OnUnregister(watcher);
-            }
-        }
-
-        /// <summary>
-        /// 在调用者的线程上依次通知；一个观察者出错只记日志，不影响其他观察者
-        /// </summary>
-        private void Notify(Action<OrderEventWatcher> action)
-        {
-            List<OrderEventWatcher> watchers;
-            lock (mListWatcher)
-            {
-                watchers = new List<OrderEventWatcher>(mListWatcher);
-            }
-            foreach (var watcher in watchers)
-            {
-                try
-                {
-                    action(watcher);
-                }
-                catch (Exception e)
-                {
-                    LogHelper.Error(e, "订单事件通知异常");
-                }
             }
         }
 

@@ -1,5 +1,3 @@
-using System;
-using System.Collections.Generic;
 using lorverel.module.member.model;
 using lorverel.module.order.model;
 using lorverel.util;
@@ -11,53 +9,10 @@ namespace lorverel.module.order.@event
     /// PayInfoControl、DiscountBar)登记为 PayActionWatcher，彼此通过它通知收款、选中支付方式、
     /// 会员登录/登出、确认支付和订单数据变化。窗口关闭时 Clear。
     /// </summary>
-    public class PayActionEventBus
+    public class PayActionEventBus : EventBus<PayActionWatcher>
     {
-        private readonly List<PayActionWatcher> mListWatcher = new List<PayActionWatcher>();
-
-        public void Register(PayActionWatcher watcher)
+        public PayActionEventBus() : base("支付事件通知异常")
         {
-            if (watcher == null) return;
-            lock (mListWatcher)
-            {
-                if (!mListWatcher.Contains(watcher)) mListWatcher.Add(watcher);
-            }
-        }
-
-        public void Unregister(PayActionWatcher watcher)
-        {
-            lock (mListWatcher)
-            {
-                mListWatcher.Remove(watcher);
-            }
-        }
-
-        public void Clear()
-        {
-            lock (mListWatcher)
-            {
-                mListWatcher.Clear();
-            }
-        }
-
-        private void Notify(Action<PayActionWatcher> action)
-        {
-            List<PayActionWatcher> watchers;
-            lock (mListWatcher)
-            {
-                watchers = new List<PayActionWatcher>(mListWatcher);
-            }
-            foreach (var watcher in watchers)
-            {
-                try
-                {
-                    action(watcher);
-                }
-                catch (Exception e)
-                {
-                    LogHelper.Error(e, "支付事件通知异常");
-                }
-            }
         }
 
         public void NotifyForPayOnce(PayMethod payMethod)
