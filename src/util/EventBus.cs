@@ -4,19 +4,11 @@ using System.Collections.Generic;
 namespace lorverel.util
 {
     /// <summary>
-    /// 事件总线的公共部分：登记/注销观察者，并在调用者的线程上依次通知；
-    /// 一个观察者出错只记日志，不影响其他观察者。
+    /// 事件总线的公共部分：登记/清空观察者，并在调用者的线程上依次通知。
     /// </summary>
     public abstract class EventBus<TWatcher> where TWatcher : class
     {
         protected readonly List<TWatcher> mListWatcher = new List<TWatcher>();
-
-        private readonly string mErrorLog;
-
-        protected EventBus(string errorLog)
-        {
-            mErrorLog = errorLog;
-        }
 
         /// <summary>
         /// 同一个观察者只登记一次
@@ -27,14 +19,6 @@ namespace lorverel.util
             lock (mListWatcher)
             {
                 if (!mListWatcher.Contains(watcher)) mListWatcher.Add(watcher);
-            }
-        }
-
-        public virtual void Unregister(TWatcher watcher)
-        {
-            lock (mListWatcher)
-            {
-                mListWatcher.Remove(watcher);
             }
         }
 
@@ -55,14 +39,7 @@ namespace lorverel.util
             }
             foreach (var watcher in watchers)
             {
-                try
-                {
-                    action(watcher);
-                }
-                catch (Exception e)
-                {
-                    LogHelper.Error(e, mErrorLog);
-                }
+                action(watcher);
             }
         }
     }

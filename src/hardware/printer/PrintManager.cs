@@ -49,7 +49,6 @@ namespace lorverel.hardware.printer
         /// </summary>
         public void PrintOrderTicket(Order order)
         {
-            if (order == null) return;
             Add(new PrintTicketByOrderTask(order));
         }
 
@@ -58,7 +57,6 @@ namespace lorverel.hardware.printer
         /// </summary>
         public void PrintOnlineOrder(OnlineOrder order, bool isReprint = false, bool isRefundOrder = false)
         {
-            if (order == null) return;
             Add(new PrintOnlineOrderTask(order) { isReprint = isReprint, isRefundOrder = isRefundOrder });
         }
 
@@ -83,7 +81,6 @@ namespace lorverel.hardware.printer
         /// </summary>
         public void PrintZkyt(OnlineOrder order, bool isReprint = false, bool isRefundOrder = false)
         {
-            if (order == null) return;
             order.IsRefundOrder = isRefundOrder;
             Add(new SimpleTask(() =>
             {
@@ -122,17 +119,7 @@ namespace lorverel.hardware.printer
         /// </summary>
         public void PrintMemberRefundTicket(ParamsMap map)
         {
-            if (map == null) return;
             Add(new PrintMemberRefundTask(map));
-        }
-
-        /// <summary>
-        /// 原始字节直接送打印机
-        /// </summary>
-        public void PrintBytes(byte[] bytes)
-        {
-            if (bytes == null || bytes.Length == 0) return;
-            Add(new PrintTicketByBytesTask(bytes));
         }
 
         /// <summary>
@@ -149,7 +136,6 @@ namespace lorverel.hardware.printer
         /// </summary>
         public static void PrintMallDataTicket(ThirdOrDelivery order)
         {
-            if (order == null) return;
             Add(new PrintMallDataTask(order));
         }
     }

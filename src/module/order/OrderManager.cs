@@ -78,7 +78,6 @@ namespace lorverel.module.order
         /// </summary>
         public void addPro(OrderPro pro, bool merge = true)
         {
-            if (pro == null) return;
             if (mOrder.IsRecounting)
             {
                 mOrder.pro_list.Add(pro);
@@ -109,14 +108,12 @@ namespace lorverel.module.order
         /// </summary>
         public void editPro(OrderPro pro)
         {
-            if (pro == null) return;
             Recount();
             OrderEventBus.Get().NotifyForEditPro(pro);
         }
 
         public void delPro(OrderPro pro)
         {
-            if (pro == null) return;
             bool removed;
             lock (mOrder)
             {
@@ -134,7 +131,6 @@ namespace lorverel.module.order
         /// </summary>
         public void AddPay(PayMethod payMethod)
         {
-            if (payMethod == null) return;
             lock (mOrder)
             {
                 mOrder.pay_list.Add(payMethod);

@@ -9,7 +9,7 @@ namespace lorverel.module.other
     {
         private static OpEventBus sInstance;
 
-        private OpEventBus() : base("操作事件通知异常")
+        private OpEventBus()
         {
         }
 

@@ -44,16 +44,7 @@ namespace lorverel.hardware.printer.util
                     foreach (var item in data)
                     {
                         if (item == null || item.Length == 0) continue;
-                        try
-                        {
-                            ConvertItem(ms, item, spe, width);
-                        }
-                        catch (Exception ex)
-                        {
-                            // One bad command (an image that cannot be loaded...) does not stop
-                            // the rest of the ticket.
-                            LogHelper.Warn("打印指令转换失败：" + string.Join(",", item), ex);
-                        }
+                        ConvertItem(ms, item, spe, width);
                     }
                 }
                 return ms.ToArray();

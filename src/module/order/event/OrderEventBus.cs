@@ -14,24 +14,13 @@ namespace lorverel.module.order.@event
     {
         private static OrderEventBus sInstance;
 
-        private OrderEventBus() : base("订单事件通知异常")
+        private OrderEventBus()
         {
         }
 
         public static OrderEventBus Get()
         {
             return sInstance ?? (sInstance = new OrderEventBus());
-        }
-
-        public override void Unregister(OrderEventWatcher watcher)
-        {
-            if (watcher == null) return;
-            bool removed;
-            lock (mListWatcher)
-            {
-                removed = mListWatcher.Remove(watcher);
-            }
-            if (removed) watcher.OnUnregister(watcher);
         }
 
         /// <summary>

@@ -11,7 +11,7 @@ namespace lorverel.module.order.@event
     /// </summary>
     public class PayActionEventBus : EventBus<PayActionWatcher>
     {
-        public PayActionEventBus() : base("支付事件通知异常")
+        public PayActionEventBus()
         {
         }
 
