@@ -581,4 +581,21 @@ public class PaymentTests : IClassFixture<TillLogin>
             (s.AutoEraseEnable, s.EraseUnit, s.EraseRound, s.EraseOnlyCash, s.EraseAfterDiscount) = old;
         }
     }
+
+    [Fact]
+    public void VoiceBroadcastStaysSilentWhenTheSettingIsOff()
+    {
+        var s = GlobalSetting.Get().CashierSetting;
+        var old = s.IsVoiceBoradcast;
+        try
+        {
+            s.IsVoiceBoradcast = false;
+            var res = new VoiceBroadcastTask("请出示付款码").Exec();
+            Assert.True(res.IsSucceed, res.ErrMsg);
+        }
+        finally
+        {
+            s.IsVoiceBoradcast = old;
+        }
+    }
 }

@@ -122,7 +122,7 @@ public class Global
                 new PayItemModel("现金支付"),
                 new PayItemModel("银行卡支付"),
                 new PayItemModel("刷码支付"),
-                new PayItemModel("购物卡"),
+                new PayItemModel("购物卡支付"),
                 new PayItemModel("余额支付"),
                 new PayItemModel("微信收款码记账"),
                 new PayItemModel("支付宝收款码记账"),
@@ -142,7 +142,6 @@ public class Global
                 new SideMenuDataSoure("会员"),
                 new SideMenuDataSoure("营销"),
                 new SideMenuDataSoure("外卖"),
-                new SideMenuDataSoure("更多"),
                 new SideMenuDataSoure("设置")
             };
         }

@@ -50,6 +50,7 @@ namespace lorverel.util
         {
 
             OrderEventBus.Get().Register(this);
+            module.other.OpEventBus.Get().Register(this);
 
         }
 

@@ -36,17 +36,7 @@ namespace lorverel.view.window
             if (manager?.mWindow == null) return;
             var window = manager.mWindow;
             manager.mWindow = null;
-            RunOnUi(() =>
-            {
-                try
-                {
-                    window.Close();
-                }
-                catch (Exception e)
-                {
-                    LogHelper.Warn("关闭副屏异常：" + e.Message);
-                }
-            });
+            RunOnUi(() => window.Close());
         }
 
         /// <summary>
@@ -75,6 +65,18 @@ namespace lorverel.view.window
             {
                 var window = GetWindow();
                 window?.ShowOrderPro(proPrices, weightProPrice, weight);
+            });
+        }
+
+        /// <summary>
+        /// 显示电子秤稳定状态：0 未稳重，其他为稳重
+        /// </summary>
+        public void ShowScaleStatus(int status)
+        {
+            RunOnUi(() =>
+            {
+                var window = GetWindow();
+                window?.ShowScaleStatus(status);
             });
         }
 

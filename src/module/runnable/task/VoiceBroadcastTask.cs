@@ -3,6 +3,7 @@ using System.Globalization;
 using System.Linq;
 using System.Speech.Synthesis;
 using System.Windows.Forms;
+using lorverel.module.setting;
 using lorverel.util;
 
 namespace lorverel.module.runnable.task
@@ -20,6 +21,12 @@ namespace lorverel.module.runnable.task
         }
 
         protected override int Go()
+        {
+            // 收银设置里关了语音播报就不播
+            return GlobalSetting.Get().CashierSetting.IsVoiceBoradcast ? Speak() : 0;
+        }
+
+        private int Speak()
         {
             // Volume 100 is the maximum the synthesizer accepts.
             SpeechSynthesizer synthesizer = new SpeechSynthesizer() { Volume = 100 };

@@ -1090,6 +1090,10 @@ namespace lorverel.view.control.menumain
         {
             mWeight = weight;
             tbWeight.Text = (weight / 1000f).Format3() + "kg";
+            // 客显：重量，及选中的称重商品的单价、总价
+            var pro = GetSelectedPro();
+            var price = pro != null && pro.UnitName.isUnitOfWeight() ? pro.Price : 0f;
+            ViceScreenManager.Get().ShowOrderPro(price.Format(), (price * weight.getWeightByUnit(pro?.UnitName)).Format(), tbWeight.Text);
             switch (mCurPop)
             {
                 case EditorProFragment editor:
@@ -1112,6 +1116,7 @@ namespace lorverel.view.control.menumain
             {
                 mIsSteady = true;
                 mWeight = weight;
+                ViceScreenManager.Get().ShowScaleStatus(1);
                 switch (mCurPop)
                 {
                     case EditorProFragment editor:
@@ -1129,6 +1134,7 @@ namespace lorverel.view.control.menumain
             RunOnUiThread(() =>
             {
                 mIsSteady = false;
+                ViceScreenManager.Get().ShowScaleStatus(0);
                 switch (mCurPop)
                 {
                     case EditorProFragment editor:

@@ -3,7 +3,10 @@ using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
+using lorverel.module.database.dbhelper;
 using lorverel.module.listdata;
+using lorverel.module.runnable.task;
+using lorverel.module.runnable.task.result;
 using lorverel.module.shop;
 using lorverel.util;
 using lorverel.view.control.menumain.reportmenu;
@@ -21,6 +24,9 @@ namespace lorverel.view.control.menumain
         private readonly string mInfo;
 
         private UIElement mCurFragment;
+
+        private SyncOfflineOrderTask mTaskSyncOfflineOrder;
+        private bool mSyncing = false;
 
         public ReportMenuFragmentV2(string info = "")
         {
@@ -45,6 +51,41 @@ namespace lorverel.view.control.menumain
         {
             lvSideMenuItem.SelectedIndex = 0;
             ReplaceFragment("流水");
+            // 启动后延时检查离线订单，保证离线订单上传
+            PostDelay(() =>
+            {
+                if (isClosed) return;
+                var countOfflineOrder = DaoManager.Get().OfflineOrderDao().QueryAll().Count;
+                if (countOfflineOrder > 0)
+                    SyncOfflineOrder();//线程同步订单
+            }, 100, true);
+        }
+
+        private void SyncOfflineOrder()
+        {
+            if (mSyncing) return;
+            var offlineOrders = DaoManager.Get().OfflineOrderDao().QueryAll();
+            if (offlineOrders.Count <= 0) return;
+            mTaskSyncOfflineOrder = new SyncOfflineOrderTask(offlineOrders);
+            mTaskSyncOfflineOrder.SetDoneAction((TaskResult<int[]> res) =>
+            {
+                if (res.IsSucceed)
+                {
+                    var msg = $"订单同步完成：成功{res.Data[0]}笔，失败{res.Data[1]}笔";
+                    if (res.Data[1] == 0)
+                        Toast.SuccessGlobal(msg);
+                    else
+                        Toast.WaringGlobal(msg);
+                }
+                else
+                {
+                    Toast.WaringGlobal(res.ErrMsg);
+                }
+                mSyncing = false;
+            });
+            mSyncing = true;
+            Toast.InfoGlobal($"正在同步离线订单..");
+            mTaskSyncOfflineOrder.ExecAsync();
         }
 
         private void ReplaceFragment(string tag)
