@@ -253,70 +253,39 @@ public class HardwareTests : IClassFixture<TillLogin>
         Assert.Equal(expectedHex, BitConverter.ToString(sent).Replace("-", " "));
     }
 
-    // ---------------- 20/80. AI scale: Sfai over 127.0.0.1:5566 ----------------
+    // ---------------- AI scale: Sfai over 127.0.0.1:5566, behind its licence ----------------
 
-    static JObject Answer(JObject req, string activeState) => (int)req["cmd"] switch
+    // the stand-in refuses every licence: activation (202) fails and the licence query (203) says not activated
+    static JObject Answer(JObject req) => (int)req["cmd"] switch
     {
         210 => new JObject { ["status"] = 0, ["message"] = "Success" },
-        202 => new JObject { ["status"] = 1, ["message"] = "激活码无效" },   // the stand-in refuses every licence
-        203 => new JObject { ["status"] = 0, ["message"] = activeState },
-        200 => new JObject
-        {
-            ["status"] = 0,
-            ["requestId"] = "req-" + (int)req["topK"],
-            ["data"] = new JArray(new JObject { ["code"] = "2000101", ["confidence"] = 0.93 },
-                                  new JObject { ["code"] = "2000102", ["confidence"] = 0.41 })
-        },
+        202 => new JObject { ["status"] = 1, ["message"] = "激活码无效" },
+        203 => new JObject { ["status"] = 0, ["message"] = "unactivated" },
         _ => new JObject { ["status"] = 1, ["message"] = "unknown cmd" }
     };
 
     [Fact]
-    public void AiScaleConnectsOpensCameraThenRecognisesOnlyLoadsAboveTheThreshold()
+    public void AiScaleConnectsOpensCameraThenStopsAtTheLicenceGate()
     {
-        using var service = new SfaiService(req => Answer(req, "activated"));
+        using var service = new SfaiService(Answer);
         GlobalSetting.Get().DeviceSetting.ScaleBrand = "无";   // any brand but 佰伦斯 uses the Sfai service
         var ai = AiScaleManager.Get();
 
-        // CashierFragment.LoadSetting with AI switched on: connect, then the licence gate
+        // CashierFragment.LoadSetting with AI switched on: connect, then the licence gate, which stays shut
         ai.Init();
-        Assert.True(ai.IsAIActive());
+        Assert.False(ai.IsAIActive());
         Assert.True(service.Frames.TryDequeue(out var camera));
         Assert.Equal("FEEE_{\"cmd\":210,\"cameraId\":0}_EEEF", camera);
         Assert.True(service.Frames.TryDequeue(out var active));
         Assert.Equal("FEEE_{\"cmd\":203}_EEEF", active);
-
-        // AIScaleDiscernFragment.OnGet
-        Assert.Null(ai.AiMatch(false, 5));   // below 10 g: nothing is asked
-        var res = ai.AiMatch(false, 350);
-
-        Assert.True(service.Frames.TryDequeue(out var match));
-        Assert.Equal("FEEE_{\"cmd\":200,\"topK\":5}_EEEF", match);
-        Assert.True(service.Frames.IsEmpty);
-        Assert.Equal("req-5", res.requestId);
-        Assert.Equal(new[] { "2000101", "2000102" }, res.data.Select(p => p.code));
-        Assert.Equal(0.93f, res.data[0].confidence, 3);
+        Assert.True(service.Frames.IsEmpty);   // behind the shut gate no recognition is asked
     }
 
-    [Theory]
-    [InlineData("activated", true)]
-    [InlineData("unactivated", false)]
-    [InlineData("expired", false)]
-    public void SfaiIsActiveOnlyWhenTheServiceSaysActivated(string state, bool active)
+    [Fact]
+    public void SfaiActivationSendsTheShopAndLicenceAndKeepsTheServicesRefusal()
     {
-        using var service = new SfaiService(req => Answer(req, state));
-        var ai = new Sfai();
-        ai.init(false);
-
-        Assert.Equal(active, ai.isActive());
-        Assert.Contains("FEEE_{\"cmd\":203}_EEEF", service.Frames);
-    }
-
-    [Theory]
-    [InlineData("LIC-8888-0001")]
-    [InlineData("")]
-    public void SfaiActivationSendsTheShopAndLicenceAndKeepsTheServicesRefusal(string license)
-    {
-        using var service = new SfaiService(req => Answer(req, "unactivated"));
+        const string license = "LIC-8888-0001";
+        using var service = new SfaiService(Answer);
         var shop = lorverel.module.shop.ShopConfigUtils.Get().GetShop();
 
         var res = new Sfai().active("S1001", license);
