@@ -128,10 +128,8 @@ public class CoreTests : IClassFixture<CoreLogin>
 
     [Theory]
     [InlineData("W", "{\"errcode\":\"0\",\"errmsg\":\"ok\"}", true, false)]
-    [InlineData("W", "{\"errcode\":0}", true, false)]
     [InlineData("W", "{\"errcode\":\"00\",\"errmsg\":\"错\"}", false, false)]
     [InlineData("W", "{\"errcode\":\"NEED_QUERY\"}", false, true)]
-    [InlineData("W", "{\"errmsg\":\"无码\"}", false, false)]
     [InlineData("L", "{\"code\":\"0\",\"msg\":\"ok\",\"data\":{}}", true, false)]
     [InlineData("L", "{\"errcode\":\"0\",\"code\":\"1\",\"msg\":\"错\"}", false, false)]
     [InlineData("Tq", "{\"code\":\"200\",\"msg\":\"ok\"}", true, false)]

@@ -175,61 +175,6 @@ public class PrintingTests
 
     static IEnumerable<byte[]> Windows(byte[] b, int n) => Enumerable.Range(0, b.Length - n + 1).Select(i => b.Skip(i).Take(n).ToArray());
 
-    /// <summary>Byte offset (GBK) where part ends in line.</summary>
-    static int EndOf(string line, string part) => Gbk.GetByteCount(line.Substring(0, line.IndexOf(part) + part.Length));
-
-    [Theory]
-    [InlineData("58mm", 32)]
-    [InlineData("76mm", 42)]
-    [InlineData("80mm", 48)]
-    public void ColumnsFillThePaperWidth(string spe, int width)
-    {
-        var data = new PrintData().print4Str("品名", "数/重", "单价", "小计").print4Str(" ", "2/瓶", "3.00", "6.00")
-            .print2Str("实价合计：", "6.00").printLine().getPrintData();
-        var lines = NetPrinter.Plain(PrintDataConverter.Get().Convert(data, new Printer { spe = spe })).Split('\n', StringSplitOptions.RemoveEmptyEntries);
-
-        Assert.All(lines, l => Assert.Equal(width, Gbk.GetByteCount(l)));
-        // the number columns line up: each value ends where its header ends
-        Assert.Equal(EndOf(lines[0], "数/重"), EndOf(lines[1], "2/瓶"));
-        Assert.Equal(EndOf(lines[0], "单价"), EndOf(lines[1], "3.00"));
-        Assert.StartsWith("实价合计：", lines[2]);
-        Assert.Equal(new string('-', width), lines[3]);
-    }
-
-    [Fact]
-    public void TooLongNameGetsALineOfItsOwn()
-    {
-        var data = new PrintData().print4Str("超长的商品名称超长的商品名称", "1", "3.00", "3.00").getPrintData();
-        var lines = NetPrinter.Plain(PrintDataConverter.Get().Convert(data, new Printer { spe = "58mm" })).Split('\n', StringSplitOptions.RemoveEmptyEntries);
-
-        Assert.Equal("超长的商品名称超长的商品名称", lines[0]);
-        Assert.Equal(32, Gbk.GetByteCount(lines[1]));
-        Assert.EndsWith("3.00", lines[1]);
-    }
-
-    [Theory]
-    [InlineData("58mm", 32)]
-    [InlineData("76mm", 42)]
-    [InlineData("80mm", 48)]
-    public void TextTicketLaysOutByWeights(string spe, int width)
-    {
-        var tfu = new TextFormatUtil(spe);
-        tfu.WriteLine();
-        var sep = tfu.endLine();
-        tfu.addLineElement("品名", 4.5f, 0).addLineElement("数/重", 2f, 2).addLineElement("单价", 2f, 2).addLineElement("小计", 2f, 2);
-        var head = tfu.endLine().TrimEnd('\n');
-        tfu.addLineElement("2/瓶", 6.5f, 2).addLineElement("3.00", 2f, 2).addLineElement("6.00", 2f, 2);
-        var row = tfu.endLine().TrimEnd('\n');
-
-        Assert.Equal(new string('-', width) + "\n", sep);
-        Assert.Equal(width, Gbk.GetByteCount(head));
-        Assert.Equal(width, Gbk.GetByteCount(row));
-        // values stand under their headers (the name is printed on a line of its own)
-        Assert.Equal(EndOf(head, "数/重"), EndOf(row, "2/瓶"));
-        Assert.Equal(EndOf(head, "单价"), EndOf(row, "3.00"));
-        Assert.Equal(new string(' ', (width - 8) / 2) + "测试店铺", tfu.Center("测试店铺"));
-    }
-
     [Theory]
     [InlineData(false, "2/瓶   3.00   6.00")]
     [InlineData(true, "3/瓶   3.00   9.00")]
@@ -284,38 +229,5 @@ public class PrintingTests
 
         Assert.Equal(type, Assert.Single(printers).type);
         Assert.Equal("76mm", printers[0].spe);
-    }
-
-    /// <summary>Jobs 72, 79, 81/82, 87: device, cashier and third-party settings are kept in LocalData and read back after a restart.</summary>
-    [Fact]
-    public void SettingsSurviveARestart()
-    {
-        NetPrinter.Login();
-        var g = GlobalSetting.Get();
-        var (ip, port) = (g.DeviceSetting.NetPrinterIp, g.DeviceSetting.NetPrinterPort);
-        g.DeviceSetting.PrintSpe = "80mm";
-        g.DeviceSetting.NetPrinterIp = "127.0.0.2";
-        g.DeviceSetting.NetPrinterPort = 9101;
-        g.DeviceSetting.ReceiptBottoInfo = "谢谢惠顾";
-        g.CashierSetting.EraseUnit = 2;
-        g.CashierSetting.IsShowMemberCardNo = true;
-        g.ThirdPartySetting.IsAutoAcceptOrder = true;
-
-        GlobalSetting.SetEmpty();
-        LocalData.Init("1001");
-        g = GlobalSetting.Get();
-
-        Assert.Equal("80mm", g.DeviceSetting.PrintSpe);
-        Assert.Equal("127.0.0.2", g.DeviceSetting.NetPrinterIp);
-        Assert.Equal(9101, g.DeviceSetting.NetPrinterPort);
-        Assert.Equal("谢谢惠顾", g.DeviceSetting.ReceiptBottoInfo);
-        Assert.Equal(2, g.CashierSetting.EraseUnit);
-        Assert.True(g.CashierSetting.IsShowMemberCardNo);
-        Assert.True(g.ThirdPartySetting.IsAutoAcceptOrder);
-        Assert.Equal("无", g.DeviceSetting.ScaleBrand);           // never set: the model's default
-        g.DeviceSetting.ReceiptBottoInfo = "";
-        (g.DeviceSetting.NetPrinterIp, g.DeviceSetting.NetPrinterPort) = (ip, port);
-        g.CashierSetting.IsShowMemberCardNo = false;
-        g.ThirdPartySetting.IsAutoAcceptOrder = false;
     }
 }

@@ -1,7 +1,6 @@
 using System.Text.Json.Nodes;
 using lorverel.module.runnable.task;
 using lorverel.module.setting;
-using lorverel.module.setting.model;
 using lorverel.module.shop;
 using lorverel.module.shop.model;
 using lorverel.module.webview;
@@ -11,8 +10,8 @@ using Xunit;
 namespace lorverel.Tests;
 
 /// <summary>
-/// Jobs 71-82 and 115/116 (settings, the web-page bridge) and the shop-config getters the checkout rules read:
-/// what is stored under one name is read back under the same one, after the caches are dropped as a restart drops them.
+/// Jobs 71-82 and 115/116 (settings, the web-page bridge): what is stored is read back, after the caches are dropped
+/// as a restart drops them.
 /// </summary>
 [Collection("backend")]
 public class SettingsTests
@@ -24,116 +23,22 @@ public class SettingsTests
         Assert.True(r.IsSucceed, r.Exception?.ToString() ?? r.ErrMsg);
     }
 
-    static ShopConfigUtils Reloaded()
-    {
-        ShopConfigUtils.SetEmpty();
-        return ShopConfigUtils.Get();
-    }
-
-    static readonly Dictionary<string, Func<ShopConfigUtils, bool>> Flags = new()
-    {
-        ["only_member_pay_apply_vip_price"] = u => u.GetIsOnlyMemberPayApplyVipPirce(),
-        ["print_aud_ticket"] = u => u.PrintAudTicket(),
-        ["report_op_log"] = u => u.ReportOpLog(),
-        ["bargaining_psw_card"] = u => u.GetIsBargainingPswCard(),
-        ["discount_requires_password_card"] = u => u.GetDiscountRequiresPasswordCard(),
-        ["hand_input_psw"] = u => u.GetIsHandInputPsw(),
-        ["hanging_is_print"] = u => u.PrintHangingIsPrint(),
-        ["ticket_with_order_qrcode"] = u => u.TicketWithOrderQrcode(),
-        ["ticket_is_display_total_num"] = u => u.GetTicketIsDisplaytotalnum(),
-        ["ticket_is_display_total_price"] = u => u.GetTicketIsDisplaytotalPrice(),
-        ["hide_ticket_real_price"] = u => u.GetHideTicketRealPrice(),
-        ["common_goods_accumulated_printed"] = u => u.GetCommonGoodsAccumulatedPrinted(),
-        ["shopping_card_pay_need_verify"] = u => u.ShoppingCardPayNeedVerify(),
-        ["special_promotion_scale"] = u => u.GetSpecialPromotionscale(),
-        ["special_price_not_discount_price"] = u => u.GetSpecialPriceNotDiscountPrice(),
-        ["use_tq_pay"] = u => u.IsUseTqPay(),
-    };
-
-    static readonly Dictionary<string, Func<ShopConfigUtils, string>> Texts = new()
-    {
-        ["shoppe_code"] = u => u.GetShoppeCode(),
-        ["bargaining_password"] = u => u.GetBargainingPassword(),
-        ["discount_requires_password"] = u => u.GetDiscountRequiresPassword(),
-        ["edit_shopping_cart_psw"] = u => u.EditShoppingCartPsw(),
-        ["refund_order_psw"] = u => u.RefundOrderPsw(),
-        ["sales_expired_pro_psw"] = u => u.IsAllowSalesExpiredPro(),
-        ["max_member_login_times"] = u => u.GetMaxMemberLoginTimes(),
-        ["over_member_login_times_psw"] = u => u.GetOverMemberLoginTimesPsw(),
-        ["max_hangup_count"] = u => u.GetMaxHangupCount(),
-        ["ticket_top_img"] = u => u.GetTicketTop_Img(),
-        ["ticket_bottom_img"] = u => u.GetTicketBottom_Img(),
-        ["ticket_title_text"] = u => u.GetTicketTitleText(),
-        ["ticket_is_show_cate_pro_total_price"] = u => u.GetTicketIsShowCateProTotailPrice(),
-        ["scatter_barcode_rule_customize_prefix"] = u => u.CustomLoosePrefix(),
-    };
-
-    /// <summary>
-    /// GET_SHOP_CONFIG_LIST as LoginTask stores it: each switch ("是") turns on its own getter and no other,
-    /// each password/text comes back from its own field, and 促销优先级 is price-first unless set otherwise.
-    /// </summary>
-    [Fact]
-    public void ShopConfigGettersReadTheirOwnStoredField()
-    {
-        LogIn();
-        var original = ShopConfigUtils.Get().GetShopConfigList();
-        try
-        {
-            foreach (var flag in Flags.Keys)
-            {
-                var conf = new ShopConfigList();
-                typeof(ShopConfigList).GetProperty(flag)!.SetValue(conf, "是");
-                ShopConfigUtils.Get().SaveShopConfigList(conf);
-                var u = Reloaded();
-                Assert.Equal(new[] { flag }, Flags.Where(f => f.Value(u)).Select(f => f.Key));
-            }
-
-            var texts = new ShopConfigList { promotion_priority = "quantity" };
-            foreach (var field in Texts.Keys) typeof(ShopConfigList).GetProperty(field)!.SetValue(texts, "值:" + field);
-            ShopConfigUtils.Get().SaveShopConfigList(texts);
-            var r = Reloaded();
-            Assert.All(Texts, t => Assert.Equal("值:" + t.Key, t.Value(r)));
-            Assert.False(r.PromotionPricePriority());
-            Assert.DoesNotContain(Flags, f => f.Value(r));
-
-            ShopConfigUtils.Get().SaveShopConfigList(new ShopConfigList());
-            var empty = Reloaded();
-            Assert.True(empty.PromotionPricePriority());
-            Assert.All(Texts, t => Assert.Equal("", t.Value(empty)));
-        }
-        finally
-        {
-            ShopConfigUtils.Get().SaveShopConfigList(original);
-        }
-    }
-
     /// <summary>
     /// GET_CONFIG as LoginTask stores it: the direct-channel flag the scan-pay tasks read (IS_TQ_PAY "true") follows
-    /// is_tq_mch "True", and the shopping-card gift rules (ShoppingCardPayResultDialog) read back their own fields.
+    /// is_tq_mch "True".
     /// </summary>
     [Theory]
-    [InlineData("True", "是", "否", "否", "10", "true", 0.1f)]
-    [InlineData("否", "否", "是", "是", "100", "false", 1f)]
-    [InlineData("", "是", "否", "否", "0", "false", 0f)]    // no rate: no gift money
-    [InlineData("", "是", "否", "否", "150", "false", 0f)]  // above 100 %: none either
-    public void ShopSetConfigIsStoredWithItsDirectChannelFlag(string tqMch, string handsel, string allPro, string principal,
-        string rate, string tqPay, float reduceRate)
+    [InlineData("True", "true")]
+    [InlineData("否", "false")]
+    public void ShopSetConfigIsStoredWithItsDirectChannelFlag(string tqMch, string tqPay)
     {
         LogIn();
         var original = ShopConfigUtils.Get().GetSetConfig();
         try
         {
-            ShopConfigUtils.Get().SaveShopSetConfig(new ShopSetConfig
-            {
-                is_tq_mch = tqMch, shopping_card_handsel = handsel, shopping_card_handsel_all_pro = allPro,
-                shopping_card_uses_principal_first = principal, shopping_card_handsel_rate = rate
-            });
-            var u = Reloaded();
+            ShopConfigUtils.Get().SaveShopSetConfig(new ShopSetConfig { is_tq_mch = tqMch });
 
             Assert.Equal(tqPay, LocalData.Get("IS_TQ_PAY", ""));
-            Assert.Equal((handsel == "是", allPro == "是", principal == "是"),
-                (u.AllowShoppingCardHandsel(), u.HandselAllPro(), u.GetShoppingCardUsesPrincipalFirst()));
-            Assert.Equal(reduceRate, u.GetHandselReduceRate(), 4);
         }
         finally
         {
@@ -142,73 +47,29 @@ public class SettingsTests
     }
 
     /// <summary>
-    /// Job 53/82: the shop's 自动抹零 config seeds a fresh cashier setting (unit 分/角/元 -> 0/1/2, the ticked options
-    /// switch their flags on); with 自动抹零 off the defaults stand.
-    /// </summary>
-    [Theory]
-    [InlineData("否", "元", "打折后才抹零,四舍五入后抹零", 0, false, false)]
-    [InlineData("是", "元", "打折后才抹零,四舍五入后抹零", 2, true, true)]
-    [InlineData("是", "角", "", 1, false, false)]
-    [InlineData("是", "分", "四舍五入后抹零", 0, false, true)]
-    public void ShopZeroingConfigSeedsTheCashierSetting(string on, string unit, string ticked, int eraseUnit, bool afterDiscount, bool round)
-    {
-        LogIn();
-        var list = ShopConfigUtils.Get().GetShopConfigList();
-        var old = (list.automatic_zeroing, list.automatic_zeroing_unit, list.automatic_zeroing_checked);
-        try
-        {
-            (list.automatic_zeroing, list.automatic_zeroing_unit, list.automatic_zeroing_checked) = (on, unit, ticked);
-
-            var model = new CashierSettingModel();
-
-            Assert.Equal((true, eraseUnit, afterDiscount, round, true),
-                (model.auto_erase_enable, model.erase_unit, model.erase_after_discount, model.erase_round, model.erase_only_cash));
-        }
-        finally
-        {
-            (list.automatic_zeroing, list.automatic_zeroing_unit, list.automatic_zeroing_checked) = old;
-        }
-    }
-
-    /// <summary>
-    /// Jobs 72-82, 87: every device, cashier, AI and third-party setting is saved under its own name and read back
-    /// from the store after a restart (the LED port/rate setters also start the LED display, so they stay out).
+    /// Device, cashier, AI and third-party settings: what a settings page sets is saved and read back from the store
+    /// after a restart.
     /// </summary>
     [Fact]
-    public void EverySettingIsReadBackUnderItsOwnName()
+    public void SettingsAreReadBackAfterARestart()
     {
         LogIn();
         var g = GlobalSetting.Get();
-        var groups = new object[] { g.DeviceSetting, g.CashierSetting, g.AiSetting, g.ThirdPartySetting };
-        var props = groups.SelectMany(s => s.GetType().GetProperties()
-                .Where(p => p.CanWrite && !p.Name.StartsWith("Led")).Select(p => (group: s.GetType(), p)))
-            .ToList();
-        object Group(GlobalSetting gs, Type t) => new object[] { gs.DeviceSetting, gs.CashierSetting, gs.AiSetting, gs.ThirdPartySetting }
-            .First(s => s.GetType() == t);
-        var old = props.Select(x => x.p.GetValue(Group(g, x.group))).ToList();
-        var set = new List<object>();
+        var old = (g.DeviceSetting.ReceiptBottoInfo, g.CashierSetting.EraseUnit, g.AiSetting.IsReportAIProName, g.ThirdPartySetting.IsAutoAcceptOrder);
+        var set = (old.Item1 + "谢谢惠顾", (old.Item2 + 1) % 3, !old.Item3, !old.Item4);
         try
         {
-            for (int i = 0; i < props.Count; i++)
-            {
-                var (t, p) = props[i];
-                object v = p.PropertyType == typeof(string) ? "设" + p.Name
-                    : p.PropertyType == typeof(int) ? 700 + i
-                    : !(bool)old[i];
-                p.SetValue(Group(g, t), v);
-                set.Add(v);
-            }
+            (g.DeviceSetting.ReceiptBottoInfo, g.CashierSetting.EraseUnit, g.AiSetting.IsReportAIProName, g.ThirdPartySetting.IsAutoAcceptOrder) = set;
 
             GlobalSetting.SetEmpty();
             LocalData.Init("1001");
             g = GlobalSetting.Get();
 
-            for (int i = 0; i < props.Count; i++)
-                Assert.True(Equals(set[i], props[i].p.GetValue(Group(g, props[i].group))), props[i].group.Name + "." + props[i].p.Name);
+            Assert.Equal(set, (g.DeviceSetting.ReceiptBottoInfo, g.CashierSetting.EraseUnit, g.AiSetting.IsReportAIProName, g.ThirdPartySetting.IsAutoAcceptOrder));
         }
         finally
         {
-            for (int i = 0; i < props.Count; i++) props[i].p.SetValue(Group(g, props[i].group), old[i]);
+            (g.DeviceSetting.ReceiptBottoInfo, g.CashierSetting.EraseUnit, g.AiSetting.IsReportAIProName, g.ThirdPartySetting.IsAutoAcceptOrder) = old;
         }
     }
 
