@@ -66,11 +66,11 @@ static class CartTill
     public const string Banana = "2000602";          // 香蕉 6.60/千克, 散称
 }
 
-/// <summary>Jobs 16-25 and 28: scan into the cart, weighed goods, codeless goods, editing, deleting, hang up and fetch back, quick settle.</summary>
+/// <summary>The cart: scan into the cart, weighed goods, codeless goods, editing, deleting, hang up and fetch back, quick settle.</summary>
 [Collection("backend")]
 public class CartTests
 {
-    // ---- job 16: scan / type a code ----
+    // ---- scan / type a code ----
 
     [Fact]
     public void ScannedCodesGoIntoTheCartAndTotal()
@@ -109,7 +109,7 @@ public class CartTests
 
         CartTill.Scan(CartTill.Cola, 2, merge: false);
         CartTill.Scan(CartTill.Sprite, 2);
-        // job 19: codeless (temporary) goods have no product id; CashierFragment adds them unmerged
+        // codeless (temporary) goods have no product id; CashierFragment adds them unmerged
         for (int i = 0; i < 2; i++)
             cart.addPro(new OrderPro(new Product { name = "无码商品", price = "4.5", num = "1", type = "普通", unit_name = "件" }));
 
@@ -117,7 +117,7 @@ public class CartTests
         Assert.Equal(21f, cart.GetOrder().getTotalPrice());
     }
 
-    // ---- job 17: weighed goods ----
+    // ---- weighed goods ----
 
     [Theory]
     [InlineData("2000602013208", 2f, 13.2f)]           // EAN-13: item 2000602, amount 13.20 -> 2 千克 at 6.60
@@ -149,7 +149,7 @@ public class CartTests
         Assert.Equal(num, ProductUtils.getWeightByUnit(1500f, unit), 3);
     }
 
-    // ---- job 18: loose goods picked by group (ProductCateInfoFragment -> CashierFragment.AddProduct) ----
+    // ---- loose goods picked by group (ProductCateInfoFragment -> CashierFragment.AddProduct) ----
 
     [Fact]
     public void LooseGoodsPickedByGroupTakeTheScaleWeight()
@@ -171,7 +171,7 @@ public class CartTests
         Assert.Equal(8.25f, cart.GetOrder().getTotalPrice());
     }
 
-    // ---- jobs 21, 22: edit a line (quantity, price, gift), delete, clear ----
+    // ---- edit a line (quantity, price, gift), delete, clear ----
 
     [Fact]
     public void EditedQuantityPriceAndGiftAreRecounted()
@@ -223,7 +223,7 @@ public class CartTests
         Assert.Null(cart.GetOrder().member);
     }
 
-    // ---- jobs 24, 25: hang up, fetch back ----
+    // ---- hang up, fetch back ----
 
     [Fact]
     public void HungUpOrderIsStoredAndFetchedBackIntoTheCart()
@@ -278,7 +278,7 @@ public class CartTests
         Assert.Equal(new[] { $"第{first}笔挂单", $"第{first + 1}笔挂单" }, numbers);
     }
 
-    // ---- job 28: quick settle (QuickPayOrderRragment.OnClickConfirm: an amount booked without goods) ----
+    // ---- quick settle (QuickPayOrderRragment.OnClickConfirm: an amount booked without goods) ----
 
     [Fact]
     public void QuickSettleBooksAnAmountWithoutGoods()

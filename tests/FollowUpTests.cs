@@ -20,7 +20,7 @@ public sealed class FollowUpLogin
     }
 }
 
-/// <summary>Follow-up of the login and background jobs: offline login (job 5) and the exception-order upload (job 100).</summary>
+/// <summary>Follow-up of the login and background jobs: offline login and the exception-order upload.</summary>
 [Collection("backend")]
 public class FollowUpTests : IClassFixture<FollowUpLogin>
 {
@@ -28,7 +28,7 @@ public class FollowUpTests : IClassFixture<FollowUpLogin>
 
     public FollowUpTests(StubServerFixture server, FollowUpLogin login) => mServer = server;
 
-    // ---- job 5: offline login ----
+    // ---- offline login ----
 
     [Fact]
     public void OfflineLoginMakesItsStaffTheCurrentStaff()
@@ -66,7 +66,7 @@ public class FollowUpTests : IClassFixture<FollowUpLogin>
         }
     }
 
-    // ---- job 100: exception orders ----
+    // ---- exception orders ----
 
     [Fact]
     public void ExceptionUploadKeepsAPaymentOfTheSameOrderThatIsStillUnanswered()

@@ -140,7 +140,7 @@ sealed class PseudoSerialPort : IDisposable
 [Collection("backend")]
 public class HardwareTests : IClassFixture<TillLogin>
 {
-    // ---------------- 17. weighed goods: 顶尖 (DJ) IS1 callback ----------------
+    // ---------------- weighed goods: 顶尖 (DJ) IS1 callback ----------------
 
     [Theory]
     [InlineData("S", "+", "1.244", "get:1244|keep:1244", true)]
@@ -176,7 +176,7 @@ public class HardwareTests : IClassFixture<TillLogin>
         Assert.Equal("get:1000|keep:1000|get:4000|floating", string.Join("|", events.Seen));
     }
 
-    // ---------------- 108. scan gun: keystrokes gathered into whole codes ----------------
+    // ---------------- scan gun: keystrokes gathered into whole codes ----------------
 
     [Fact]
     public void ScanBufferEndsACodeOnEnterAndStartsTheNextOneEmpty()
@@ -236,7 +236,7 @@ public class HardwareTests : IClassFixture<TillLogin>
         Assert.Equal("键盘轮询已取消", res.ErrMsg);
     }
 
-    // ---------------- 78/98. customer LED pole display ----------------
+    // ---------------- customer LED pole display ----------------
 
     [Theory]
     // clear (0x0C + newline), ESC s <mode>, then ESC Q A <digits> CR

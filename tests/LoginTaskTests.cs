@@ -5,7 +5,7 @@ using Xunit;
 
 namespace lorverel.Tests;
 
-/// <summary>Job 4, log in online: LoginTask against the stand-in (shop 1001, staff 001 / 123456 in its seed).</summary>
+/// <summary>Log in online: LoginTask against the stand-in (shop 1001, staff 001 / 123456 in its seed).</summary>
 [Collection("backend")]
 public class LoginTaskTests
 {

@@ -12,7 +12,7 @@ using Xunit;
 namespace lorverel.Tests;
 
 /// <summary>
-/// Jobs 32-42 and the member side of 57: member login with member discount and member price, wallet recharge by
+/// Members: member login with member discount and member price, wallet recharge by
 /// scan code and its slip, points pay and its refund, and the points a member earns when the sale is finished.
 /// Seed members: V0001 (tel 13900000001, discount 0.95, member price level 1), V0002 (no discount, nothing held).
 /// </summary>
@@ -34,7 +34,7 @@ public class MemberTests : IClassFixture<TillLogin>
         return order;
     }
 
-    // ---- job 32: member login, member discount and member price ----
+    // ---- member login, member discount and member price ----
 
     [Fact]
     public void MemberLoginGivesMemberPriceAndDiscountUntilLogout()
@@ -109,7 +109,7 @@ public class MemberTests : IClassFixture<TillLogin>
         Assert.Equal(error, res.ErrMsg);
     }
 
-    // ---- job 35: wallet recharge by scan code, pending then paid, and its slip ----
+    // ---- wallet recharge by scan code, pending then paid, and its slip ----
 
     [Fact]
     public void WalletRechargeByScanCodeIsPendingThenCredited()
@@ -170,7 +170,7 @@ public class MemberTests : IClassFixture<TillLogin>
         Assert.Equal(error, res.ErrMsg);
     }
 
-    // ---- job 39: points pay and its refund (job 55) ----
+    // ---- points pay and its refund (removing the payment line) ----
 
     [Fact]
     public void PointsPayDeductsPointsAndRemovingItGivesThemBack()
@@ -271,7 +271,7 @@ public class MemberTests : IClassFixture<TillLogin>
         Assert.Equal(deduct, order.pro_list.Where(p => p.UseBonus()).Sum(p => p.Trade_bonus));
     }
 
-    // ---- job 57: a member's finished sale goes to VIP_PAY_RESULT ----
+    // ---- finish order: a member's finished sale goes to VIP_PAY_RESULT ----
 
     [Fact]
     public void MemberSaleIsSyncedWithTheMemberAndEarnsPoints()

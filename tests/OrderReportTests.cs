@@ -62,8 +62,8 @@ static class ReportApi
 }
 
 /// <summary>
-/// Jobs 59-63 (sales list, order detail and reprint, refund, void, orders awaiting payment), 56 (abandon payment:
-/// RefundByOrderTask), 66-69 (reconciliation, handover report, hand over and log out, history and reprint).
+/// Sales list, order detail and reprint, refund, void, orders awaiting payment, abandon payment (RefundByOrderTask),
+/// store overview, handover report, hand over and log out, handover history and reprint, borrowed rights.
 /// </summary>
 [Collection("backend")]
 public class OrderReportTests
@@ -125,7 +125,7 @@ public class OrderReportTests
         Assert.DoesNotContain(text.Split('\n'), l => l.StartsWith("实收：") && l.Contains("  "));
     }
 
-    /// <summary>Job 61 after a gateway refund: the slip is printed from the dialog's local map (PrintTQrderByMap).</summary>
+    /// <summary>Refund through the payment gateway: the slip is printed from the dialog's local map (PrintTQrderByMap).</summary>
     [Fact]
     public void GatewayRefundSlipPrintsFromTheLocalMap()
     {
@@ -176,7 +176,7 @@ public class OrderReportTests
         Assert.True(ReportApi.Post<BaseResult>("CONFIRM_ORDER", ("confirm_id", wait.confirm_id)).IsSucceed());
     }
 
-    /// <summary>Job 65, store overview: ShopSurveyFragment's order statistics for today's range, with a sale in it.</summary>
+    /// <summary>Store overview: ShopSurveyFragment's order statistics for today's range, with a sale in it.</summary>
     [Fact]
     public void StoreOverviewReadsTodaysOrderStatistics()
     {
@@ -210,7 +210,7 @@ public class OrderReportTests
         Assert.Contains("交班人 张三", text);
         Assert.Contains("现金支付 ", text);
 
-        // job 69: the shift is in the history; its stored print data reprints the same ticket
+        // handover history: the shift is listed; its stored print data reprints the same ticket
         NetPrinter.Login();
         var history = ReportApi.Post<HandoverHistoryListResult>("HAND_OVER_HISTORY_LIST", ("_page", "1"));
         var done = history.result.list.data.First();
@@ -257,7 +257,7 @@ public class OrderReportTests
     }
 
     /// <summary>
-    /// Job 113 (refund and gifts ask for it): ApplyForRightDialog looks the right up in the login's AUTH_LIST and the
+    /// Borrowed rights (refund and gifts ask for them): ApplyForRightDialog looks the right up in the login's AUTH_LIST and the
     /// other staff up by number, then asks GET_STAFF_AUTH with that staff's password.
     /// </summary>
     [Fact]

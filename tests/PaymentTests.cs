@@ -156,7 +156,7 @@ public static class Till
 }
 
 /// <summary>
-/// Jobs 43-58: cash, wallet and debt pay, scan-code pay (server and gateway) with its polling, cancel and manual
+/// The pay window: cash, wallet and debt pay, scan-code pay (server and gateway) with its polling, cancel and manual
 /// verify, shopping cards, coupons, whole-order discount, rounding off, removing payments, and finishing the order.
 /// </summary>
 [Collection("backend")]
@@ -167,7 +167,7 @@ public class PaymentTests : IClassFixture<TillLogin>
         Global.sOfflineMode = false;
     }
 
-    // ---- jobs 16, 44, 57: scan, pay cash, finish, sync ----
+    // ---- scan, pay cash, finish, sync ----
 
     [Fact]
     public void CashSaleIsFinishedSyncedAndCleared()
@@ -217,7 +217,7 @@ public class PaymentTests : IClassFixture<TillLogin>
         }
     }
 
-    // ---- job 46: scan the customer's code, pending then paid ----
+    // ---- scan the customer's code, pending then paid ----
 
     [Fact]
     public void ScanCodePayIsPendingThenPaid()
@@ -267,7 +267,7 @@ public class PaymentTests : IClassFixture<TillLogin>
         Assert.Contains(Till.Pays(synced), p => (string)p["pay_no"] == pay.pay_no && (int)p["direct_payment"] == 1);
     });
 
-    // ---- jobs 47, 57: a scan payment the cashier confirmed by hand is synced for confirmation ----
+    // ---- a scan payment the cashier confirmed by hand is synced for confirmation ----
 
     [Fact]
     public void ManuallyConfirmedScanPayIsSyncedForConfirmation()
@@ -319,7 +319,7 @@ public class PaymentTests : IClassFixture<TillLogin>
         Assert.Equal("付款码已使用，请让顾客刷新付款码", again.ErrMsg);
     }
 
-    // ---- jobs 48, 49: cancel a scan payment, verify a payment by its serial number ----
+    // ---- cancel a scan payment, verify a payment by its serial number ----
 
     [Fact]
     public void CancelledScanPayIsNeitherPaidNorVerifiable()
@@ -358,7 +358,7 @@ public class PaymentTests : IClassFixture<TillLogin>
         Assert.Equal("未查询到支付单", new QueryPayOrderByFirstNoTask("NOPAY000").Exec().ErrMsg);
     }
 
-    // ---- jobs 45, 55: wallet and debt pay, removing a payment line ----
+    // ---- wallet and debt pay, removing a payment line ----
 
     [Fact]
     public void WalletPayIsChargedAndRefundedWhenRemoved()
@@ -412,7 +412,7 @@ public class PaymentTests : IClassFixture<TillLogin>
         Assert.Empty(order.pay_list.Where(p => p.type == "支付"));
     }
 
-    // ---- job 50: shopping card ----
+    // ---- shopping card ----
 
     [Theory]
     [InlineData("9001", null, "88000001")]
@@ -454,7 +454,7 @@ public class PaymentTests : IClassFixture<TillLogin>
         Assert.Equal(card.price, new QueryShoppingCardTask("9001").Exec().Data.price);
     }
 
-    // ---- job 51: coupons ----
+    // ---- coupons ----
 
     [Fact]
     public void ScannedCouponIsVerifiedWhenTheOrderIsPaid()
@@ -537,7 +537,7 @@ public class PaymentTests : IClassFixture<TillLogin>
         Assert.Equal(3f, DecimalUtils.Trim(big.price, 2));
     }
 
-    // ---- jobs 52, 53: whole-order discount, rounding off ----
+    // ---- whole-order discount, rounding off ----
 
     [Fact]
     public void WholeOrderDiscountSkipsGoodsThatAllowNone()

@@ -89,7 +89,7 @@ sealed class NetPrinter : IDisposable
 }
 
 /// <summary>
-/// Jobs 72/73 (receipt printer, test receipt), 26 (reprint), 74/95 (price-tag templates) and the ticket layout rules:
+/// Receipt printer and test receipt, reprint, price-tag templates and the ticket layout rules:
 /// order -> PrintManager -> PrintTicketByOrderTask -> TicketFormatV2/TicketFormatPos -> PrintDataConverter -> NetPrinterWriter.
 /// </summary>
 [Collection("backend")]
@@ -125,7 +125,7 @@ public class PrintingTests
         Assert.Contains("件数：2", text);
     }
 
-    /// <summary>Jobs 83/101: an accepted in-store order (dinner_detail of ORDER_DELIVERY_OP) is laid out here and printed.</summary>
+    /// <summary>Takeout: an accepted in-store order (dinner_detail of ORDER_DELIVERY_OP) is laid out here and printed.</summary>
     [Fact]
     public void InStoreOrderTicketShowsTotalThenPaid()
     {

@@ -9,8 +9,8 @@ using Xunit;
 namespace lorverel.Tests;
 
 /// <summary>
-/// Job 29: promotions applied as the cart changes (OrderManager.addPro -> PromotionManager.setupOrder -> the handlers
-/// -> Order.recountDiscountPrice), job 31: the coupons the order earns, and the order totals (抹零, 整单打折).
+/// Promotions applied as the cart changes (OrderManager.addPro -> PromotionManager.setupOrder -> the handlers
+/// -> Order.recountDiscountPrice), the coupons the order earns at checkout, and the order totals (抹零, 整单打折).
 /// Activities are given in the shape GET_ACTIVITY_LIST delivers them and loaded the way RefreshPromotionTask loads them.
 /// </summary>
 [Collection("backend")]
@@ -443,7 +443,7 @@ public class PromotionTests : IDisposable
         Assert.Equal(200f, Order.getBonusTrade());
     }
 
-    // ---- job 30 (apply side): the stand-in's activities and plans after RefreshPromotionTask ----
+    // ---- promotions download (apply side): the stand-in's activities and plans after RefreshPromotionTask ----
 
     [Fact]
     public void DownloadedActivitiesAndPlansApplyToTheCart()
@@ -463,7 +463,7 @@ public class PromotionTests : IDisposable
         Assert.Equal(475f, Order.getUnpaidPrice());
     }
 
-    // ---- job 31: coupons the order earns at checkout ----
+    // ---- coupons the order earns at checkout ----
 
     [Theory]
     [InlineData("N", false, 1, "")]
@@ -494,7 +494,7 @@ public class PromotionTests : IDisposable
         CartTill.Scan(CartTill.Cola, 2);
         Order.pay_list.Add(new PayMethod("微信收款码记账", 6f, 6f));
         var no = Order.getNo();
-        // no receipt printed here (job 10's switch): the stored receipt is what this looks at
+        // no receipt printed here (the receipt-after-sale switch): the stored receipt is what this looks at
         lorverel.module.setting.GlobalSetting.Get().DeviceSetting.OrderFinishIsPrintReceive = false;
 
         var result = new FinishOrderTask(Order).Exec();

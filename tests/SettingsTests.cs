@@ -10,8 +10,8 @@ using Xunit;
 namespace lorverel.Tests;
 
 /// <summary>
-/// Jobs 71-82 and 115/116 (settings, the web-page bridge): what is stored is read back, after the caches are dropped
-/// as a restart drops them.
+/// Settings and the web settings page's bridge: what is stored is read back, after the caches are dropped as a restart
+/// drops them; finding codes in the product library, price-embedded codes and hang-up numbers.
 /// </summary>
 [Collection("backend")]
 public class SettingsTests
@@ -74,7 +74,7 @@ public class SettingsTests
     }
 
     /// <summary>
-    /// Jobs 72/74/115: the web settings page reads the receipt, label and handover settings through the bridge (Frame,
+    /// The web settings page reads the receipt, label and handover settings through the bridge (Frame,
     /// getKv) in the form its putKv sends them back: append 0/1/2 for 否/bar_code/serialnum, "true"/"false" switches.
     /// </summary>
     [Theory]
@@ -113,7 +113,7 @@ public class SettingsTests
     }
 
     /// <summary>
-    /// Job 16: a code typed or scanned is found through the product library by barcode, by an extra barcode of the
+    /// A code typed or scanned is found through the product library by barcode, by an extra barcode of the
     /// same product (一物多码) or by its item number, without asking the backend.
     /// </summary>
     [Theory]
@@ -132,7 +132,7 @@ public class SettingsTests
     }
 
     /// <summary>
-    /// Job 17: which codes the pool reads as price-embedded (scale labels): 12 digits always, 13 digits with a scale
+    /// Weighed goods: which codes the pool reads as price-embedded (scale labels): 12 digits always, 13 digits with a scale
     /// prefix and a right EAN-13 check digit, 18 digits with a scale prefix.
     /// </summary>
     [Theory]
@@ -148,8 +148,7 @@ public class SettingsTests
     }
 
     /// <summary>
-    /// Job 24: hang-up numbers count per shop and day; another shop on the same till starts at 1
-    /// (the counter was keyed by a never-written "HANGUP_NO" value instead of the shop id, so shops shared it).
+    /// Hang up: hang-up numbers count per shop and day; another shop on the same till starts at 1.
     /// </summary>
     [Fact]
     public void HangUpNumbersCountPerShop()

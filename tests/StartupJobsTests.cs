@@ -19,7 +19,7 @@ using Xunit;
 
 namespace lorverel.Tests;
 
-/// <summary>Logs in online once for the class (job 4), as the till does before any of the jobs below.</summary>
+/// <summary>Logs in online once for the class, as the till does before any of the jobs below.</summary>
 public sealed class StartupJobsLogin
 {
     public StartupJobsLogin()
@@ -31,7 +31,7 @@ public sealed class StartupJobsLogin
 }
 
 /// <summary>
-/// Jobs 1-15 and 99-108: offline login, product library load and diff, promotions download, version poll on a push,
+/// Login and background jobs: offline login, product library load and diff, promotions download, version poll on a push,
 /// offline-order sync, operation-log commit and the Reporter timer, against the stand-in.
 /// </summary>
 [Collection("backend")]
@@ -46,7 +46,7 @@ public class StartupJobsTests : IClassFixture<StartupJobsLogin>
         Global.sOfflineMode = false;
     }
 
-    // ---- job 5: offline login ----
+    // ---- offline login ----
 
     [Fact]
     public void OfflineLoginUsesTheStaffAndPromotionsStoredByTheOnlineLogin()
@@ -101,7 +101,7 @@ public class StartupJobsTests : IClassFixture<StartupJobsLogin>
         }
     }
 
-    // ---- jobs 4 and 9: product library load, then only the diff ----
+    // ---- log in, then the manual update: product library load, then only the diff ----
 
     [Fact]
     public void LoadProListFillsProPoolAndProductDaoFromTheStandIn()
@@ -170,7 +170,7 @@ public class StartupJobsTests : IClassFixture<StartupJobsLogin>
         WaitFor(() => SavedProducts().Count == ProPool.Get().MapProIdPro.Count, 5, "商品没有存入 ProductDao");
     }
 
-    // ---- job 30: promotions download ----
+    // ---- promotions download ----
 
     [Fact]
     public void RefreshPromotionStoresActivitiesAndPlansInTheirDaos()
@@ -189,7 +189,7 @@ public class StartupJobsTests : IClassFixture<StartupJobsLogin>
         Assert.Equal(Ids(plans), PromotionUtils.get().getPromotionList().Select(p => p.id.ToString()).OrderBy(i => i));
     }
 
-    // ---- jobs 99 and 102: a push from the stand-in, then the version poll ----
+    // ---- websocket push and version poll: a push from the stand-in, then the version poll ----
 
     [Fact]
     public void ProductPushLeadsTheVersionPollToPatchTheProPool()
@@ -223,7 +223,7 @@ public class StartupJobsTests : IClassFixture<StartupJobsLogin>
         }
     }
 
-    // ---- job 103: offline-order sync ----
+    // ---- offline-order sync ----
 
     [Fact]
     public void SyncOfflineOrderUploadsStoredOrdersAndKeepsTheFailedOne()
@@ -256,7 +256,7 @@ public class StartupJobsTests : IClassFixture<StartupJobsLogin>
         }
     }
 
-    // ---- job 100: exception orders (scan payments of unclear result) checked on the version poll ----
+    // ---- exception orders (scan payments of unclear result) checked on the version poll ----
 
     [Fact]
     public void ExceptionOrderIsUploadedWithThePaymentTheQueryFindsPaid()
@@ -279,7 +279,7 @@ public class StartupJobsTests : IClassFixture<StartupJobsLogin>
         Assert.NotEqual("0", (string)Stand("FastApi/historyOrderDetail", ("no", dropped.getNo()))["errcode"]);
     }
 
-    // ---- job 104: commit operation logs of a day on the FetchOpLog push ----
+    // ---- commit operation logs of a day on the FetchOpLog push ----
 
     [Theory]
     [InlineData(0, 3)]
@@ -302,7 +302,7 @@ public class StartupJobsTests : IClassFixture<StartupJobsLogin>
         Assert.Equal(days != 0, result.Data.taskId > 0);
     }
 
-    // ---- job 105: the Reporter timer uploads the cash-operation log ----
+    // ---- the Reporter timer uploads the cash-operation log ----
 
     [Fact]
     public void ReporterUploadsQueuedOpLogsOnItsTimerAndDropsThem()
