@@ -1,4 +1,6 @@
+using System.Data.SQLite;
 using System.Net.Http;
+using System.Reflection;
 using System.Text.Json.Nodes;
 using lorverel.@global;
 using lorverel.module.database.dbhelper;
@@ -17,7 +19,7 @@ using Xunit;
 
 namespace lorverel.Tests;
 
-/// <summary>Logs in online once for the class (job 4), as the till does before any of the jobs below.</summary>
+/// <summary>Logs in online once for the class, as the till does before any of the jobs below.</summary>
 public sealed class StartupJobsLogin
 {
     public StartupJobsLogin()
@@ -29,7 +31,7 @@ public sealed class StartupJobsLogin
 }
 
 /// <summary>
-/// Jobs 1-15 and 99-108: offline login, product library load and diff, promotions download, version poll on a push,
+/// Login and background jobs: offline login, product library load and diff, promotions download, version poll on a push,
 /// offline-order sync, operation-log commit and the Reporter timer, against the stand-in.
 /// </summary>
 [Collection("backend")]
@@ -44,7 +46,7 @@ public class StartupJobsTests : IClassFixture<StartupJobsLogin>
         Global.sOfflineMode = false;
     }
 
-    // ---- job 5: offline login ----
+    // ---- offline login ----
 
     [Fact]
     public void OfflineLoginUsesTheStaffAndPromotionsStoredByTheOnlineLogin()
@@ -99,7 +101,7 @@ public class StartupJobsTests : IClassFixture<StartupJobsLogin>
         }
     }
 
-    // ---- jobs 4 and 9: product library load, then only the diff ----
+    // ---- log in, then the manual update: product library load, then only the diff ----
 
     [Fact]
     public void LoadProListFillsProPoolAndProductDaoFromTheStandIn()
@@ -168,7 +170,7 @@ public class StartupJobsTests : IClassFixture<StartupJobsLogin>
         WaitFor(() => SavedProducts().Count == ProPool.Get().MapProIdPro.Count, 5, "商品没有存入 ProductDao");
     }
 
-    // ---- job 30: promotions download ----
+    // ---- promotions download ----
 
     [Fact]
     public void RefreshPromotionStoresActivitiesAndPlansInTheirDaos()
@@ -187,7 +189,7 @@ public class StartupJobsTests : IClassFixture<StartupJobsLogin>
         Assert.Equal(Ids(plans), PromotionUtils.get().getPromotionList().Select(p => p.id.ToString()).OrderBy(i => i));
     }
 
-    // ---- jobs 99 and 102: a push from the stand-in, then the version poll ----
+    // ---- websocket push and version poll: a push from the stand-in, then the version poll ----
 
     [Fact]
     public void ProductPushLeadsTheVersionPollToPatchTheProPool()
@@ -221,7 +223,7 @@ public class StartupJobsTests : IClassFixture<StartupJobsLogin>
         }
     }
 
-    // ---- job 103: offline-order sync ----
+    // ---- offline-order sync ----
 
     [Fact]
     public void SyncOfflineOrderUploadsStoredOrdersAndKeepsTheFailedOne()
@@ -254,7 +256,7 @@ public class StartupJobsTests : IClassFixture<StartupJobsLogin>
         }
     }
 
-    // ---- job 100: exception orders (scan payments of unclear result) checked on the version poll ----
+    // ---- exception orders (scan payments of unclear result) checked on the version poll ----
 
     [Fact]
     public void ExceptionOrderIsUploadedWithThePaymentTheQueryFindsPaid()
@@ -277,7 +279,7 @@ public class StartupJobsTests : IClassFixture<StartupJobsLogin>
         Assert.NotEqual("0", (string)Stand("FastApi/historyOrderDetail", ("no", dropped.getNo()))["errcode"]);
     }
 
-    // ---- job 104: commit operation logs of a day on the FetchOpLog push ----
+    // ---- commit operation logs of a day on the FetchOpLog push ----
 
     [Theory]
     [InlineData(0, 3)]
@@ -289,19 +291,18 @@ public class StartupJobsTests : IClassFixture<StartupJobsLogin>
         var logs = Enumerable.Range(0, count).Select(i =>
             new OpLogModel("其他", ShopConfigUtils.Get().GetCurStaff(), "提交测试" + i) { date = date, flag_id = Guid.NewGuid().ToString("N") }).ToList();
         dao.Insert(logs);
-        var ids = string.Join(",", logs.Select(l => "'" + l.flag_id + "'"));
 
         var result = new CommitOpLogTask(date).Exec();
 
         Assert.True(result.IsSucceed, result.ErrMsg);
         Assert.Equal(3, result.Data.status);
         Assert.True(result.Data.offset >= count);
-        Assert.Equal(count, dao.Query(1000, 0, "flag_id in (" + ids + ") and sync_flag = 1").Count);
+        Assert.Equal(count, SyncedCount(dao, logs));
         // only an earlier day is reported as a fetch task with its progress
         Assert.Equal(days != 0, result.Data.taskId > 0);
     }
 
-    // ---- job 105: the Reporter timer uploads the cash-operation log ----
+    // ---- the Reporter timer uploads the cash-operation log ----
 
     [Fact]
     public void ReporterUploadsQueuedOpLogsOnItsTimerAndDropsThem()
@@ -317,6 +318,21 @@ public class StartupJobsTests : IClassFixture<StartupJobsLogin>
     }
 
     // ---- helpers ----
+
+    /// <summary>How many of logs the DAO's table marks synced, the ids passed as parameters.</summary>
+    static int SyncedCount(OpDetailLogDao dao, List<OpLogModel> logs)
+    {
+        lock (BaseDBHelper<OpLogModel>.locker)   // the DAO's own connection, as its queries take it
+        {
+            var conn = (SQLiteConnection)typeof(BaseDBHelper<OpLogModel>).GetMethod("GetConn", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(dao, null);
+            using var cmd = new SQLiteCommand(conn);
+            cmd.CommandText = "select count(*) from op_detail_log where sync_flag = @synced and flag_id in ("
+                + string.Join(",", logs.Select((_, i) => "@id" + i)) + ")";
+            cmd.Parameters.AddWithValue("@synced", 1);
+            for (var i = 0; i < logs.Count; i++) cmd.Parameters.AddWithValue("@id" + i, logs[i].flag_id);
+            return Convert.ToInt32(cmd.ExecuteScalar());
+        }
+    }
 
     sealed class PushWatcher : WebSocketWatcher
     {
