@@ -1,6 +1,4 @@
-using System.Data.SQLite;
 using System.Net.Http;
-using System.Reflection;
 using System.Text.Json.Nodes;
 using lorverel.@global;
 using lorverel.module.database.dbhelper;
@@ -297,7 +295,8 @@ public class StartupJobsTests : IClassFixture<StartupJobsLogin>
         Assert.True(result.IsSucceed, result.ErrMsg);
         Assert.Equal(3, result.Data.status);
         Assert.True(result.Data.offset >= count);
-        Assert.Equal(count, SyncedCount(dao, logs));
+        var ids = logs.Select(l => l.flag_id).ToHashSet();
+        Assert.Equal(count, dao.Query(1000, 0, "sync_flag = 1").Count(l => ids.Contains(l.flag_id)));
         // only an earlier day is reported as a fetch task with its progress
         Assert.Equal(days != 0, result.Data.taskId > 0);
     }
@@ -318,21 +317,6 @@ public class StartupJobsTests : IClassFixture<StartupJobsLogin>
     }
 
     // ---- helpers ----
-
-    /// <summary>How many of logs the DAO's table marks synced, the ids passed as parameters.</summary>
-    static int SyncedCount(OpDetailLogDao dao, List<OpLogModel> logs)
-    {
-        lock (BaseDBHelper<OpLogModel>.locker)   // the DAO's own connection, as its queries take it
-        {
-            var conn = (SQLiteConnection)typeof(BaseDBHelper<OpLogModel>).GetMethod("GetConn", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(dao, null);
-            using var cmd = new SQLiteCommand(conn);
-            cmd.CommandText = "select count(*) from op_detail_log where sync_flag = @synced and flag_id in ("
-                + string.Join(",", logs.Select((_, i) => "@id" + i)) + ")";
-            cmd.Parameters.AddWithValue("@synced", 1);
-            for (var i = 0; i < logs.Count; i++) cmd.Parameters.AddWithValue("@id" + i, logs[i].flag_id);
-            return Convert.ToInt32(cmd.ExecuteScalar());
-        }
-    }
 
     sealed class PushWatcher : WebSocketWatcher
     {
