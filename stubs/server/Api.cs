@@ -113,8 +113,9 @@ public sealed partial class Api {
             string field = S(c[0]), op = S(c[1]).ToLowerInvariant(), val = S(c[2]);
             if (val == "") continue;
             var parts = val.Split(',');
-            items = items.Where(o => {
-                var v = S(o[field]);
+            // a field written a|b matches when either field does
+            items = items.Where(o => field.Split('|').Any(f => {
+                var v = S(o[f]);
                 return op switch {
                     "like" => v.Contains(val.Trim('%')),
                     "in" => parts.Contains(v),
@@ -125,7 +126,7 @@ public sealed partial class Api {
                     "<" or "lt" => Cmp(v, val) < 0,
                     _ => v == val
                 };
-            }).ToList();
+            })).ToList();
         }
         return items;
     }
@@ -357,16 +358,25 @@ public sealed partial class Api {
         Tp5("Product/getBaiDuPicture", r => T(new JsonObject {
             ["data"] = new JsonArray(new JsonObject { ["middleURL"] = "https://img.example/search/" + Uri.EscapeDataString(r["searchVal"]) + ".jpg" }) }.ToJsonString()));
         Tp5("PssStock/stockList", r => T(Page(Search(st.Products.OfType<JsonObject>(), r), r)));
+        // the warning list: products at or under the warning level they carry (stock_bottom), status 低库存
         Tp5("StockWarn/getStockWarnList", r => T(Page(Search(st.Products.OfType<JsonObject>()
-            .Where(p => D(p["curr_stock"]) <= D(p["stock_bottom"])), r), r)));
+            .Where(p => S(p["stock_bottom"]) != "" && D(p["curr_stock"]) <= D(p["stock_bottom"])).Select(p => {
+                var o = (JsonObject)p.DeepClone();
+                o["status"] = "低库存";
+                return o;
+            }), r), r)));
         Tp5("StockWarn/setProductStockWarn", r => {
             var p = st.Product(r.Need("proid", "商品id")) ?? throw new ApiError("商品不存在");
-            p["stock_bottom"] = r["stock_bottom"] != "" ? r["stock_bottom"] : r["num"];
+            p["stock_bottom"] = r.Need("stock_bottom", "预警库存");
             return W();
         });
         Tp5("StockWarn/setProductExpireWarn", r => {
             var p = st.Product(r.Need("proid", "商品id")) ?? throw new ApiError("商品不存在");
-            p["overdue_warn_days"] = r["overdue_warn_days"] != "" ? r["overdue_warn_days"] : r["days"];
+            // EarlyWarningDialog sends the shelf life (qgp, days), the days to warn before (warn_date, read back as
+            // overdue_warn_days) and, when picked, the production date (yyyy-MM-dd)
+            p["qgp"] = r.Need("qgp", "保质期");
+            p["overdue_warn_days"] = r.Need("warn_date", "预警天数");
+            if (r["produce_date"] != "") p["produce_date"] = r["produce_date"];
             return W();
         });
         // stock orders: made first, then audited, and only the audit changes the stock
@@ -475,7 +485,7 @@ public sealed partial class Api {
                 if (st.Member(tel) != null) throw new ApiError("该手机号已注册会员");
                 var n = st.Members.Count + 1;
                 st.Members.Add(new JsonObject {
-                    ["id"] = (3000 + n).ToString(), ["vip_no"] = "V" + n.ToString("D4"), ["card_no"] = "V" + n.ToString("D4"), ["name"] = S(info["name"]), ["tel"] = tel,
+                    ["create_time"] = Now(), ["id"] = (3000 + n).ToString(), ["vip_no"] = "V" + n.ToString("D4"), ["card_no"] = "V" + n.ToString("D4"), ["name"] = S(info["name"]), ["tel"] = tel,
                     ["wallet"] = "0.00", ["cash_balance"] = "0.00", ["present_wallet"] = "0.00", ["bonus"] = 0, ["grade_id"] = "2",
                     ["grade_name"] = "普通会员", ["discount"] = "1", ["price_level"] = 0, ["login_times"] = 0, ["expire_time"] = "", ["debt"] = "0.00"
                 });

@@ -410,19 +410,41 @@ public sealed partial class Api {
         };
     }
 
+    /// <summary>A sale as a row of the sales list: type 销售单, or 收款 for an amount booked without goods (is_quick_pay);
+    /// name and pay_method are its pay methods.</summary>
     JsonObject OrderRow(JsonObject o) => new() {
         ["company_id"] = S(st.Shop["company_id"]), ["shop_id"] = S(st.Shop["id"]), ["shop_name"] = S(st.Shop["name"]),
-        ["no"] = S(o["no"]), ["type"] = "销售单", ["price"] = M(D(o["price"])), ["original_price"] = M(D(o["original_price"])),
+        ["no"] = S(o["no"]), ["type"] = S(o["is_quick_pay"]) == "1" ? "收款" : "销售单", ["price"] = M(D(o["price"])), ["original_price"] = M(D(o["original_price"])),
         ["staff_id"] = S(o["staff_id"]), ["staff_name"] = S(st.StaffBy(S(o["staff_id"]))?["name"]), ["serial_no"] = S(o["serial_no"]),
         ["finish_time"] = S(o["finish_time"]), ["create_time"] = S(o["create_time"]), ["status"] = S(o["status"]),
         ["vip_no"] = S(o["vip_no"]), ["vip_tel"] = S(st.Member(S(o["vip_no"]))?["tel"]), ["sale_staff_id"] = S(o["sale_staff_id"]),
         ["pay_method"] = string.Join(",", PayLines(o).Where(IsPayment).Select(p => S(p["name"])).Distinct()),
+        ["name"] = string.Join(",", PayLines(o).Where(IsPayment).Select(p => S(p["name"])).Distinct()),
         ["pay_no"] = string.Join(",", PayLines(o).Where(IsPayment).Select(p => S(p["pay_no"])).Where(x => x != "")),
         ["refund_price"] = M(D(o["refund_price"]))
     };
 
+    /// <summary>A refund or void as a row of the sales list: a 退货单 of its own number, related to the sale, its amount
+    /// negative, name and pay_method the ways the money went back.</summary>
+    JsonObject RefundRow(JsonObject rf) {
+        var sale = st.Order(S(rf["no"])) ?? new JsonObject();
+        var pays = string.Join(",", ((JsonArray)rf["pay"]).OfType<JsonObject>().Select(p => S(p["name"])).Distinct());
+        var staffId = S(rf["staff_id"]) != "" ? S(rf["staff_id"]) : S(sale["staff_id"]);
+        return new JsonObject {
+            ["company_id"] = S(st.Shop["company_id"]), ["shop_id"] = S(st.Shop["id"]), ["shop_name"] = S(st.Shop["name"]),
+            ["no"] = S(rf["refund_no"]), ["type"] = "退货单", ["relation_no"] = S(rf["no"]), ["price"] = M(-D(rf["price"])), ["original_price"] = M(-D(rf["price"])),
+            ["staff_id"] = staffId, ["staff_name"] = S(st.StaffBy(staffId)?["name"]), ["serial_no"] = S(sale["serial_no"]),
+            ["finish_time"] = S(rf["create_time"]), ["create_time"] = S(rf["create_time"]), ["status"] = S(rf["kind"]),
+            ["vip_no"] = S(sale["vip_no"]), ["vip_tel"] = S(st.Member(S(sale["vip_no"]))?["tel"]), ["sale_staff_id"] = S(sale["sale_staff_id"]),
+            ["pay_method"] = pays, ["name"] = pays,
+            ["pay_no"] = string.Join(",", ((JsonArray)rf["pay"]).OfType<JsonObject>().Select(p => S(p["pay_no"])).Where(x => x != "")),
+            ["refund_price"] = "0.00"
+        };
+    }
+
     /// <summary>Refunds lines (proid -> qty, null: all) and payments (pay lines with refund_price, null: all) of an order.</summary>
-    JsonObject Refund(JsonObject order, Dictionary<string, decimal> qty, List<(string payNo, string name, decimal amount)> pays, string kind) {
+    /// gatewayDone: the gateway's /order/refund already counted what it gave back on its payments.
+    JsonObject Refund(JsonObject order, Dictionary<string, decimal> qty, List<(string payNo, string name, decimal amount)> pays, string kind, bool gatewayDone = false) {
         // check everything first, then change the store
         var take = new List<(JsonObject line, decimal n)>();
         foreach (var l in Lines(order)) {
@@ -450,7 +472,7 @@ public sealed partial class Api {
         foreach (var (payNo, name, amount, line) in give) {
             // scan payments go back through the pay channel; wallet, debt, points and cards are undone here
             if (st.Pays.TryGetValue(payNo, out var pay)) {
-                if (S(pay["kind"]) is "scan" or "gateway") pay["refunded"] = M(D(pay["refunded"]) + amount);
+                if (S(pay["kind"]) is "scan" or "gateway") { if (!(gatewayDone && S(pay["kind"]) == "gateway")) pay["refunded"] = M(D(pay["refunded"]) + amount); }
                 else UndoPay(pay, amount);
             }
             if (line != null) line["refund_price"] = M(D(line["refund_price"]) + amount);
@@ -538,14 +560,20 @@ public sealed partial class Api {
             return W(new JsonObject { ["refund_no"] = S(Refund(o, null, null, "作废")["refund_no"]) });
         });
         JsonNode TqRefund(Req r, string kind) {
-            // the gateway refunded already; the sale is settled here (lines and other pays as sent)
-            foreach (var item in (r.Json("refund_list") is JsonArray a ? a : new JsonArray(r.Json("refund_list"))).OfType<JsonObject>()) {
+            // the gateway refunded already; the sale is settled here. A void (OrderDetailDialog: scrap_list of
+            // {no, refund_no, refund_order_no}) takes the whole order back as orderScrap does; a refund
+            // (OrderRefundDialog: refund_list of the REFUND request's fields) the lines and every pay line sent in pay,
+            // the gateway's and those paid back another way, as the plain refund does
+            var key = kind == "作废" ? "scrap_list" : "refund_list";
+            foreach (var item in (r.Json(key) is JsonArray a ? a : new JsonArray(r.Json(key))).OfType<JsonObject>()) {
                 var o = st.Order(S(item["no"] ?? item["order_no"])) ?? throw new ApiError("订单不存在");
+                if (S(o["status"]) == "已作废") throw new ApiError("订单已作废");
                 var qty = kind == "作废" ? null : (Parse(S(item["refund_proList"])) as JsonArray ?? new JsonArray()).OfType<JsonObject>()
                     .GroupBy(l => S(l["proid"])).ToDictionary(g => g.Key, g => g.Sum(l => D(l["amount"] ?? l["refundNum"] ?? l["num"])));
-                var pays = kind == "作废" ? null : (Parse(S(item["refund_payList"])) as JsonArray ?? new JsonArray()).OfType<JsonObject>()
-                    .Select(p => (S(p["pay_no"]), S(p["name"]), D(p["refund_price"]))).ToList();
-                Refund(o, qty, pays, kind);
+                var pays = kind == "作废" ? null : (Parse(S(item["pay"] ?? item["refund_payList"])) as JsonArray ?? new JsonArray()).OfType<JsonObject>()
+                    .Select(p => (S(p["pay_no"]), S(p["name"]), D(p["refund_price"] ?? p["price"]))).ToList();
+                o["refund_staff_id"] = S(CurStaff(r)?["id"]);
+                Refund(o, qty, pays, kind, gatewayDone: true);
             }
             return W();
         }

@@ -1,5 +1,6 @@
 // Stand-in for lorverel's cloud backend: reports and hand-over computed from the kept orders, refunds and
 // recharges, and the payment gateway (scan pay, query, refund, sign-in, QR login).
+using System.Globalization;
 using System.Text.Json.Nodes;
 using static StubServer.Store;
 
@@ -7,7 +8,12 @@ namespace StubServer;
 
 public sealed partial class Api {
     /// <summary>Items in the asked range: a "between" in _search, start_date/end_date, start_time/end_time or date; default today.</summary>
-    IEnumerable<JsonObject> InRange(Req r, IEnumerable<JsonObject> items, string timeKey = "finish_time") {
+    IEnumerable<JsonObject> InRange(Req r, IEnumerable<JsonObject> items, string timeKey = "finish_time") => Within(Range(r), items, timeKey);
+
+    static IEnumerable<JsonObject> Within((string from, string to) range, IEnumerable<JsonObject> items, string timeKey = "finish_time") =>
+        items.Where(o => string.CompareOrdinal(S(o[timeKey]), range.from) >= 0 && string.CompareOrdinal(S(o[timeKey]), range.to) <= 0);
+
+    static (string from, string to) Range(Req r) {
         var between = (r.Json("_search") as JsonArray)?.OfType<JsonArray>()
             .Where(c => c.Count >= 3 && S(c[1]) == "between").Select(c => S(c[2]).Split(',')).FirstOrDefault(p => p.Length == 2);
         var from = between?[0] ?? new[] { "start_date", "start_time", "begin_time", "date" }.Select(k => r[k]).FirstOrDefault(v => v != "");
@@ -15,8 +21,25 @@ public sealed partial class Api {
         from ??= DateTime.Now.ToString("yyyy-MM-dd");
         to ??= from;
         if (to.Length == 10) to += " 23:59:59";
-        return items.Where(o => string.CompareOrdinal(S(o[timeKey]), from) >= 0 && string.CompareOrdinal(S(o[timeKey]), to) <= 0);
+        return (from, to);
     }
+
+    /// <summary>The period before the asked one, for a rate: the day, week or month before (type day, yesterday, week,
+    /// month), else as many days just before.</summary>
+    static (string from, string to) Before((string from, string to) range, string type) {
+        DateTime from = DateTime.Parse(range.from, CultureInfo.InvariantCulture), to = DateTime.Parse(range.to, CultureInfo.InvariantCulture);
+        var days = (to.Date - from.Date).Days + 1;
+        DateTime Back(DateTime d) => type switch {
+            "day" or "yesterday" => d.AddDays(-1), "week" => d.AddDays(-7), "month" => d.AddMonths(-1), _ => d.AddDays(-days)
+        };
+        return (Back(from).ToString("yyyy-MM-dd HH:mm:ss"), Back(to).ToString("yyyy-MM-dd HH:mm:ss"));
+    }
+
+    /// <summary>The change against the period before, as a fraction (0.50 = half as much again); 0.00 when there was nothing before.</summary>
+    static string Rate(decimal now, decimal before) => before == 0 ? "0.00" : M((now - before) / before);
+
+    // shopping-card recharges (seed "card_recharges": card_no, price paid, create_time)
+    IEnumerable<JsonObject> CardRecharges => st.A("card_recharges").OfType<JsonObject>();
 
     /// <summary>Takings by payment name: sale, refund and net.</summary>
     Dictionary<string, (decimal sale, decimal refund, int saleNum, int refundNum)> ByPay(IEnumerable<JsonObject> orders) {
@@ -45,18 +68,20 @@ public sealed partial class Api {
         var orders = st.Orders.Where(o => S(o["staff_id"]) == sid && string.CompareOrdinal(S(o["finish_time"]), begin) > 0).ToList();
         var pays = ByPay(orders);
         var recharge = st.Recharges.Values.Where(x => S(x["status"]) != "PAYING" && string.CompareOrdinal(S(x["create_time"]), begin) > 0).Sum(x => D(x["real_price"]) - D(x["refunded"]));
+        var cardRecharge = CardRecharges.Where(x => string.CompareOrdinal(S(x["create_time"]), begin) > 0).Sum(x => D(x["price"]));
+        var id = (++st.HandoverSeq).ToString(); // never reused, also when an unfinished report is replaced
         decimal original = orders.Sum(o => D(o["original_price"])), real = orders.Sum(Real);
         var refundCount = orders.Count(o => D(o["refund_price"]) > 0);
         decimal Pay(string name) => pays.Where(p => p.Key.Contains(name)).Sum(p => p.Value.sale - p.Value.refund);
         var h = new JsonObject {
-            ["id"] = (st.Handovers.Count + 1).ToString(), ["report_no"] = st.NextNo("HO"), ["report_id"] = (st.Handovers.Count + 1).ToString(),
+            ["id"] = id, ["report_no"] = st.NextNo("HO"), ["report_id"] = id,
             ["company_id"] = S(st.Shop["company_id"]), ["shop_id"] = S(st.Shop["id"]), ["staff_id"] = sid, ["staff_name"] = S(staff["name"]),
             ["staff"] = S(staff["name"]), ["begin_time"] = begin, ["end_time"] = end, ["create_time"] = end, ["status"] = "未交班",
             ["num"] = orders.Count.ToString(), ["sale_num"] = orders.Count.ToString(), ["refund_num"] = refundCount.ToString(),
             ["original_price"] = M(original), ["sale_price"] = M(orders.Sum(o => D(o["price"]))), ["refund_price"] = M(orders.Sum(o => D(o["refund_price"]))),
             ["price"] = M(real), ["real_get"] = M(real + recharge), ["real_cash"] = M(Pay("现金")), ["cash_pay"] = M(Pay("现金")),
             ["wechat_pay"] = M(Pay("微信")), ["alipy_pay"] = M(Pay("支付宝")), ["balance_pay"] = M(Pay("余额")), ["bankcard_pay"] = M(Pay("银联")),
-            ["card_price"] = M(Pay("购物卡")), ["custom_pay"] = "0.00", ["vip_recharge"] = M(recharge), ["card_recharge"] = "0.00",
+            ["card_price"] = M(Pay("购物卡")), ["custom_pay"] = M(Pay("自定义")), ["vip_recharge"] = M(recharge), ["card_recharge"] = M(cardRecharge),
             ["sn"] = "", ["remark"] = "", ["detail"] = "",
             ["stat"] = new JsonObject { ["original_price"] = M(original), ["discount"] = M(original - orders.Sum(o => D(o["price"]))), ["order_count"] = orders.Count.ToString() },
             ["stat_list"] = Arr(pays.Select(p => new JsonObject {
@@ -98,14 +123,27 @@ public sealed partial class Api {
             return T(o);
         });
         Tp5("HeadQuarterReport/getOrderList", r => {
-            var rows = Search(st.Orders.Select(OrderRow), r).ToList();
+            // sales and refunds (the gateway's own refund records aside) by time, the newest first; PipeliningFragment filters the
+            // kind by type 点单 / 退货 / 收款 (rows 销售单 / 退货单 / 收款) and the pay method by name, which matches
+            // each of a row's pay methods
+            var conds = (r.Json("_search") as JsonArray ?? new JsonArray()).OfType<JsonArray>().ToList();
+            string Cond(string field) => S(conds.FirstOrDefault(c => c.Count >= 3 && S(c[0]) == field)?[2]);
+            var type = Cond("type") switch { "点单" => "销售单", "退货" => "退货单", var t => t };
+            var payName = Cond("name");
+            r.F["_search"] = new JsonArray(conds.Where(c => S(c[0]) is not ("type" or "name")).Select(c => c.DeepClone()).ToArray()).ToJsonString();
+            var all = st.Orders.Select(o => (time: S(o["finish_time"]), row: OrderRow(o)))
+                .Concat(st.Refunds.Where(x => S(x["kind"]) != "通道退款").Select(x => (time: S(x["create_time"]), row: RefundRow(x))))
+                .OrderBy(x => x.time, StringComparer.Ordinal).Select(x => x.row);
+            var rows = Search(all, r)
+                .Where(x => type == "" || S(x["type"]) == type)
+                .Where(x => payName == "" || S(x["name"]).Split(',').Contains(payName)).ToList();
             return T(new JsonObject {
                 ["list"] = Page(Enumerable.Reverse(rows), r),
                 ["staff_list"] = Arr(st.Staff.OfType<JsonObject>().Select(StaffOut)),
                 ["pay_method_list"] = new JsonObject(((JsonArray)st.Seed["shop_conf"]["pay_method_list"]).Select(p => KeyValuePair.Create(S(p), (JsonNode)S(p)))),
                 ["stat"] = new JsonArray(
                     new JsonObject { ["name"] = "订单数", ["value"] = rows.Count.ToString() },
-                    new JsonObject { ["name"] = "销售额", ["value"] = M(rows.Sum(x => D(x["price"]))) },
+                    new JsonObject { ["name"] = "销售额", ["value"] = M(rows.Where(x => S(x["type"]) != "退货单").Sum(x => D(x["price"]))) },
                     new JsonObject { ["name"] = "退款额", ["value"] = M(rows.Sum(x => D(x["refund_price"]))) })
             });
         });
@@ -114,17 +152,26 @@ public sealed partial class Api {
             decimal real = orders.Sum(Real), original = orders.Sum(o => D(o["original_price"]));
             var profit = orders.SelectMany(o => Lines(o)).Sum(l => (Unit(l) - D(st.Product(S(l["proid"]))?["cost_price"])) * (Qty(l) - D(l["refund_num"])));
             var rec = InRange(r, st.Recharges.Values.Where(x => S(x["status"]) == "SUCCESS"), "create_time").Sum(x => D(x["real_price"]));
+            // the rates compare with the period before (ShopSurveyFragment shows them as 较昨日 / 较上周 / 较上月)
+            var before = Before(Range(r), r["type"]);
+            var prev = Within(before, st.Orders).ToList();
+            decimal prevReal = prev.Sum(Real), prevOriginal = prev.Sum(o => D(o["original_price"]));
+            int members = InRange(r, st.Members.OfType<JsonObject>(), "create_time").Count(), prevMembers = Within(before, st.Members.OfType<JsonObject>(), "create_time").Count();
             return T(new JsonObject {
                 ["original_price"] = M(original), ["real_price"] = M(real), ["count"] = orders.Count.ToString(),
                 ["per_price"] = M(orders.Count == 0 ? 0 : real / orders.Count), ["product_profit"] = M(profit),
-                ["product_profit_rate"] = real == 0 ? "0" : M(profit * 100 / real), ["new_member_count"] = "0", ["new_member_count_rate"] = "0",
-                ["original_price_inc_rate"] = "0", ["real_price_rate"] = "0", ["count_inc_rate"] = "0", ["per_price_inc_rate"] = "0",
-                ["vip_recharge_amount"] = M(rec), ["shoppingcard_recharge_amount"] = "0.00"
+                ["product_profit_rate"] = real == 0 ? "0" : M(profit * 100 / real), ["new_member_count"] = members.ToString(), ["new_member_count_rate"] = Rate(members, prevMembers),
+                ["original_price_inc_rate"] = Rate(original, prevOriginal), ["real_price_rate"] = Rate(real, prevReal), ["count_inc_rate"] = Rate(orders.Count, prev.Count),
+                ["per_price_inc_rate"] = Rate(orders.Count == 0 ? 0 : real / orders.Count, prev.Count == 0 ? 0 : prevReal / prev.Count),
+                ["vip_recharge_amount"] = M(rec), ["shoppingcard_recharge_amount"] = M(InRange(r, CardRecharges, "create_time").Sum(x => D(x["price"])))
             });
         });
+        // members made by editVipInfo and cards, each by its create_time, in the asked range
         Tp5("Report/vipAndCardSummary", r => T(new JsonObject {
             ["total_member_count"] = st.Members.Count.ToString(), ["total_shoppingcard_count"] = st.Cards.Count.ToString(),
-            ["new_member_count"] = "0", ["new_card_count"] = "0", ["shoppingcard_recharge_amount"] = "0.00",
+            ["new_member_count"] = InRange(r, st.Members.OfType<JsonObject>(), "create_time").Count().ToString(),
+            ["new_card_count"] = InRange(r, st.Cards.OfType<JsonObject>(), "create_time").Count().ToString(),
+            ["shoppingcard_recharge_amount"] = M(InRange(r, CardRecharges, "create_time").Sum(x => D(x["price"]))),
             ["vip_recharge_amount"] = M(InRange(r, st.Recharges.Values.Where(x => S(x["status"]) == "SUCCESS"), "create_time").Sum(x => D(x["real_price"])))
         }));
         Tp5("HeadQuarterReport/getVipAndShopcard", r => {
@@ -134,7 +181,7 @@ public sealed partial class Api {
                 ["vip_recharge_amount"] = M(InRange(r, st.Recharges.Values.Where(x => S(x["status"]) == "SUCCESS"), "create_time").Sum(x => D(x["real_price"]))),
                 ["vip_consume_amount"] = M(pays.Where(p => p.Key.Contains("余额")).Sum(p => p.Value.sale - p.Value.refund)),
                 ["shopping_card_wallet"] = M(st.Cards.Sum(c => D(c["price"]) + D(c["handsel_price"]))),
-                ["shopping_card_recharge_amount"] = "0.00",
+                ["shopping_card_recharge_amount"] = M(InRange(r, CardRecharges, "create_time").Sum(x => D(x["price"]))),
                 ["shopping_card_consume_amount"] = M(pays.Where(p => p.Key.Contains("购物卡")).Sum(p => p.Value.sale - p.Value.refund))
             });
         });
@@ -145,12 +192,15 @@ public sealed partial class Api {
             return T(new JsonObject { ["original_price"] = M(orders.Sum(o => D(o["original_price"]))), ["count"] = orders.Count.ToString(), ["payInfo"] = info });
         });
         Tp5("Report/orderStatByHourNew", r => {
-            var orders = InRange(r, st.Orders).ToList();
-            return T(Arr(Enumerable.Range(0, 24).Select(h => new JsonObject {
-                ["new_date"] = h.ToString("D2") + ":00", ["name"] = "销售额",
-                ["value"] = M(orders.Where(o => S(o["finish_time"]).Length >= 13 && S(o["finish_time"]).Substring(11, 2) == h.ToString("D2"))
-                    .Sum(o => r["item"] == "original_price" ? D(o["original_price"]) : Real(o)))
-            })));
+            // the hours of one day with sales (new_date "yyyy-MM-dd HH:00:00"), or the days of a longer range ("yyyy-MM-dd")
+            var range = Range(r);
+            var oneDay = range.from.Split(' ')[0] == range.to.Split(' ')[0];
+            var orders = InRange(r, st.Orders).Where(o => S(o["finish_time"]).Length >= 13).ToList();
+            return T(Arr(orders.GroupBy(o => oneDay ? S(o["finish_time"])[..13] + ":00:00" : S(o["finish_time"])[..10])
+                .OrderBy(g => g.Key, StringComparer.Ordinal).Select(g => new JsonObject {
+                    ["new_date"] = g.Key, ["name"] = "销售额",
+                    ["value"] = M(g.Sum(o => r["item"] == "original_price" ? D(o["original_price"]) : Real(o)))
+                })));
         });
         Tp5("Report/storePaySummary", r => T(Arr(ByPay(InRange(r, st.Orders)).Select(p => new JsonObject {
             ["name"] = p.Key, ["real_get"] = M(p.Value.sale - p.Value.refund), ["sale_price"] = M(p.Value.sale), ["refund_price"] = M(p.Value.refund),

@@ -39,6 +39,7 @@ public sealed class Store {
     public readonly Dictionary<string, JsonObject> QrCodes = new();    // gateway login codes
     public readonly List<(int ver, string proid)> ProChanges = new();
     public int ProVersion = 1, PromotionVersion = 1;
+    public int HandoverSeq;                                    // the last hand-over report id given
     public event Action<string> Pushed;
     int _seq;
 
