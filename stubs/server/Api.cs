@@ -201,10 +201,17 @@ public sealed partial class Api {
         Tp5("CashApi/getServerTime", r =>
             T(new JsonObject { ["time"] = DateTimeOffset.UtcNow.ToUnixTimeSeconds(), ["date"] = Now() }));
         Tp5("CashApi/getStaffByTqData", r => {
-            // gateway QR login: the staff whose phone confirmed the code; the stand-in keeps only MD5
-            // passwords, so it cannot hand out the plain one the login needs and refuses
+            // gateway QR login (LoginWindow.GetShopInfo): what queryQrcodeStatus gave for a code that phone confirmed
+            // (/qr/{id}), answered once with the shop, the staff no and the password LoginTask logs in with (the
+            // seed's tq_pd, for the staff whose gateway login is open)
             var staff = st.StaffBy(r.Need("phone", "手机号")) ?? throw new ApiError("该账号未绑定员工");
-            throw new ApiError("员工" + S(staff["no"]) + "请使用账号密码登录");
+            var qr = st.QrCodes.Values.FirstOrDefault(q => S(q["status"]) == "00" && S(q["phone"]) == S(staff["tel"]))
+                     ?? throw new ApiError("请先扫码确认登录");
+            if (r["userId"] != S(staff["id"]) || r["mno"] != "M" + S(st.Shop["id"])) throw new ApiError("扫码登录信息不符");
+            if (S(staff["tq_pd"]) == "" || !string.Equals(Md5(S(staff["tq_pd"])), S(staff["password"]), StringComparison.OrdinalIgnoreCase))
+                throw new ApiError("员工" + S(staff["no"]) + "未开通扫码登录，请使用账号密码登录");
+            qr["status"] = "03"; // used up
+            return T(new JsonObject { ["shop_id"] = S(st.Shop["id"]), ["no"] = S(staff["no"]), ["pd"] = S(staff["tq_pd"]) });
         });
         Tp5("CashApi/createTqTerminal", r => throw new ApiError("未开通天阙通道"));
         Tp5("staff/getPromotersTel", r => T(S(st.Shop["tel"])));
