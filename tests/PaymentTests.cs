@@ -113,7 +113,9 @@ public static class Till
         try
         {
             LocalData.Put("IS_TQ_PAY", "true");
-            channel.SetChannelInfo(new DirectPayChannelInfo { mno = "M1001", serialNo = "SN-TEST", firmNo = "F1" }, "1001");
+            // LoginWindow.GetShopInfo after the gateway's QR login: signed in with the terminal number and key it gave
+            (channel.IsSignSuccess, channel.deviceId, channel._BusinessSignIn) = (true, "SN-TEST", "TERMINAL-KEY-TEST");
+            channel.SetChannelInfo(new DirectPayChannelInfo { mno = "M1001", serialNo = "SN-TEST", firmNo = "333" }, "1001");
             Assert.True(channel.GetIsSignSuccess());
             body();
         }

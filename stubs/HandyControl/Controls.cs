@@ -23,9 +23,7 @@ namespace HandyControl.Data
     public enum TextType
     {
         Common,
-        Number,
-        Int,
-        Digits
+        Number
     }
 }
 
@@ -147,13 +145,5 @@ namespace HandyControl.Controls
 
         public static readonly DependencyProperty MouseDownBackgroundProperty = DependencyProperty.RegisterAttached(
             "MouseDownBackground", typeof(Brush), typeof(BackgroundSwitchElement), new PropertyMetadata(null));
-
-        public static void SetMouseHoverBackground(DependencyObject element, Brush value) => element.SetValue(MouseHoverBackgroundProperty, value);
-
-        public static Brush GetMouseHoverBackground(DependencyObject element) => (Brush)element.GetValue(MouseHoverBackgroundProperty);
-
-        public static void SetMouseDownBackground(DependencyObject element, Brush value) => element.SetValue(MouseDownBackgroundProperty, value);
-
-        public static Brush GetMouseDownBackground(DependencyObject element) => (Brush)element.GetValue(MouseDownBackgroundProperty);
     }
 }

@@ -12,9 +12,9 @@ using System.Windows.Media;
 
 namespace LiveCharts
 {
-    public enum LegendLocation { None, Top, Bottom, Left, Right }
+    public enum LegendLocation { None, Bottom }
 
-    public enum TooltipSelectionMode { Auto, OnlySender, SharedXValues, SharedYValues, SharedXInSeries, SharedYInSeries }
+    public enum TooltipSelectionMode { SharedXInSeries }
 
     /// <summary>The values of one series; each value is drawn as a number.</summary>
     public interface IChartValues
@@ -28,14 +28,7 @@ namespace LiveCharts
         {
             foreach (var value in this)
             {
-                if (value is Defaults.ObservablePoint point)
-                {
-                    yield return point.Y;
-                }
-                else
-                {
-                    yield return Convert.ToDouble(value, CultureInfo.InvariantCulture);
-                }
+                yield return Convert.ToDouble(value, CultureInfo.InvariantCulture);
             }
         }
     }
@@ -45,10 +38,9 @@ namespace LiveCharts
 
 namespace LiveCharts.Defaults
 {
+    /// <summary>A point of a series; ShopSurveyFragment only keeps an (empty) list of them.</summary>
     public class ObservablePoint
     {
-        public double X { get; set; }
-        public double Y { get; set; }
     }
 }
 

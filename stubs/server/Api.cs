@@ -70,7 +70,7 @@ public sealed partial class Api {
     }
 
     static bool IsGateway(string path) =>
-        path.StartsWith("/order/") || path.StartsWith("/query/") || path.StartsWith("/terminalInfo/");
+        path.StartsWith("/order/") || path.StartsWith("/query/");
 
     static JsonNode Fail(string path, string msg, string code) =>
         path.StartsWith("/v2/") ? new JsonObject { ["code"] = code, ["msg"] = msg, ["data"] = null }
@@ -172,10 +172,6 @@ public sealed partial class Api {
             return W();
         });
         Wwj("directLogout", r => { st.Sessions.Remove(r.Token); return W(); });
-        Wwj("healthCheck", r => W());
-        Tp5("CashApi/healthCheck", r => T("ok"));
-        Lor("Client/Pos/healthCheck", r => L("ok"));
-        Lor("Client/Pos/spareDomainNameList", r => L(new JsonObject()));
         Wwj("setShop", r => {
             CheckShop(r.Need("shop_id", "店铺id"));
             return W(new JsonObject { ["shop"] = C(st.Shop), ["shop_conf"] = C(st.Seed["shop_conf"]) });
@@ -213,7 +209,6 @@ public sealed partial class Api {
             qr["status"] = "03"; // used up
             return T(new JsonObject { ["shop_id"] = S(st.Shop["id"]), ["no"] = S(staff["no"]), ["pd"] = S(staff["tq_pd"]) });
         });
-        Tp5("CashApi/createTqTerminal", r => throw new ApiError("未开通天阙通道"));
         Tp5("staff/getPromotersTel", r => T(S(st.Shop["tel"])));
         Tp5("Ad/getCashRegisterAdList", r => T(C(st.Seed["ads"])));
         Lor("Client/Pos/commitLog", r => { Log("crash", r); return L(null); });
@@ -234,7 +229,6 @@ public sealed partial class Api {
         // the local flash-buy service is a paid service the stand-in never opens
         Wwj("getServiceSurplus", r => W(new JsonObject { ["open"] = false, ["surplus"] = "0" }));
         Wwj("activateServiceByCode", r => throw new ApiError("激活码无效"));
-        Wwj("trialService", r => throw new ApiError("服务未开通"));
         Tp5("LorsaliaMall/getShopConfig", r => T(new JsonObject {
             ["id"] = S(st.Shop["id"]), ["shop_name"] = S(st.Shop["name"]), ["tel"] = S(st.Shop["shop_tel"]),
             ["delivery_range"] = new JsonArray() }));
@@ -427,8 +421,6 @@ public sealed partial class Api {
         StockOrder("HeadQuarter/addPurchaseOrder", "HeadQuarter/purchaseOrderAudit", "进货");
         StockOrder("PssStock/addStockEdit", "PssStock/auditStockEdit", "调整");
         StockOrder("HeadQuarter/addInventoryOrder", "HeadQuarter/inventoryOrderAudit", "盘点");
-        Tp5("PssStock/getStockByProIds", r => T(string.Join(",", r["proids"].Split(',')
-            .Select(id => st.Product(id)).Where(p => p != null).Select(p => S(p["proid"]) + ":" + S(p["curr_stock"])))));
     }
 
     IEnumerable<JsonObject> AllCates() => st.Categories.OfType<JsonObject>()
@@ -483,7 +475,6 @@ public sealed partial class Api {
             return T(Arr(st.Members.OfType<JsonObject>()
                 .Where(m => S(m["tel"]).EndsWith(s) || S(m["vip_no"]) == s || S(m["name"]).Contains(s)).Select(MemberOut)));
         });
-        Tp5("Vip/getVipList", r => T(new JsonObject { ["list"] = Page(Search(st.Members.OfType<JsonObject>(), r).Select(MemberOut), r) }));
         Tp5("Vip/editVipInfo", r => {
             var info = r.Json("vip_info") as JsonObject ?? throw new ApiError("会员信息不能为空");
             var tel = S(info["tel"]);

@@ -590,8 +590,6 @@ public sealed partial class Api {
             c["confirm_time"] = Now();
             return W();
         });
-        Wwj("historyAccountList", r => W(new JsonObject { ["list"] = Arr(st.Orders.Select(OrderRow)) }));
-        Wwj("successReply", r => W());
 
         // ---- promotions ----
         Tp5("Marketing/getCurrentActivity", r =>
@@ -677,6 +675,5 @@ public sealed partial class Api {
             var d = Delivery(r.Need("no", "订单号"));
             return W(new JsonObject { ["order"] = C(d), ["cancel_data"] = C(st.A("cancel_reasons")), ["print_data"] = DeliveryPrint(d) });
         });
-        Wwj("getMallUnPrintNos", r => W(new JsonObject { ["list"] = new JsonArray() }));
     }
 }

@@ -1,5 +1,5 @@
 // Stand-in for lorverel's cloud backend: reports and hand-over computed from the kept orders, refunds and
-// recharges, and the payment gateway (scan pay, query, refund, sign-in, QR login).
+// recharges, and the payment gateway (scan pay, query, refund, QR login).
 using System.Globalization;
 using System.Text.Json.Nodes;
 using static StubServer.Store;
@@ -255,17 +255,6 @@ public sealed partial class Api {
             st.Refunds.Add(new JsonObject { ["refund_no"] = r["orderNo"], ["gateway_no"] = r["orderNo"], ["no"] = S(pay["order_no"]), ["kind"] = "通道退款", ["price"] = M(amt), ["create_time"] = Now() });
             return G(new JsonObject { ["mno"] = r["mno"], ["orderNo"] = r["orderNo"], ["origOrderNo"] = S(pay["pay_no"]), ["amt"] = M(amt), ["tranSts"] = "REFUNDSUC" });
         };
-        routes["/terminalInfo/signIn"] = r => G(new JsonObject {
-            ["terminalKey"] = Md5(r["deviceId"] + S(st.Shop["id"])), ["deviceNo"] = r["deviceId"], ["serialNo"] = r["deviceId"], ["mno"] = r["mno"],
-            ["storeName"] = S(st.Shop["name"]), ["merchantName"] = S(st.Shop["name"]), ["storeId"] = S(st.Shop["id"]), ["antShopId"] = ""
-        });
-        routes["/query/detailQuery"] = r => G(new JsonObject { ["orderNo"] = r["orderNo"], ["tranSts"] = S(Pay(r["orderNo"])["status"]) });
-        routes["/query/sumQuery"] = r => G(new JsonObject {
-            ["count"] = st.Pays.Values.Count(p => S(p["kind"]) == "gateway" && S(p["status"]) == "SUCCESS").ToString(),
-            ["amt"] = M(st.Pays.Values.Where(p => S(p["kind"]) == "gateway" && S(p["status"]) == "SUCCESS").Sum(p => D(p["price"]) - D(p["refunded"])))
-        });
-        routes["/terminalInfo/upgradeTerminal"] = r => G(new JsonObject());
-        routes["/terminalInfo/reportFront"] = r => G(new JsonObject());
         routes["/api/ttSaas/getQrCodeUrl"] = r => {
             var id = Guid.NewGuid().ToString("N");
             st.QrCodes[id] = new JsonObject { ["status"] = "01", ["deviceSn"] = r["deviceSn"], ["create_time"] = Now() };

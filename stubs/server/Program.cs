@@ -1,5 +1,5 @@
 // Stand-in for lorverel's cloud backend (wwj /FastApi and /FastOrderApi, tp5 /api, lorsalia /v2), the payment
-// gateway (/order, /query, /terminalInfo, /api/ttSaas) and the websocket push (/ws), on one port, for tests and
+// gateway (/order, /query, /api/ttSaas) and the websocket push (/ws), on one port, for tests and
 // local runs. Start: dotnet run --project stubs/server -- --urls http://127.0.0.1:PORT
 // The program reaches it through the ini key api_host (see README). Answers come from Store (seeded from data/).
 using System.Net.WebSockets;
