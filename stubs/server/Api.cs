@@ -70,7 +70,7 @@ public sealed partial class Api {
     }
 
     static bool IsGateway(string path) =>
-        path.StartsWith("/order/") || path.StartsWith("/query/") || path.StartsWith("/terminalInfo/");
+        path.StartsWith("/order/") || path.StartsWith("/query/");
 
     static JsonNode Fail(string path, string msg, string code) =>
         path.StartsWith("/v2/") ? new JsonObject { ["code"] = code, ["msg"] = msg, ["data"] = null }
@@ -113,8 +113,9 @@ public sealed partial class Api {
             string field = S(c[0]), op = S(c[1]).ToLowerInvariant(), val = S(c[2]);
             if (val == "") continue;
             var parts = val.Split(',');
-            items = items.Where(o => {
-                var v = S(o[field]);
+            // a field written a|b matches when either field does
+            items = items.Where(o => field.Split('|').Any(f => {
+                var v = S(o[f]);
                 return op switch {
                     "like" => v.Contains(val.Trim('%')),
                     "in" => parts.Contains(v),
@@ -125,7 +126,7 @@ public sealed partial class Api {
                     "<" or "lt" => Cmp(v, val) < 0,
                     _ => v == val
                 };
-            }).ToList();
+            })).ToList();
         }
         return items;
     }
@@ -171,10 +172,6 @@ public sealed partial class Api {
             return W();
         });
         Wwj("directLogout", r => { st.Sessions.Remove(r.Token); return W(); });
-        Wwj("healthCheck", r => W());
-        Tp5("CashApi/healthCheck", r => T("ok"));
-        Lor("Client/Pos/healthCheck", r => L("ok"));
-        Lor("Client/Pos/spareDomainNameList", r => L(new JsonObject()));
         Wwj("setShop", r => {
             CheckShop(r.Need("shop_id", "店铺id"));
             return W(new JsonObject { ["shop"] = C(st.Shop), ["shop_conf"] = C(st.Seed["shop_conf"]) });
@@ -200,12 +197,18 @@ public sealed partial class Api {
         Tp5("CashApi/getServerTime", r =>
             T(new JsonObject { ["time"] = DateTimeOffset.UtcNow.ToUnixTimeSeconds(), ["date"] = Now() }));
         Tp5("CashApi/getStaffByTqData", r => {
-            // gateway QR login: the staff whose phone confirmed the code; the stand-in keeps only MD5
-            // passwords, so it cannot hand out the plain one the login needs and refuses
+            // gateway QR login (LoginWindow.GetShopInfo): what queryQrcodeStatus gave for a code that phone confirmed
+            // (/qr/{id}), answered once with the shop, the staff no and the password LoginTask logs in with (the
+            // seed's tq_pd, for the staff whose gateway login is open)
             var staff = st.StaffBy(r.Need("phone", "手机号")) ?? throw new ApiError("该账号未绑定员工");
-            throw new ApiError("员工" + S(staff["no"]) + "请使用账号密码登录");
+            var qr = st.QrCodes.Values.FirstOrDefault(q => S(q["status"]) == "00" && S(q["phone"]) == S(staff["tel"]))
+                     ?? throw new ApiError("请先扫码确认登录");
+            if (r["userId"] != S(staff["id"]) || r["mno"] != "M" + S(st.Shop["id"])) throw new ApiError("扫码登录信息不符");
+            if (S(staff["tq_pd"]) == "" || !string.Equals(Md5(S(staff["tq_pd"])), S(staff["password"]), StringComparison.OrdinalIgnoreCase))
+                throw new ApiError("员工" + S(staff["no"]) + "未开通扫码登录，请使用账号密码登录");
+            qr["status"] = "03"; // used up
+            return T(new JsonObject { ["shop_id"] = S(st.Shop["id"]), ["no"] = S(staff["no"]), ["pd"] = S(staff["tq_pd"]) });
         });
-        Tp5("CashApi/createTqTerminal", r => throw new ApiError("未开通天阙通道"));
         Tp5("staff/getPromotersTel", r => T(S(st.Shop["tel"])));
         Tp5("Ad/getCashRegisterAdList", r => T(C(st.Seed["ads"])));
         Lor("Client/Pos/commitLog", r => { Log("crash", r); return L(null); });
@@ -226,7 +229,6 @@ public sealed partial class Api {
         // the local flash-buy service is a paid service the stand-in never opens
         Wwj("getServiceSurplus", r => W(new JsonObject { ["open"] = false, ["surplus"] = "0" }));
         Wwj("activateServiceByCode", r => throw new ApiError("激活码无效"));
-        Wwj("trialService", r => throw new ApiError("服务未开通"));
         Tp5("LorsaliaMall/getShopConfig", r => T(new JsonObject {
             ["id"] = S(st.Shop["id"]), ["shop_name"] = S(st.Shop["name"]), ["tel"] = S(st.Shop["shop_tel"]),
             ["delivery_range"] = new JsonArray() }));
@@ -357,16 +359,25 @@ public sealed partial class Api {
         Tp5("Product/getBaiDuPicture", r => T(new JsonObject {
             ["data"] = new JsonArray(new JsonObject { ["middleURL"] = "https://img.example/search/" + Uri.EscapeDataString(r["searchVal"]) + ".jpg" }) }.ToJsonString()));
         Tp5("PssStock/stockList", r => T(Page(Search(st.Products.OfType<JsonObject>(), r), r)));
+        // the warning list: products at or under the warning level they carry (stock_bottom), status 低库存
         Tp5("StockWarn/getStockWarnList", r => T(Page(Search(st.Products.OfType<JsonObject>()
-            .Where(p => D(p["curr_stock"]) <= D(p["stock_bottom"])), r), r)));
+            .Where(p => S(p["stock_bottom"]) != "" && D(p["curr_stock"]) <= D(p["stock_bottom"])).Select(p => {
+                var o = (JsonObject)p.DeepClone();
+                o["status"] = "低库存";
+                return o;
+            }), r), r)));
         Tp5("StockWarn/setProductStockWarn", r => {
             var p = st.Product(r.Need("proid", "商品id")) ?? throw new ApiError("商品不存在");
-            p["stock_bottom"] = r["stock_bottom"] != "" ? r["stock_bottom"] : r["num"];
+            p["stock_bottom"] = r.Need("stock_bottom", "预警库存");
             return W();
         });
         Tp5("StockWarn/setProductExpireWarn", r => {
             var p = st.Product(r.Need("proid", "商品id")) ?? throw new ApiError("商品不存在");
-            p["overdue_warn_days"] = r["overdue_warn_days"] != "" ? r["overdue_warn_days"] : r["days"];
+            // EarlyWarningDialog sends the shelf life (qgp, days), the days to warn before (warn_date, read back as
+            // overdue_warn_days) and, when picked, the production date (yyyy-MM-dd)
+            p["qgp"] = r.Need("qgp", "保质期");
+            p["overdue_warn_days"] = r.Need("warn_date", "预警天数");
+            if (r["produce_date"] != "") p["produce_date"] = r["produce_date"];
             return W();
         });
         // stock orders: made first, then audited, and only the audit changes the stock
@@ -410,8 +421,6 @@ public sealed partial class Api {
         StockOrder("HeadQuarter/addPurchaseOrder", "HeadQuarter/purchaseOrderAudit", "进货");
         StockOrder("PssStock/addStockEdit", "PssStock/auditStockEdit", "调整");
         StockOrder("HeadQuarter/addInventoryOrder", "HeadQuarter/inventoryOrderAudit", "盘点");
-        Tp5("PssStock/getStockByProIds", r => T(string.Join(",", r["proids"].Split(',')
-            .Select(id => st.Product(id)).Where(p => p != null).Select(p => S(p["proid"]) + ":" + S(p["curr_stock"])))));
     }
 
     IEnumerable<JsonObject> AllCates() => st.Categories.OfType<JsonObject>()
@@ -466,7 +475,6 @@ public sealed partial class Api {
             return T(Arr(st.Members.OfType<JsonObject>()
                 .Where(m => S(m["tel"]).EndsWith(s) || S(m["vip_no"]) == s || S(m["name"]).Contains(s)).Select(MemberOut)));
         });
-        Tp5("Vip/getVipList", r => T(new JsonObject { ["list"] = Page(Search(st.Members.OfType<JsonObject>(), r).Select(MemberOut), r) }));
         Tp5("Vip/editVipInfo", r => {
             var info = r.Json("vip_info") as JsonObject ?? throw new ApiError("会员信息不能为空");
             var tel = S(info["tel"]);
@@ -475,7 +483,7 @@ public sealed partial class Api {
                 if (st.Member(tel) != null) throw new ApiError("该手机号已注册会员");
                 var n = st.Members.Count + 1;
                 st.Members.Add(new JsonObject {
-                    ["id"] = (3000 + n).ToString(), ["vip_no"] = "V" + n.ToString("D4"), ["card_no"] = "V" + n.ToString("D4"), ["name"] = S(info["name"]), ["tel"] = tel,
+                    ["create_time"] = Now(), ["id"] = (3000 + n).ToString(), ["vip_no"] = "V" + n.ToString("D4"), ["card_no"] = "V" + n.ToString("D4"), ["name"] = S(info["name"]), ["tel"] = tel,
                     ["wallet"] = "0.00", ["cash_balance"] = "0.00", ["present_wallet"] = "0.00", ["bonus"] = 0, ["grade_id"] = "2",
                     ["grade_name"] = "普通会员", ["discount"] = "1", ["price_level"] = 0, ["login_times"] = 0, ["expire_time"] = "", ["debt"] = "0.00"
                 });
