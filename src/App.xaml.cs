@@ -64,12 +64,12 @@ namespace lorverel
             // 系统异常捕获
             DispatcherUnhandledException += (sender, args) =>
             {
-                var e = args.Exception;
-                LogHelper.Error(e, "程序崩溃异常");
+                var ex = args.Exception;
+                LogHelper.Error(ex, "程序崩溃异常");
                 // Marking the exception handled keeps the UI running after a dispatcher-thread
                 // crash; it is still reported below.
                 args.Handled = true;
-                HandlerException(e);
+                HandlerException(ex);
             };
 
             // 其他异常捕获
