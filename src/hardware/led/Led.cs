@@ -250,7 +250,16 @@ namespace lorverel.hardware.led
         /// </summary>
         public void Test(string port, string baudRate)
         {
-            Show("111111",ShowType.Total, port, baudRate);
+            if (port.IsEmpty())
+                port = GlobalSetting.Get().DeviceSetting.LedPort;
+            if (baudRate.IsEmpty())
+                baudRate = GlobalSetting.Get().DeviceSetting.LedBaudRate;
+            if (port.IsEmpty() || baudRate.IsEmpty())
+                return;
+            TaskManager.Get().Add2Stack(new SimpleTask(() =>
+            {
+                new Led(port, DecimalUtils.ParseInt(baudRate), StopBits.One.ToString(), 8).Display("111111", ShowType.Total);
+            }), "led", 50);
         }
     }
 }
