@@ -94,7 +94,7 @@ namespace lorverel.hardware.printer
             string printProductZzType = GlobalSetting.Get().DeviceSetting.PrintProductZZType;
             // Template width is scaled by 4 and height by 100/26 to get the paper size in
             // hundredths of an inch; for example width 40 and height 30 give 160 by 115. The same
-            // height factor is used by CreateAndPrintTagV2, which uses 8 for the width.
+            // factors are used by CreateAndPrintTagV2.
             int width = DecimalUtils.ParseInt(queryPrintTagById.config.width.ToString(CultureInfo.InvariantCulture)) * 4;
             int height = (DecimalUtils.ParseInt(queryPrintTagById.config.height.ToString(CultureInfo.InvariantCulture)) * 100) / 26;
             PaperSize paperSize = new PaperSize($"{width}mm * {height}mm", width, height);
@@ -121,6 +121,13 @@ namespace lorverel.hardware.printer
                     pd.PrintPage += (sender, args) =>
                     {
                         System.Drawing.Graphics g = args.Graphics;
+                        // The rotation is applied before any element is drawn in this handler, so
+                        // it turns this page's content.
+                        if (StringExtensions.NotEmpty(printDirection) && !printDirection.Equals("正向"))
+                        {
+                            g.TranslateTransform(args.PageBounds.Width, args.PageBounds.Height);
+                            g.RotateTransform(180);
+                        }
                         // Every template element is drawn at its own left and top; keys that match
                         // no case, and empty keys, draw nothing.
                         foreach (LabelsResult label in queryPrintTagById.android_config_value)
@@ -156,8 +163,7 @@ namespace lorverel.hardware.printer
 
                                 // The barcode element draws itself and skips the shared text
                                 // drawing below through continue. EAN-13 needs 12 or 13 digits, so
-                                // other bar_code values make Write throw and abort the whole
-                                // print.
+                                // other bar_code values leave the barcode element blank.
                                 case "{$bar_code}":
                                     proStr = product?.bar_code;
 
@@ -165,6 +171,8 @@ namespace lorverel.hardware.printer
                                     // When the barcode text is shown, the bars take the top three
                                     // quarters of the element's height and the digits sit in the
                                     // last quarter. The x offset is halved for both bars and text.
+                                    try
+                                    {
                                     if ("显示".Equals(printProductBarCode))
                                     {
                                         var w2 = new util.BarcodeBitmapWriter
@@ -201,6 +209,11 @@ namespace lorverel.hardware.printer
                                         g.DrawImage(bitmap,
                                             new Point((int)Math.Floor(label.left * 0.5),
                                                 (int)Math.Floor(label.top)));
+                                    }
+                                    }
+                                    catch (Exception)
+                                    {
+                                        // Content that EAN-13 cannot encode leaves this element blank.
                                     }
 
                                     continue;
@@ -279,14 +292,6 @@ namespace lorverel.hardware.printer
                                 new PointF((float)label.left, (float)label.top));
                         }
 
-                        // The rotation is applied after all elements are already drawn in this
-                        // handler, so it does not turn this page's content.
-                        if (StringExtensions.NotEmpty(printDirection) && !printDirection.Equals("正向"))
-                        {
-                            g.RotateTransform(180);
-                            
-                        }
-
                     };
 
                     pd.Print();
@@ -349,9 +354,9 @@ namespace lorverel.hardware.printer
 
             float width = queryPrintTagById.config.width;
             float height = queryPrintTagById.config.height;
-            // Width is multiplied by 8 here, not by 4 as in CreateAndPrintTag; height uses the
-            // same 100/26 factor. For example, 40 by 30 gives 320 by 115.
-            PaperSize paperSize = new PaperSize($"{width}mm * {height}mm", (int)(width * 8), (int)((height * 100) / 26F));
+            // Width is multiplied by 4 here, as in CreateAndPrintTag; height uses the
+            // same 100/26 factor. For example, 40 by 30 gives 160 by 115.
+            PaperSize paperSize = new PaperSize($"{width}mm * {height}mm", (int)(width * 4), (int)((height * 100) / 26F));
             PrintDocument pd = new PrintDocument
             {
                 PrinterSettings = { PrinterName = printPriceTagName },
