@@ -685,8 +685,8 @@ namespace lorverel.hardware.printer{
 
 			{
 				//修正后台会员列表数据异常：缺少vip_no使用card_no兼容
-				if(!string.IsNullOrEmpty(member.vip_no)){
-					member.card_no = member.vip_no;
+				if(string.IsNullOrEmpty(member.vip_no)){
+					member.vip_no = member.card_no;
 				}
 				
 				string name = member.name;
