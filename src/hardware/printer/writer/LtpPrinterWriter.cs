@@ -42,6 +42,8 @@ namespace lorverel.hardware.printer.writer
                         {
                             break;
                         }
+                        if (maxLoad == 0)
+                            control.Close();
                         control = new LPTControls(port);
                         control.Open();
                         status = control.Write(bytes);
