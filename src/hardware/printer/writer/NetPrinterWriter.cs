@@ -43,8 +43,9 @@ namespace lorverel.hardware.printer.writer
             catch (Exception e)
             {
                 LogHelper.Error("网络打印机打印失败" + e.Message);
+                return false;
             }
-            // Returns true even when the connection or send fails. Failures show only in the log.
+            // Returns false when the connection or send fails; the failure is also logged.
             return true;
         }
 
