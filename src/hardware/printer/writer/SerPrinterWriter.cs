@@ -31,8 +31,8 @@ namespace lorverel.hardware.printer.writer
         }
 
         /// <summary>
-        /// Opens the port at 8N1, writes all bytes and always closes. Errors are logged and true is
-        /// still returned.
+        /// Opens the port at 8N1, writes all bytes and always closes. Errors are logged and false is
+        /// returned.
         /// </summary>
         public bool Write(byte[] bytes)
         {
@@ -52,6 +52,7 @@ namespace lorverel.hardware.printer.writer
             catch (Exception e)
             {
                 LogHelper.Error("串口打印机打印失败" + e.Message);
+                return false;
             }
             finally
             {
