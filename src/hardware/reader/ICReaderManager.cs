@@ -67,7 +67,7 @@ namespace lorverel.hardware.reader
                     return;
                 }
                 mReader.Beep();
-                foreach (var watcher in mListWatcher)
+                foreach (var watcher in mListWatcher.ToArray())
                 {
                     if (isSucc)
                         watcher.OnReadSuc(cardId);
@@ -77,7 +77,7 @@ namespace lorverel.hardware.reader
                 //延迟3秒后再开始下一个读卡工作
                 TaskManager.PostDelay(() =>
                 {
-                    if (mListWatcher.Count > 0)
+                    if (mListWatcher.Count > 0 && !mLoopTask.Active)
                     {
                         mLoopTask.StartLoopRead();
                     }
@@ -172,6 +172,7 @@ namespace lorverel.hardware.reader
                         var cardId = reader.ReadCardId();
                         if (!string.IsNullOrEmpty(cardId))
                         {
+                            Active = false;
                             return cardId;
                         }
                     }
