@@ -21,6 +21,7 @@ namespace lorverel.hardware.scale.aiscale.sfai
     public class Sfai: AI
     {
         private NetworkStream mStream;
+        private readonly object mStreamLock = new object();
         private TcpClient Client = new TcpClient();
 
         private bool ai_match_when_keep = false;
@@ -113,8 +114,11 @@ namespace lorverel.hardware.scale.aiscale.sfai
                     ["topK"] =5//默认返回前5个
                 };
                 string requestData = JsonConvert.SerializeObject(requestObj);
-                SendRequest(requestData);
-                returnProMessage = AcceptProRequest();
+                lock (mStreamLock)
+                {
+                    SendRequest(requestData);
+                    returnProMessage = AcceptProRequest();
+                }
                 
             }
             catch (Exception e)
@@ -163,8 +167,12 @@ namespace lorverel.hardware.scale.aiscale.sfai
                 {
 
                     var requestData = JsonConvert.SerializeObject(obj);
-                    SendRequest(requestData);
-                    var resultString = AcceptRequestFormat();
+                    string resultString;
+                    lock (mStreamLock)
+                    {
+                        SendRequest(requestData);
+                        resultString = AcceptRequestFormat();
+                    }
                     T data = JsonUtils.FromJson<T>(resultString, false);
                     callback.Invoke(new TaskResult<T>() { Data = data });
                 }
