@@ -113,9 +113,9 @@ namespace lorverel.hardware.scale.dh
                 if (carriageStr.IsEmpty()) return;
 
                 string[] res = indata.Split(separators, StringSplitOptions.None);
-                // Keeps the text after the last "KG" when there are several; with a single
-                // trailing "KG" this is the text that follows it.
-                string result = res.Length > 1 ? res[res.Length - 1] : res[0];
+                // Keeps the text before the last "KG" when there are several; with a single
+                // trailing "KG" this is the number that precedes it.
+                string result = res.Length > 1 ? res[res.Length - 2] : res[0];
                 receivedDataBuffer.Clear();
                 sp.DiscardOutBuffer();
                 sp.DiscardInBuffer();
@@ -145,6 +145,7 @@ namespace lorverel.hardware.scale.dh
                     {
                         FirstResult = weight;
                         // floating
+                        mIsKeep = false;
                         mListener?.OnFloating();
                     }
                     else
