@@ -97,7 +97,7 @@ namespace lorverel.hardware.scale.dh
 
                 // When more than 22 bytes arrive, the frame is taken as the 22 bytes after the
                 // first 0A 0D pair. If there is no such pair, start stays 0, and if fewer than 22
-                // bytes follow, the raw buffer is kept.
+                // bytes follow, the data is dropped.
                 if (readCount != 22)
                 {
                     try
@@ -124,6 +124,7 @@ namespace lorverel.hardware.scale.dh
                     }
                     catch (Exception exp)
                     {
+                        return;
                     }
                 }
                 #endregion
