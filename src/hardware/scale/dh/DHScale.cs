@@ -119,12 +119,13 @@ namespace lorverel.hardware.scale.dh
 							break;
 						}
 
-						// If fewer than 22 bytes follow the start, the exception is swallowed and
-						// the whole unsliced buffer is parsed instead.
+						// If fewer than 22 bytes follow the start, the exception is caught and
+						// the reading is dropped.
 						receivedData = receivedData.SubArray(starIndex, 22);
 					}
 					catch (Exception)
 					{
+						return;
 					}
 				}
 				receivedString = Encoding.UTF8.GetString(receivedData);
