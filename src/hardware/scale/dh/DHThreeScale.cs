@@ -92,6 +92,7 @@ namespace lorverel.hardware.scale.dh
 					return;
 
 				string data = receivedDataBuffer.ToString();
+				data = data.Substring(0, data.IndexOf('\n'));
 				receivedDataBuffer.Clear();
 				// Whatever is still pending is dropped after a full line, so the next reading
 				// comes from a fresh heartbeat reply.
@@ -123,12 +124,13 @@ namespace lorverel.hardware.scale.dh
 					if ((Math.Abs(FirstResult - weight) > 0.0001))
 					{
 						FirstResult = weight;
+						mIsKeep = false;
 						mListener?.OnFloating();
 					}
 					else
 					{
 						mListener?.OnKeep(weight);
-						// Never cleared, so isWeighKeep stays true after the first steady reading.
+						// Cleared again when the weight changes.
 						mIsKeep = true;
 					}
 				}));
@@ -202,6 +204,7 @@ namespace lorverel.hardware.scale.dh
 
 		public void resetWeighKeep()
 		{
+			mIsKeep = false;
 		}
 
 		public bool isRunning()
