@@ -96,10 +96,10 @@ namespace lorverel.hardware.scale.dh
 				// Pending bytes are dropped after a full line so the next reading starts clean.
 				serial.DiscardInBuffer();
 
-				string[] lines = data.Split(new[] { "\n", "\r\n" }, StringSplitOptions.None);
-				// When data ends with a newline, the last segment is empty and the reading is
-				// discarded by the empty check below.
-				data = lines.Last();
+				string[] lines = data.Substring(0, data.LastIndexOf('\n') + 1).Split(new[] { "\n", "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
+				// The last complete, non-empty line is taken as the reading; a trailing partial
+				// fragment is ignored.
+				data = lines.LastOrDefault() ?? "";
 				data = data.Replace("\t", "");
 				data = data.Replace("\n", "");
 				data = data.Replace("\r", "");
@@ -122,12 +122,13 @@ namespace lorverel.hardware.scale.dh
 					if ((Math.Abs(FirstResult - weight) > 0.0001))
 					{
 						FirstResult = weight;
+						mIsKeep = false;
 						mListener?.OnFloating();
 					}
 					else
 					{
 						mListener?.OnKeep(weight);
-						// Never cleared, so isWeighKeep stays true after the first steady reading.
+						// Cleared again when the weight floats.
 						mIsKeep = true;
 					}
 				}));
