@@ -95,7 +95,7 @@ namespace lorverel.hardware.scale.hh
                                 wt = wt.Trim();
                                 if (wt.Contains("P")) wt = wt.Split('P')[0];
                                 float weight = DecimalUtils.Parse(wt);
-                                if (isNegative) weight = -weight;
+                                if (isNegative) weight = -Math.Abs(weight);
 
                                 // 回调 
                                 mWeight = weight * 1000;
@@ -188,13 +188,13 @@ namespace lorverel.hardware.scale.hh
         }
 
         /// <summary>
-        /// Stops the loop, sends clear_tare, then starts a fresh loop. The old loop sees mIsOpen
-        /// false only if it checks during the brief gap; otherwise it keeps running beside the new
-        /// one.
+        /// Stops the loop, sends clear_tare, then starts a fresh loop. The old loop is added to the
+        /// cancel list so it exits instead of running beside the new one.
         /// </summary>
         public void tare()
         {
             mIsOpen = false;
+            if (loopTask != null) mListCancelList.Add(loopTask.ID);
             loopTask = null;
             HhDll.clear_tare(new StringBuilder());
                 
@@ -212,6 +212,7 @@ namespace lorverel.hardware.scale.hh
             // Clearing mIsOpen around send_zero is meant to stop polling while the command runs; a
             // new loop is always enqueued afterwards, whatever the result.
             mIsOpen = false;
+            if (loopTask != null) mListCancelList.Add(loopTask.ID);
             loopTask = null;
             
             // 置零
