@@ -97,7 +97,7 @@ namespace lorverel.hardware.scale.hs
                                 float weight = DecimalUtils.Parse(wt);
                                 // Readings are in kilograms and are passed to the listener in
                                 // grams; for example 1.250 becomes 1250.
-                                if (isNegative) weight = -weight;
+                                if (isNegative) weight = -System.Math.Abs(weight);
 
                                 // 回调  
                                 float weight2 = weight * 1000;
