@@ -106,6 +106,10 @@ namespace lorverel.hardware.scale.qh {
         /// </summary>
         private void sp_OnReceiveData(byte[] data) {
 
+            if (mPause) {
+                return;
+            }
+
             if (canInvoke) {
                 return;
             }
@@ -165,7 +169,7 @@ namespace lorverel.hardware.scale.qh {
                 mListener?.OnGet(weight.NetWeight.Trim(3) * 1000);
 
 
-                // "S" sets the keep state and "N" fires OnFloating but leaves it unchanged. Any
+                // "S" sets the keep state and "N" fires OnFloating and clears it. Any
                 // other flag, including a missing one, clears it with no callback.
                 switch (weight.Stab_flag) {
                     case "S": {
@@ -175,6 +179,7 @@ namespace lorverel.hardware.scale.qh {
                         }
                     case "N": {
                             mListener?.OnFloating();
+                            mIsKeep = false;
                             break;
                         }
                     default: {
@@ -317,7 +322,7 @@ namespace lorverel.hardware.scale.qh {
         }
 
         /// <summary>
-        /// Stays true after an "S" frame until a frame whose flag is neither "S" nor "N".
+        /// Stays true after an "S" frame until a frame whose flag is not "S".
         /// </summary>
         public bool isWeighKeep() {
             return mIsKeep;
