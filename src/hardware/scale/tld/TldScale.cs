@@ -58,6 +58,10 @@ namespace lorverel.hardware.scale.tld
                         return;
                     }
                     Thread.Sleep(100);
+                    if (mPause)
+                    {
+                        continue;
+                    }
                     int readRes = 0;
                     var buf = new byte[32];
                     string mode = "";
@@ -105,7 +109,7 @@ namespace lorverel.hardware.scale.tld
                                 var weighFloat = DecimalUtils.Parse(weight);
                                 if (sign)
                                 {
-                                    weighFloat = -weighFloat;
+                                    weighFloat = -Math.Abs(weighFloat);
                                 }
                                 float g_weight = weighFloat * 1000;
                                 mListener?.OnGet(g_weight);
