@@ -79,6 +79,7 @@ namespace lorverel.hardware.scale.zkyt
                     if (Math.Abs(FirstResult - weight) > 0.001)
                     {
                         FirstResult = weight;
+                        mIsKeep = false;
                         mListener?.OnFloating();
                     }
                     else
