@@ -78,6 +78,7 @@ namespace lorverel.hardware.scale.zq
                     // The value is multiplied by 1000 before reporting; for example "0.250"
                     // becomes 250.
                     float weight = gWeigth.Trim(5) * 1000;
+                    if (mPause) return;
                     mListener?.OnGet(weight);
                     if (isKeep)
                     {
