@@ -74,8 +74,9 @@ namespace lorverel.module.database.dbhelper
         {
             lock ("lock" + TableName())
             {
-                string sql = "delete from " + TableName() + " where bar_code = (" + bar_code + ")";
+                string sql = "delete from " + TableName() + " where bar_code = @bar_code";
                 SQLiteCommand command = new SQLiteCommand(sql, GetConn());
+                command.Parameters.AddWithValue("@bar_code", bar_code ?? "");
                 command.ExecuteNonQuery();
             }
         }
