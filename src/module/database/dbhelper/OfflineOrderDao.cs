@@ -45,12 +45,12 @@ namespace lorverel.module.database.dbhelper {
                     while (reader.Read()) {
                         // Column indexes follow the CREATE order: 0 id, 1 no, 2 content, 3
                         // order_type, 4 isManuallyAffirm. A column added by ALTER holds NULL on
-                        // old rows, and GetInt32 cannot read NULL.
+                        // old rows, which reads as false.
                         var model = new OffLineOrder() {
                             id = reader.GetInt32(0),
                             no = reader.GetString(1),
                             content = reader.GetString(2),
-                            isManuallyAffirm = reader.GetInt32(4) == 1
+                            isManuallyAffirm = !reader.IsDBNull(4) && reader.GetInt32(4) == 1
                         };
                         // Content is decoded in place, so callers always receive plain text rather
                         // than the stored Base64.
