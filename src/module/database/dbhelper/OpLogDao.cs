@@ -81,7 +81,7 @@ namespace lorverel.module.database.dbhelper {
         /// 删除词条日志
         /// </summary>
         public void Delete(List<OpLogModel> list) {
-            lock ("lock" + TableName()) {
+            lock (locker) {
                 var cmd = new SQLiteCommand(this.GetConn());
                 var names = new List<string>();
                 // Each non-empty flag_id gets its own parameter, for example @flag_id0 and
