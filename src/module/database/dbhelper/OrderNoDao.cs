@@ -27,8 +27,9 @@ namespace lorverel.module.database.dbhelper {
             // Produces a single multi-row VALUES list with single quotes doubled, for example
             // ('A1'),('B''2'). A null entry becomes an empty string.
             var param = content.Aggregate("", (current, c) => current + "( '" + c?.Replace("'", "''") + "' )," );
-            // Drops the trailing comma. An empty input leaves an empty string, so Remove(-1)
-            // throws.
+            // Drops the trailing comma. An empty input leaves an empty string, so nothing is
+            // inserted.
+            if (param.Length == 0) return;
             param = param.Remove(param.Length - 1);
             // One statement inserts all rows, so any duplicate number rejects the whole batch.
             cmd.CommandText = "INSERT INTO " + this.TableName() + " (orderno) VALUES " + param;
