@@ -63,13 +63,17 @@ namespace lorverel.module.database.dbhelper
             }
             SQLiteConnection connection = GetConn();
             string sql = "select value from " + TableName()+ " where vkey = @vkey  limit 1";
-            SQLiteCommand command = new System.Data.SQLite.SQLiteCommand(sql, connection);
-            command.Parameters.AddWithValue("@vkey", key);
-            SQLiteDataReader reader = command.ExecuteReader();
-            while (reader.Read())
+            using (SQLiteCommand command = new System.Data.SQLite.SQLiteCommand(sql, connection))
             {
-                def = reader.GetString(0);
-                break;
+                command.Parameters.AddWithValue("@vkey", key);
+                using (SQLiteDataReader reader = command.ExecuteReader())
+                {
+                    while (reader.Read())
+                    {
+                        def = reader.GetString(0);
+                        break;
+                    }
+                }
             }
             return def;
         }
@@ -96,9 +100,9 @@ namespace lorverel.module.database.dbhelper
                     {
                         string key = reader.GetString(0);
                         string value = reader.GetString(1);
-                        // Reads column 2 as Int64, which relies on every row having a number
-                        // there; rows written by Insert hold NULL.
-                        long expireTime = reader.GetInt64(2);
+                        // Reads column 2 as Int64; rows written by Insert hold NULL there, which
+                        // is treated as no expiry.
+                        long expireTime = reader.IsDBNull(2) ? 0 : reader.GetInt64(2);
                         // Rows with an expiry in the past are left out of the result and collected
                         // for deletion.
                         if (expireTime > 0 && curTimeSeconds > expireTime)
