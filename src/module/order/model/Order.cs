@@ -501,7 +501,7 @@ namespace lorverel.module.order.model
                     // If enough bonus is held, the existing line is updated. If not, it is left as
                     // it is and hasAddBonusTradePay stays false, so the allocation block further
                     // down runs.
-                    if (calc_trade_price > 0)
+                    if (calc_trade_price > 0 && isLogined())
                     {
                         if (this.member.bonus >= calc_bonus)
                         { 
