@@ -114,7 +114,8 @@ namespace lorverel.module.product {
         /// </summary>
         public void RemoveCatePro(Product? product) {
             if (product == null || StringExtensions.IsEmpty(product.cate_id)) return;
-            List<Product> listPro = MapCatePro.Get(product.cate_id);
+            List<Product>? listPro = MapCatePro?.Get(product.cate_id);
+            if (listPro == null) return;
             foreach (Product pro in listPro.Where(pro => StringExtensions.NotEmpty(pro.proid) && pro.proid.Equals(product.proid))) {
                 listPro.Remove(pro);
                 break;
@@ -130,12 +131,12 @@ namespace lorverel.module.product {
             if (!StringExtensions.IsEmpty(inputCode)) OpDetailUtils.Get().SearchProByBarCode(inputCode, true);
             if (Contains(inputCode)) {
                 Product? product = GetProduct(inputCode);
-                if (MapMultiCode != null && MapMultiCode.ContainsKey(inputCode)) {
+                if (product is { deprecated: false } && MapMultiCode != null && MapMultiCode.ContainsKey(inputCode)) {
                     List<string> barCodes = MapMultiCode[inputCode];
                     if (barCodes.Count != 0) {
                         List<Product> products = barCodes.Select(GetProduct).Where(pro => pro != null).ToList();
                         // Unlike the task, this path puts the directly scanned product ahead of
-                        // its aliases. That product may be null or deprecated.
+                        // its aliases. That product is present and not deprecated here.
                         products.Insert(0, product);
                         if (products.Count != 0) {
                             TaskResult<FindProTaskResult> result = new TaskResult<FindProTaskResult> {
