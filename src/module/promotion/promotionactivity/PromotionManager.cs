@@ -40,7 +40,7 @@ namespace lorverel.module.promotion.promotionactivity
                 // Coupon mode keeps only "满额返券" promotions and normal mode keeps everything else;
                 // a null entry compares as null, which differs from both true and false, so it is
                 // skipped either way.
-                if (coupon != (promotion?.template_type.Equals("满额返券"))) continue;
+                if (promotion == null || coupon != (promotion.template_type ?? "").Equals("满额返券")) continue;
                 var timeLimit = promotion.GetTimeLimit();
                 if (timeLimit == null) continue;
                 if (curTimestamp < timeLimit.start_time || curTimestamp > timeLimit.end_time) continue;
