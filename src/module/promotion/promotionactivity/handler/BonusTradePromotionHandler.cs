@@ -235,7 +235,7 @@ namespace lorverel.module.promotion.promotionactivity.handler
                 {
                     // The line is skipped when total points across the order would exceed the
                     // member's balance; this needs a member on the order.
-                    if (IsMoreThanMemberBouns(member.bonus.ToDecimal(5), num * DecimalUtils.Trim(bonusTrade.trade_bonus, 2).ToDecimal(5)))
+                    if (member == null || IsMoreThanMemberBouns(member.bonus.ToDecimal(5), num * DecimalUtils.Trim(bonusTrade.trade_bonus, 2).ToDecimal(5)))
                         continue;
                     setBonus(pro, bonusTrade);
                 }
