@@ -191,7 +191,14 @@ namespace lorverel.module.promotion.promotionactivity.handler
                         // Applies only when exactly the needed number of units was gathered.
                         if (split.Length == need)
                         {
-                            applyCombo(new List<string>(split), orderProList, combo);
+                            var ids = new List<string>(split);
+                            applyCombo(ids, orderProList, combo);
+                            // A rejected set leaves every id unused; nothing changed, so this combo stops.
+                            if (ids.Count == split.Length)
+                            {
+                                flag = true;
+                                continue;
+                            }
                             count++;
                             result = true;
                             // Keeps looping this combo for another set until the limit is reached,
