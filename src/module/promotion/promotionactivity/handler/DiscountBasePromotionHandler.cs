@@ -303,6 +303,8 @@ namespace lorverel.module.promotion.promotionactivity.handler {
                     cond_key = pro.CateId;
                 } else if (isSupplier) {
                     cond_key = pro.SupplierId;
+                } else if (conditionType.Equals("brand")) {
+                    cond_key = pro?.BrandId;
                 }
 
                 float discount_buf = DecimalUtils.Trim(mPromotion.discount_rate);
@@ -344,7 +346,7 @@ namespace lorverel.module.promotion.promotionactivity.handler {
 
                 // Out-of-range rates fall back to the unit price.
                 if (discount >= 1 || discount < 0) return pro.Price;
-                return pro.Num * discount;
+                return pro.Price * discount;
             }
             return pro.Price;
         }
