@@ -73,6 +73,7 @@ namespace lorverel.module.promotion.promotionactivity.handler {
             foreach (JoinActivityData data in join_activity_data.Where(data => data.activity_id.NotEmpty() && data.activity_id.Equals(mPromotion.id))) {
                 // Only the first ten characters, the date part, are parsed. Unparseable records
                 // are ignored.
+                if (data.finish_time == null || data.finish_time.Length < 10) continue;
                 var format_time = data.finish_time.Substring(0, 10);
                 if (!DateTime.TryParseExact(format_time, "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime date)) continue;
                 switch (set_activity_join_count) {
