@@ -50,10 +50,10 @@ namespace lorverel.module.promotion.promotionactivity.handler {
                 proIds.Add(orderPro.ProId);
                 // Applies only when the total quantity strictly exceeds need_num, e.g. need 3 with
                 // 4 bought qualifies.
-                foreach (var promotionPro in promotionProList.Where(promotionPro => promotionPro.proid.Equals(orderPro.ProId)).Select(promotionPro => new { promotionPro, num = orderProList.Where(pro => pro.ProId.Equals(orderPro.ProId)).Sum(pro => pro.Num) }).Where(b => b.num > b.promotionPro.need_num).Select(b => b.promotionPro)) {
+                foreach (var promotionPro in promotionProList.Where(promotionPro => promotionPro.proid.Equals(orderPro.ProId)).Select(promotionPro => new { promotionPro, num = orderProList.Where(pro => pro.ProId.Equals(orderPro.ProId) && isOnSale(pro)).Sum(pro => pro.Num) }).Where(b => b.num > b.promotionPro.need_num).Select(b => b.promotionPro)) {
                     changed = true;
                     bool isSaleType = mPromotion.ExtraSpecialPriceSaleType();
-                    List<OrderPro> needList = orderProList.Where(p => p.ProId.Equals(promotionPro.proid)).ToList();
+                    List<OrderPro> needList = orderProList.Where(p => p.ProId.Equals(promotionPro.proid) && isOnSale(p)).ToList();
                     // Sale type: the first need_num units stay at the normal price. A line
                     // crossing the threshold is split, and only the remaining units get the
                     // special price. Otherwise every unit gets it.
