@@ -97,7 +97,11 @@ namespace lorverel.module.promotion.promotionactivity.handler
                 int giftCount = 0;
 
                 // Only groups that have a gift entry are in GroupIdList.
-                // mNeedBuyProMap.Get(groupId) is assumed to have an entry for each of them.
+                // Groups without an entry in mNeedBuyProMap are skipped.
+                if (mNeedBuyProMap.Get(groupId) == null)
+                {
+                    continue;
+                }
                 bool giftIsOnlyOnePro = mGiftProMap.Get(groupId).Count == 1;
                 bool needBuyIsOnlyOnePro = mNeedBuyProMap.Get(groupId).Count == 1;
 
@@ -315,10 +319,9 @@ namespace lorverel.module.promotion.promotionactivity.handler
                     }
                     else
                     {
-                        // This overwrites a true value left by earlier groups. The loop ends at
-                        // "continue" below with changed set to false, but line 418 is not reached
-                        // for this group.
-                        changed = false;
+                        // Nothing qualifies for this group, so it moves on and keeps the value
+                        // left by earlier groups. Line 418 is not reached for this group.
+                        continue;
                     }
                 }
 
@@ -449,7 +452,7 @@ namespace lorverel.module.promotion.promotionactivity.handler
 
                         foreach (OrderPro p in orderPros)
                         {
-                            bool next = true;
+                            bool next = false;
                             if (giftList != null && giftList.Count > 0)
                             {
                                 // Only the first gift entry that can cover this line's quantity is
@@ -457,6 +460,7 @@ namespace lorverel.module.promotion.promotionactivity.handler
                                 foreach (OrderPro pp in giftList.Where(pro => pro.ProId.Equals(p.ProId) && pro.Num >= p.Num))
                                 {
                                     pp.Num -= p.Num;
+                                    next = true;
 
                                     // The break after Remove ends the enumeration at once.
                                     // Continuing after modifying the list would throw.
@@ -517,13 +521,13 @@ namespace lorverel.module.promotion.promotionactivity.handler
                 foreach (PromotionCondition pMapValue in conditionMap.Values)
                 {
                     float sumTotal = 0;
-                    // In supplier mode every condition sums the same lines: all order lines whose
-                    // supplier is any key in the map. So each condition sees the combined total.
+                    // In supplier mode each condition sums the order lines whose supplier maps to
+                    // that condition.
                     sumTotal = isCate ? orderProList.Where(orderPro =>
                         isOnSale(orderPro) && pMapValue.subset_cat_ids.Contains(orderPro?.CateId)
                         ).Sum(orderPro => orderPro.Num)
                         : orderProList.Where(orderPro =>
-                        isOnSale(orderPro) && conditionMap.ContainsKey(orderPro?.SupplierId)
+                        isOnSale(orderPro) && conditionMap.Get(orderPro?.SupplierId) == pMapValue
                         ).Sum(orderPro => orderPro.Num);
 
                     if (sumTotal < pMapValue.per_order_limit)
@@ -554,7 +558,7 @@ namespace lorverel.module.promotion.promotionactivity.handler
                 foreach (PromotionCondition pMapValue in conditionMap.Values)
                 {
                     List<OrderPro> orderPros = isSupplier ? orderProList.Where(orderPro =>
-                             isOnSale(orderPro) && conditionMap.ContainsKey(orderPro?.SupplierId)
+                             isOnSale(orderPro) && conditionMap.Get(orderPro?.SupplierId) == pMapValue
                              ).ToList()
                          : orderProList.Where(orderPro =>
                              isOnSale(orderPro) && pMapValue.subset_cat_ids.Contains(orderPro.CateId)
@@ -570,14 +574,14 @@ namespace lorverel.module.promotion.promotionactivity.handler
                         for (int i = 0; i < pro.Num; i++)
                         {
                             OrderPro orderPro = pro.Copy();
-                            orderPro.Num = 1;
+                            orderPro.Num = Math.Min(1, pro.Num - i);
                             orderProList.Add(orderPro);
                         }
                     }
 
                     //Gift-Pay match Promotion
                     orderPros = isSupplier ? orderProList.Where(orderPro =>
-                             isOnSale(orderPro) && conditionMap.ContainsKey(orderPro?.SupplierId)
+                             isOnSale(orderPro) && conditionMap.Get(orderPro?.SupplierId) == pMapValue
                              ).ToList()
                         : orderProList.Where(orderPro =>
                              isOnSale(orderPro) && pMapValue.subset_cat_ids.Contains(orderPro.CateId)
@@ -597,8 +601,8 @@ namespace lorverel.module.promotion.promotionactivity.handler
                 {
                     ProPool.Get().FindProByCode(promotionPro.bar_code, (result) =>
                     {
-                        // change is only set by these callbacks. If the lookups complete after
-                        // this method returns, the return value at line 582 does not include them.
+                        // change is also set after this loop, so the return value at line 582
+                        // holds even if the lookups complete after this method returns.
                         if (!result.IsSucceed) return; change = true;
 
                         Product product = result.Data.ProList[0];
@@ -632,12 +636,13 @@ namespace lorverel.module.promotion.promotionactivity.handler
 
                         foreach (OrderPro p in orderPros)
                         {
-                            bool next = true;
+                            bool next = false;
                             if (giftList != null && giftList.Count > 0)
                             {
                                 foreach (OrderPro pp in giftList.Where(pro => pro.ProId.Equals(p.ProId) && pro.Num >= p.Num))
                                 {
                                     pp.Num -= p.Num;
+                                    next = true;
 
                                     if (pp.Num <= 0)
                                     {
@@ -663,6 +668,7 @@ namespace lorverel.module.promotion.promotionactivity.handler
                         }
                     });
                 }
+                change = true;
             }
             return change;
         }
