@@ -71,11 +71,11 @@ namespace lorverel.module.promotion.promotionactivity.handler
                 //按照数量进行降序排序
                 list.Sort((o1,o2) => o2.num.CompareTo(o1.num));
                 
-                // The tier threshold is compared with the total quantity of all eligible lines in
-                // the order, not just lines of this item. With 3 units of one item and 2 of
-                // another, both eligible, the count is 5.
-                var count = pros.Where(isOnSale).Sum(pro => pro.Num);
-                var filterPros = pros.Select(pro => new {pro, keys = pro.ProId + pro.StyleId}).Where(b => b.keys.Equals(keys)).Select(b => b.pro);
+                // The tier threshold is compared with the total quantity of the eligible lines of
+                // this item only. With 3 units of one item and 2 of another, both eligible, the
+                // count for the first item is 3.
+                var filterPros = pros.Select(pro => new {pro, keys = pro.ProId + pro.StyleId}).Where(b => b.keys.Equals(keys)).Select(b => b.pro).Where(isOnSale).ToList();
+                var count = filterPros.Sum(pro => pro.Num);
                 foreach (var pro in filterPros)
                 {
                     // Tiers are sorted by quantity in descending order, so the first tier the
