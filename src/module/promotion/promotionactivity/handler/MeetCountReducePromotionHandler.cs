@@ -108,7 +108,7 @@ namespace lorverel.module.promotion.promotionactivity.handler
                 if (!isOnSale(pro))
                     continue;
 
-                if (!(TextUtils.isEmpty(pro.PromotionId) && !pro.IsGift && !pro.HasReduceOfPromotion()) || pro.IsUnDiscount())
+                if (!(TextUtils.isEmpty(pro.PromotionId) && !pro.IsGift && !pro.HasReduceOfPromotion() && !pro.HasDiscounts()) || pro.IsUnDiscount())
                 {
                     continue;
                 }
