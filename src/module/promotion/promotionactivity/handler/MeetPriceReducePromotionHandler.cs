@@ -148,7 +148,7 @@ namespace lorverel.module.promotion.promotionactivity.handler {     /**
                     // Product conditions are matched by the product id and style id joined into
                     // one key.
                     string proAndStyle = pro.ProId + pro.StyleId;
-                    return GetResultProMap().ContainsKey( proAndStyle );
+                    return GetConditionProMap().ContainsKey( proAndStyle );
                 default:
                     string id;
                     switch (conditionType) {
