@@ -87,6 +87,9 @@ namespace lorverel.module.promotion.promotionactivity.handler {     /**
                 if ( !productNum.ContainsKey( proAndStyle ) ) {
                     continue;
                 }
+                if ( !isOnSale( pro ) ) {
+                    continue;
+                }
                 if ( !string.IsNullOrEmpty( pro.PromotionId ) || pro.IsGift || pro.IsDiscounted() || pro.HasReduceOfPromotion() ) {
                     continue;
                 }
@@ -140,6 +143,9 @@ namespace lorverel.module.promotion.promotionactivity.handler {     /**
                 OrderPro order = pros[i];
                 string proAndStyle = order.ProId + order.StyleId;
                 if ( !globalResultProductNum.ContainsKey( proAndStyle ) ) {
+                    continue;
+                }
+                if ( !isOnSale( order ) ) {
                     continue;
                 }
                 if ( !string.IsNullOrEmpty( order.PromotionId ) || order.IsGift || order.IsDiscounted() ) {
