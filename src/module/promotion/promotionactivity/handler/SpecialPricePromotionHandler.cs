@@ -78,6 +78,7 @@ namespace lorverel.module.promotion.promotionactivity.handler {
             foreach (JoinActivityData data in vJoinActivityData.Where(data => data.activity_id.NotEmpty() && data.activity_id.Equals(mPromotion.id))) {
                 // Only the first 10 characters, the yyyy-MM-dd part, are read. Records whose date
                 // does not parse are ignored rather than counted against the member.
+                if (data.finish_time == null || data.finish_time.Length < 10) continue;
                 string dateStr = data.finish_time.Substring(0, 10);
                 if (!DateTime.TryParseExact(dateStr, "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime date)) continue;
                 // The window ends this many days after the last join. "day" ends on the join day
