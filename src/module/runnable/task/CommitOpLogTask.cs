@@ -80,6 +80,7 @@ namespace lorverel.module.runnable.task
 					p.Put("data", JsonUtils.ToJson(opLogModels), KeyAlreadyExistAction.REPLACE);
 					var rs = HttpRequester
 						 .PostSync<LorsaliaResult<Dictionary<string, string>>>(ApiClient.COMMIT_DETAIL_OP_LOG, p);
+					CheckResult(rs);
 					if (!isToday)
 					{
 						p.Put("suc_count", "" + offset, KeyAlreadyExistAction.REPLACE);
