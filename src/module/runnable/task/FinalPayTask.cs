@@ -131,9 +131,9 @@ namespace lorverel.module.runnable.task {
 					shoppingCardMap.Put(cardNo, map, KeyAlreadyExistAction.REPLACE);
 				}
 				var m = shoppingCardMap.Get(cardNo);
-				// Put with REPLACE overwrites instead of adding, so a second payment of the same
-				// kind on one card replaces the first amount.
-				m.Put(payType.Equals("购物卡赠送金") ? "handsel_price" : "price", price, KeyAlreadyExistAction.REPLACE);
+				// Adds each payment's amount to the card's running total for its kind.
+				var key = payType.Equals("购物卡赠送金") ? "handsel_price" : "price";
+				m.Put(key, Convert.ToSingle(m.Get(key)) + price, KeyAlreadyExistAction.REPLACE);
 			}
 			var param = Map("staff_id", ShopConfigUtils.Get().GetCurStaff().id)
 				.Put("no", mOrderNo)
