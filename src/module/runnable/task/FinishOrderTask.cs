@@ -227,9 +227,9 @@ namespace lorverel.module.runnable.task {
 					no = "1" + coupon.id;
 					coupon.type = "Discount coupon";
 				} else {
-					if (coupon.price > 999) coupon.price = 999;
 					coupon.type = "现金券";
-					coupon.price = (long)(promotionCoupon.full * 100);
+					coupon.price = (long)promotionCoupon.full;
+					if (coupon.price > 999) coupon.price = 999;
 					no = "0" + $"{DecimalUtils.ParseLong((coupon.price * 100).ToString() ?? ""):D6}";
 
 				}
