@@ -55,8 +55,9 @@ namespace lorverel.module.runnable.task
             }
 
             // Overwrites any remark on the loaded order; the order-object constructor leaves
-            // Remark null.
-            order.remark = Remark;
+            // Remark null, so the order keeps its own remark.
+            if (Remark != null)
+                order.remark = Remark;
             order.IsRefundOrder = isRefundOrder;
 
             // Server-provided print data takes priority over local formatting and returns null
