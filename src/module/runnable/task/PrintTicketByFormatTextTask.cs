@@ -93,10 +93,11 @@ namespace lorverel.module.runnable.task
                     //是否切纸
                     if (GlobalSetting.Get().DeviceSetting.CutPaper) printData.paperCut();
                     // This scale brand prints the plain text through its own library, skipping the
-                    // feed and cut commands, and leaves the result unchanged.
+                    // feed and cut commands, and counts as succeeded unless it throws.
                     if (GlobalSetting.Get().DeviceSetting.ScaleBrand.Equals("托利多"))
                     {
                         TldPrintDll.Print(formatText, printer.spe);
+                        taskResult.Succeed = true;
                     }
                     else
                     {
