@@ -94,7 +94,7 @@ namespace lorverel.module.runnable.task
                     }
 
                     var tranSts = result.respData?.tranSts;
-                    var bizCodeSucc = result.respData.bizCode.Equals("0000");
+                    var bizCodeSucc = result.respData?.bizCode == "0000";
 
                     switch (tranSts)
                     {
@@ -152,7 +152,7 @@ namespace lorverel.module.runnable.task
                     }
 
                     // 会员卡充值成功，提交处理结果
-                    if (httpRes != null)
+                    if (httpRes?.result?.order_detail != null)
                     {
                         // Overwrites the pay details with the single confirmed method and the
                         // price sent in the request.
