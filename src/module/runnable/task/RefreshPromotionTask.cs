@@ -116,7 +116,7 @@ namespace lorverel.module.runnable.task
                         break;
                     }
 
-                    if (planListResult?.list.Count >= total)
+                    if (planListResult?.list == null || planListResult.list.Count >= total)
                     {
                         break;
                     }
