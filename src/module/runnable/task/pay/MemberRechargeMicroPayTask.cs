@@ -200,9 +200,8 @@ namespace lorverel.module.runnable.task.pay {
                 else
                 {
                     string tran_sts = respData.respData?.tranSts;
-                    // respData.respData is dereferenced here without a null check, even though the
-                    // previous line guards it.
-                    bool isSuccess = respData.respData.bizCode.Equals("0000");
+                    // respData.respData is null-checked here as on the previous line.
+                    bool isSuccess = respData.respData?.bizCode == "0000";
                     switch (tran_sts)
                     {
                         // A SUCCESS status counts only when bizCode is "0000". SUCCESS with any
@@ -217,7 +216,7 @@ namespace lorverel.module.runnable.task.pay {
                             }
                         default:
                             {
-                                var err = respData.respData.bizMsg;
+                                var err = respData.respData?.bizMsg;
                                 if (IsEmpty(err)) err = "支付失败，取消支付";
                                 string status = $"会员充值刷码支付失败：{err},金额：{mPrice},付款码：{authCode}";
                                 LogHelper.Info(status);
@@ -249,19 +248,22 @@ namespace lorverel.module.runnable.task.pay {
                     var pay_method = type;
                     keMap.Put("pay_method", pay_method);
 
-                    // A failure of the shop-server recording is swallowed. The returned result
-                    // then has null errcode, errmsg and order_detail, even though the customer was
-                    // already charged.
+                    // A failure of the shop-server recording is logged and reported through Error,
+                    // even though the customer was already charged.
                     BelveRioMemberRechargeResult dalvaZoRespData = null;
                     try
                     {
                         dalvaZoRespData = HttpRequester.PostSync<BelveRioMemberRechargeResult>(ApiClient.VIP_WALLET_RECHARGE, keMap, 10);
                     }
-                    catch (Exception)
+                    catch (Exception e)
                     {
+                        LogHelper.Warn($"会员充值记录失败，支付单号{tqPayNo}，金额：{mPrice}", e);
                     }
 
-                    if (dalvaZoRespData != null){ 
+                    if (dalvaZoRespData == null)
+                        Error($"支付成功但会员充值记录失败，支付单号{tqPayNo}");
+
+                    if (dalvaZoRespData?.result?.order_detail != null){ 
                         dalvaZoRespData.result.order_detail.paydetail = new List<Pay> { new Pay { pay_method = pay_method, price = mPrice.ToString("F") } };
                         // The recharge amount is the original price from keMap, not the paid
                         // amount. Example: paying 95.00 for a 100.00 recharge records 100.00.
@@ -305,6 +307,7 @@ namespace lorverel.module.runnable.task.pay {
         public void Release()
         {
             mReleased = true;
+            mTaskQuery?.Release();
         }
     }
 }
