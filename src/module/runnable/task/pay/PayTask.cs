@@ -59,9 +59,10 @@ namespace lorverel.module.runnable.task.pay {
                     CheckResult(response);
 
 
-                    // The local wallet is reduced for member debt as well as for balance payments.
+                    // The local wallet is reduced only for balance payments.
                     // Example: a wallet of 50.00 after a 12.30 payment becomes 37.70.
-                    member.wallet = DecimalUtils.Trim2Str(DecimalUtils.Trim(member.wallet, 2) - price, 2);//会员扣钱
+                    if (method.name.Equals("余额支付"))
+                        member.wallet = DecimalUtils.Trim2Str(DecimalUtils.Trim(member.wallet, 2) - price, 2);//会员扣钱
                     method.card_no = vipno;
                     method.pay_no = response.pay_no;
                     return method;
