@@ -21,7 +21,7 @@ namespace lorverel.module.setting.model
 		public bool is_show_member_card_no { get; set; } = false;
 		public bool not_cash_pay_open_cash_box { get; set; } = false;
 		public bool direct_pay_after_caught_code { get; set; } = true;
-		public bool auto_erase_enable { get; set; } = true;
+		public bool auto_erase_enable { get; set; } = false;
 		public bool erase_only_cash { get; set; } = true;
 		public bool erase_round { get; set; } = false;
 		public int erase_unit { get; set; } = 0;
