@@ -169,9 +169,9 @@ namespace lorverel.module.shop
 
             var intOrder = ParseInt(lastOrderNo);
             var intStr = intOrder.ToString();
-            // Keeps the leading four digits rather than the trailing ones, so 12345 becomes
-            // "1234"; shorter values are zero-padded, 7 -> "0007".
-            if (intStr.Length > 4) intStr = intStr.Substring(0, 4);
+            // Keeps the trailing four digits, so 12345 becomes
+            // "2345"; shorter values are zero-padded, 7 -> "0007".
+            if (intStr.Length > 4) intStr = intStr.Substring(intStr.Length - 4);
             return intStr.PadLeft(4, '0');
         }
 
