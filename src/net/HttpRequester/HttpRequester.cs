@@ -180,7 +180,7 @@ namespace lorverel.net.HttpRequester
         /// </summary>
         private static void Handle(string url,Map paramsMap)
         {
-            lock (url)
+            lock (MapCache)
             {
                 long now = DateUtils.getTimeStamp();
 
@@ -271,6 +271,7 @@ namespace lorverel.net.HttpRequester
             map.Put("sign", sign);
 
             RestRequest request = GenRequest(map);
+            request.Timeout = timeoutSecond * 1000;
             var res = client.Execute<TResult>(request);
             
             Logger.Net("Url    >>>>  " + url);
