@@ -355,8 +355,8 @@ namespace lorverel.net
                 totalPrice += pro.GetRealPrice();
                 goods+= (TextUtils.isEmpty(goods)?"":"，") + pro.Name;
             }
-            // A member with a null name would throw here.
-            if (vip != null && vip.name.Length>0)
+            // A member without a name is left out of the detail.
+            if (vip != null && !string.IsNullOrEmpty(vip.name))
             {
                 goods = "会员:" + vip.name + "，" + goods;
             }
