@@ -132,7 +132,7 @@ namespace lorverel.net.websocket {
             Timer timer = new Timer(delay);
             timer.Elapsed += (o, e) => {
                 timer.Stop();
-                action.Invoke();
+                if (mNeedReconnect) action.Invoke();
             };
             timer.Start();
         }
