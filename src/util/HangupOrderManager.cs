@@ -122,7 +122,10 @@ namespace lorverel.util
 
         private void Save2db()
         {
-            var task=new SimpleTask(()=>{Dao().UpdateByStaffNo(StaffNo(),mMapHangupOrder);});
+            var staffNo = StaffNo();
+            var snapshot = new Map<string, HangupOrder>();
+            snapshot.PutAll(mMapHangupOrder);
+            var task=new SimpleTask(()=>{Dao().UpdateByStaffNo(staffNo,snapshot);});
             task.ExecAsync();
         }
 
