@@ -43,6 +43,8 @@ namespace lorverel.util
 
                     case "500G":
 
+                    case "500克":
+
                         gWeight /= 500;
 
                         break;
