@@ -565,6 +565,7 @@ namespace lorverel.view.control.menumain.mainwindow
                     {
                         // If approval is refused, the line still goes back with its new local
                         // price, but nothing is saved to the server.
+                        if (pro.IsRefundPro && num > 0) pro.Num = -num;
                         Action?.Invoke(true, pro);
                         return;
                     }
