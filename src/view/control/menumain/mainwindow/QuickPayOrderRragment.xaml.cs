@@ -162,16 +162,22 @@ namespace lorverel.view.control.menumain.mainwindow
 
             // The order is changed here, before the finish task runs; the payment carries the type
             // last chosen by ShowInfoStyle.
-            mOrder.pay_list.Add(new PayMethod
+            var pay = new PayMethod
             {
                 name = mNowType,
                 price = trim,
                 paid = true
-            });
+            };
+            mOrder.pay_list.Add(pay);
             mOrder.isQuickPayOrder = true;
             mOrder.remark = "无商品记账订单";
             var task = new FinishOrderTask(mOrder);
-            task.SetDoneAction(OnOrderFinish);
+            task.SetDoneAction(r =>
+            {
+                if (!r.IsSucceed)
+                    RunOnUiThread(() => mOrder.pay_list.Remove(pay));
+                OnOrderFinish(r);
+            });
             task.ExecAsync();
         }
 
