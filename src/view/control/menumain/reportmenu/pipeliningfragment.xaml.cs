@@ -215,10 +215,11 @@ namespace lorverel.view.control.menumain.reportmenu
         }
 
         /// <summary>
-        /// Enter reloads with the current page and filters.
+        /// Enter reloads from page 1 with the current filters.
         /// </summary>
         public void OnEnter()
         {
+            this.NowPage = 1;
             TaskManager.CoverTask(LoadOrderList, 200, "LoadOrderList");
         }
 
