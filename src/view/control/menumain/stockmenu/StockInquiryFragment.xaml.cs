@@ -33,6 +33,10 @@ public partial class StockInquiryFragment: BaseUserControl, IKeyboardEventListen
     /// shown page number instead of being appended to it.
     /// </summary>
     private bool IsFirstInput = true;
+    /// <summary>
+    /// Search text entered with the last search; page loads keep using it after the box is cleared.
+    /// </summary>
+    private string SearchText = "";
 
     public StockInquiryFragment()
     {
@@ -125,9 +129,10 @@ public partial class StockInquiryFragment: BaseUserControl, IKeyboardEventListen
     }
     public void OnEnter()
     {
+      SearchText = crlSearch?.Text ?? "";
       LoadingProStock();
-      // The search text is cleared only after LoadingProStock has read it, so this request still
-      // carries the filter, but later page turns run without it.
+      // The search text is kept in SearchText before the box is cleared, so this request and later
+      // page turns carry the filter.
       crlSearch?.Clear();
     }
     /// <summary>
@@ -166,7 +171,7 @@ public partial class StockInquiryFragment: BaseUserControl, IKeyboardEventListen
       // operator, pattern] triples.
       map.Put("_page",NowPage.ToString());
       var searchList = new List<List<string>>();
-      string search = crlSearch.Text;
+      string search = SearchText;
       if (search.NotEmpty()) {
         // Matches the text anywhere in the name or the barcode, for example "milk" becomes
         // "%milk%".
