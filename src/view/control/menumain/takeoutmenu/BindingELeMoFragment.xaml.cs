@@ -1,6 +1,7 @@
 namespace lorverel.view.control.menumain.takeoutmenu
 {
     using System;
+    using System.Threading.Tasks;
     using System.Windows;
     using lorverel.net;
     using lorverel.net.HttpRequester;
@@ -26,7 +27,7 @@ namespace lorverel.view.control.menumain.takeoutmenu
             InitializeComponent();
         }
 
-        protected override void InitData()
+        protected override async void InitData()
         {
             pbLoading.Visibility = Visibility.Visible;
             Map<String, String> map = new Map<string, string>();
@@ -34,7 +35,7 @@ namespace lorverel.view.control.menumain.takeoutmenu
 
             // The same map, carrying only the platform type, is sent to both the URL and the
             // status request.
-            var result = HttpRequester.PostSync<GetThirdPartyResult>(ApiClient.GET_ELM_MAP_URL, map, 10);
+            var result = await Task.Run(() => HttpRequester.PostSync<GetThirdPartyResult>(ApiClient.GET_ELM_MAP_URL, map, 10));
             // On failure the previous link is kept, so a reload never clears a link that was
             // already loaded.
             if (result.IsSucceed())
@@ -42,7 +43,7 @@ namespace lorverel.view.control.menumain.takeoutmenu
                 Url = result.result;
             }
 
-            var bdResult = HttpRequester.PostSync<GetThirdPartyStatusResult>(ApiClient.GET_SHOP_BIND_STATUS, map, 10);
+            var bdResult = await Task.Run(() => HttpRequester.PostSync<GetThirdPartyStatusResult>(ApiClient.GET_SHOP_BIND_STATUS, map, 10));
             // On failure both labels keep their previous text.
             if (bdResult.IsSucceed())
             {
