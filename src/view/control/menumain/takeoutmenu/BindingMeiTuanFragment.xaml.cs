@@ -1,6 +1,7 @@
 namespace lorverel.view.control.menumain.takeoutmenu
 {
     using System;
+    using System.Threading.Tasks;
     using System.Windows;
     using lorverel.net;
     using lorverel.net.HttpRequester;
@@ -43,22 +44,28 @@ namespace lorverel.view.control.menumain.takeoutmenu
             // both get the map with the type.
             map.Put("type", "美团");
 
-            var result = HttpRequester.PostSync<GetThirdPartyResult>(ApiClient.GET_MT_MAP_URL, map, 10);
-            // On failure the previous link is kept, so a reload never clears a link that was
-            // already loaded.
-            if (result.IsSucceed())
+            Task.Factory.StartNew(() =>
             {
-                Url = result.result;
-            }
+                var result = HttpRequester.PostSync<GetThirdPartyResult>(ApiClient.GET_MT_MAP_URL, map, 10);
+                var bdResult = HttpRequester.PostSync<GetThirdPartyStatusResult>(ApiClient.GET_SHOP_BIND_STATUS, map, 10);
+                Dispatcher.Invoke(new Action(() =>
+                {
+                    // On failure the previous link is kept, so a reload never clears a link that was
+                    // already loaded.
+                    if (result.IsSucceed())
+                    {
+                        Url = result.result;
+                    }
 
-            var bdResult = HttpRequester.PostSync<GetThirdPartyStatusResult>(ApiClient.GET_SHOP_BIND_STATUS, map, 10);
-            // On failure both labels keep their previous text.
-            if (bdResult.IsSucceed())
-            {
-                tbShopName.Text = "门店名称：" + bdResult.result.shop_name;
-                tbBdStatus.Text = "当前绑定状态：" + bdResult.result.status;
-            }
-            pbLoading.Visibility = Visibility.Collapsed;
+                    // On failure both labels keep their previous text.
+                    if (bdResult.IsSucceed())
+                    {
+                        tbShopName.Text = "门店名称：" + bdResult.result.shop_name;
+                        tbBdStatus.Text = "当前绑定状态：" + bdResult.result.status;
+                    }
+                    pbLoading.Visibility = Visibility.Collapsed;
+                }));
+            });
         }
 
         protected override void InitView()
