@@ -13,7 +13,7 @@ namespace lorverel.view.dialog {
         private Action _confirmAction; //确认按钮事件
         private Action _cancelAction; //取消按钮事件
 
-        public AlertDialog(Window owner) : base(null) {
+        public AlertDialog(Window owner) : base(owner) {
             InitializeComponent();
         }
 
