@@ -49,6 +49,11 @@ namespace lorverel.view.dialog
                     double ratio = Height / Width;
                     Width = screenWidth * 0.8f;
                     Height = Width * ratio;
+                    if (Height > screenHeight * 0.8f)
+                    {
+                        Height = screenHeight * 0.8f;
+                        Width = Height / ratio;
+                    }
                     Scaled = true;
                     CenterWindowOnScreen();
                 }
