@@ -45,6 +45,7 @@ namespace lorverel.view.dialog
         private float mPriceUnpaid;
 
         private bool usable = false;
+        private string mUsableCode;
         private bool mAllowInputDot;
 
         private string mOrderNo;
@@ -535,8 +536,9 @@ namespace lorverel.view.dialog
             // usable is set only after a successful server lookup whose voucher passed
             // CouponUtils.isEnable. Until then confirming triggers that lookup, which calls back
             // into this method on success.
-            if (!usable)
+            if (!usable || !tvInput.Text.Equals(mUsableCode))
             {
+                usable = false;
                 queryCoupon(false);
                 return;
             }
@@ -637,6 +639,7 @@ namespace lorverel.view.dialog
                             return;
                         }
 
+                        mUsableCode = code;
                         usable = true;
                         mHold = false;
 
