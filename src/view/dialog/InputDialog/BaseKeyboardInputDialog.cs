@@ -27,6 +27,7 @@ namespace lorverel.view.dialog.InputDialog
         protected bool mIsDecimalType = true;//交给默认的数字键盘监听处理
         private float mLimitValue = 0;
         public int moreThanW = 0;
+        private double mBaseFontSize = 0;//输入框原始字号
 
 		public long firstInputTime = 0;
 		public bool isFirstInputTime = true;   //是否首次按键
@@ -83,7 +84,8 @@ namespace lorverel.view.dialog.InputDialog
 
         public void TextBox_TextChanged(object sender, System.Windows.Controls.TextChangedEventArgs e)
         {
-            double currentLarge = this.tvInput.FontSize;
+            if (mBaseFontSize <= 0) mBaseFontSize = this.tvInput.FontSize;
+            double currentLarge = mBaseFontSize;
             int currentLength = this.tvInput.Text.Length;
             double realLarge = 0;
             if (currentLength <= 20)
