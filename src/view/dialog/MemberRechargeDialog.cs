@@ -179,9 +179,13 @@ namespace lorverel.view.dialog
                 }
                 else
                 {
-                    // Cleared before the confirm prompt, so a flag left set by an earlier attempt
-                    // cannot block the recharge the cashier confirms.
-                    mIsPaying = false;
+                    // A recharge still awaiting its reply is not offered again before the confirm
+                    // prompt.
+                    if (mIsPaying)
+                    {
+                        ToastWaring("正在支付，请稍后", 2);
+                        return;
+                    }
                     this.AlertDialog("充值金额为：" + etChargeValue.Text + "\n确认使用" + mCurPayItem.Name + "支付吗", OnClickRecharge, () =>
                     {
                         SelectInputBox(etPayValue);
@@ -302,6 +306,11 @@ namespace lorverel.view.dialog
             HttpRequester.Post<MemberRechargeResult>(ApiClient.RECHARGE,map, delegate (MemberRechargeResult data)
             {
                 OnRechargeResult(data, payPrice);
+            }, err =>
+            {
+                // A failed request clears the flag too, so the cashier can try again.
+                mIsPaying = false;
+                ToastWaring(err, 2);
             });
         }
 
