@@ -434,9 +434,10 @@ namespace lorverel.view.dialog
 
         private void InitTimer()
         {
-            // Any earlier timer is stopped before being replaced, so only one timer updates the
-            // feedback text.
+            // Any earlier timer is stopped and disposed before being replaced, so only one timer
+            // updates the feedback text.
             mTimer?.Stop();
+            mTimer?.Dispose();
 
             mTimer = new Timer(mIntervalShowPayHint);
 
@@ -490,6 +491,8 @@ namespace lorverel.view.dialog
         {
             base.OnClosed(e);
             mTask?.Release();
+            mTimer?.Stop();
+            mTimer?.Dispose();
         }
 
         /// <summary>
