@@ -67,7 +67,15 @@ namespace lorverel.view.dialog
         /// </summary>
         private void WebView2WebMessageReceived(object sender, CoreWebView2WebMessageReceivedEventArgs e)
         {
-            string str = e.TryGetWebMessageAsString();
+            string str;
+            try
+            {
+                str = e.TryGetWebMessageAsString();
+            }
+            catch (ArgumentException)
+            {
+                return;
+            }
             var param = JsonUtils.FromJson<RequestHttp>(str, false);
             string p1Name = param.name;
 
