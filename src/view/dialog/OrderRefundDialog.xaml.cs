@@ -297,7 +297,8 @@ namespace lorverel.view.dialog
                     {
                         mLock = false;
                         LogHelper.Warn(string.Format("天阙发起退款失败，退款单号：{0}，金额：{1}", mOrder.no, refundPayAmt), ex);
-                        throw new Exception("天阙发起退款失败:" + ex.Message);
+                        Toast.WaringGlobal("天阙发起退款失败:" + ex.Message);
+                        return;
                     }
 
                     var tranSts = resultDirect.respData.tranSts;
