@@ -162,6 +162,19 @@ namespace lorverel.view.dialog
                             }
                         }
                     }
+                    else
+                    {
+                        crlReduce.Visibility = Visibility.Hidden;
+                        if (inputPrice > DecimalUtils.Trim(cardPriceStr))
+                        {
+                            SetPrice(cardPriceStr);
+                            ToastWaring("购物卡余额只剩余" + cardPriceStr);
+                        }
+                        else
+                        {
+                            SetPrice(inputPrice.Format());
+                        }
+                    }
                 }
                 else
                 {
