@@ -275,7 +275,7 @@ namespace lorverel.view.window
                     }
                     var price1 = DecimalUtils.Trim(tbProSellingPrice.Text, 2);
                     var costPrice1 = DecimalUtils.Trim(tbProCostPrice.Text);
-                    tbProGroRate.Text = DecimalExtensions.Format(DecimalUtils.Trim((price1 - costPrice1) / price1 * 100)) + "%";
+                    tbProGroRate.Text = price1 == 0 ? "100%" : (DecimalExtensions.Format(DecimalUtils.Trim((price1 - costPrice1) / price1 * 100)) + "%");
                 }
                 args.Handled = true;
             };
@@ -309,7 +309,7 @@ namespace lorverel.view.window
                     {
                         var price1 = DecimalUtils.Trim(tbProSellingPrice.Text, 2);
                         var costPrice1 = DecimalUtils.Trim(tbProCostPrice.Text);
-                        tbProGroRate.Text = DecimalExtensions.Format(DecimalUtils.Trim((price1 - costPrice1) / price1 * 100)) + "%";
+                        tbProGroRate.Text = price1 == 0 ? "100%" : (DecimalExtensions.Format(DecimalUtils.Trim((price1 - costPrice1) / price1 * 100)) + "%");
                         args.Handled = true;
                     }
                 }
@@ -351,6 +351,7 @@ namespace lorverel.view.window
                 if (notCodePro != null)
                 {
                     OnClickNonstandard();
+                    tbProUnit.Text = mProduct?.unit_name;
                     if (!ProductUtils.isUnitOfWeight(mProduct?.unit_name))
                     {
                         tbWeighing.IsChecked = false;
@@ -397,6 +398,7 @@ namespace lorverel.view.window
                 else
                 {//普通商品
                     OnClickStandard();
+                    tbProUnit.Text = mProduct?.unit_name;
                     tbProBarCode.Text = code;
                 }
             }
@@ -516,12 +518,12 @@ namespace lorverel.view.window
                 {
                     if (res.IsSucceed())
                     {
-                        tbProBarCode.Text = res.result;
-                        tbProPlu.Text = res.result;
                         string code = res.result;
+                        if (StringExtensions.NotEmpty(code) && type.Equals("散称")) code = code.Substring(2);
+                        tbProBarCode.Text = code;
+                        tbProPlu.Text = code;
                         if (StringExtensions.NotEmpty(code))
                         {
-                            if (type.Equals("散称")) code = code.Substring(2);
                             SelectProductByCode(code);
                         }
                     }
