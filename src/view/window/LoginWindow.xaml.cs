@@ -439,6 +439,9 @@ namespace lorverel.view.window
                             {
                             }, "离线登录", "取消");
                             break;
+                        default:
+                            showLodingEndInfo();
+                            break;
                     }
                     return;
                 }
@@ -666,8 +669,10 @@ namespace lorverel.view.window
                     }
                     catch (Exception)
                     {
-                        RefreshQRCode();
-                        ToastWaring("获取二维码失败，正在重试，请稍后");
+                        bitmap?.Dispose();
+                        ToastWaring("获取登录二维码失败，请刷新二维码重试");
+                        gTqInfo.Visibility = Visibility.Collapsed;
+                        gQrcCodePast.Visibility = Visibility.Visible;
                         return;
                     }
                     bitmap.Dispose();
@@ -787,6 +792,7 @@ namespace lorverel.view.window
         {
             if (shopid.IsEmpty() || staffid.IsEmpty() || Psw.IsEmpty() || isLogining) return;
             isLogining = true;
+            object tqRenterContent = btTqRenter.Content;
             btTqRenter.Content = "登录中...";
             btTqRenter.IsEnabled = false;
             LoginTask loginTask = new LoginTask(shopid, staffid, Psw);
@@ -818,11 +824,18 @@ namespace lorverel.view.window
 
                     }
                     isLogining = false;
+                    if (type != 0)
+                    {
+                        btTqRenter.Content = tqRenterContent;
+                        btTqRenter.IsEnabled = true;
+                    }
                     return;
                 }
                 //错误信息提示
                 ToastWaring(res.ErrMsg);
                 isLogining = false;
+                btTqRenter.Content = tqRenterContent;
+                btTqRenter.IsEnabled = true;
             }));
             TaskManager.Get().Enqueue(loginTask);
         }
