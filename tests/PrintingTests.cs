@@ -213,6 +213,33 @@ public class PrintingTests
         Assert.Null(DaoManager.Get().PrintTagDao().QueryPrintTagById("999"));
     }
 
+    /// <summary>A text ticket (member top-up) to a network printer that is switched off is reported as failed.</summary>
+    [Fact]
+    public void TextTicketToAnUnreachablePrinterFails()
+    {
+        NetPrinter.Login();
+        new NetPrinter().Dispose();         // the printer's port, with nothing listening on it any more
+
+        var res = new PrintTicketByFormatTextTask("会员充值\n").Exec();
+
+        Assert.True(res.IsSucceed, res.ErrMsg);
+        Assert.False(res.Data.Succeed);
+    }
+
+    /// <summary>OrderDetailDialog's reprint hands the loaded order itself to the print task; its remark stays on the ticket.</summary>
+    [Fact]
+    public void OnlineOrderReprintKeepsTheOrderRemark()
+    {
+        NetPrinter.Login();
+        using var printer = new NetPrinter();
+        var order = new OnlineOrder { no = "W" + DateTime.Now.Ticks, create_time = "2026-12-14 12:00:00", original_price = "3.00", remark = "少放冰" };
+        order.prolist.Add(NetPrinter.Pro("2001", "可口可乐500ml", "6901234567890", "3.00"));
+
+        PrintManager.Get().PrintOnlineOrder(order, true);
+
+        Assert.Contains("备注:少放冰", printer.Next(order.no).Text);
+    }
+
     [Theory]
     [InlineData(1, Constant.PRINTER_TYPE_USB)]
     [InlineData(2, Constant.PRINTER_TYPE_NET)]
