@@ -153,13 +153,13 @@ namespace lorverel.hardware.scale.dh
 					if ((Math.Abs(FirstResult - weight) > 0.0001))
 					{
 						FirstResult = weight;
+						mIsKeep = false;
 						mListener?.OnFloating();
 					}
 					else
 					{
 						mListener?.OnKeep(weight);
-						// Once set it is never cleared here, so isWeighKeep stays true after the
-						// first steady reading.
+						// Cleared again when the weight changes.
 						mIsKeep = true;
 					}
 				}));
