@@ -155,6 +155,7 @@ namespace lorverel.hardware.scale.dh
                     {
                         FirstResult = weight;
                         // floating
+                        mIsKeep = false;
                         mListener?.OnFloating();
                     }
                     else
