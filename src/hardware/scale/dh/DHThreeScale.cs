@@ -55,6 +55,7 @@ namespace lorverel.hardware.scale.dh
 					staTimer = new Timer(200);
 					staTimer.Elapsed += (o, e) =>
 					{
+						if (mPause) return;
 						serialPort.WriteLine("Heartbeat");
 						unUsed = false;
 					};
