@@ -57,6 +57,7 @@ namespace lorverel.hardware.scale.dh
                     staTimer = new Timer(200);
                     staTimer.Elapsed += (o, e) =>
                     {
+                        if (mPause) return;
                         // The heartbeat write every 200 ms allows the next reply to be processed
                         // through unUsed.
                         serialPort.WriteLine("Heartbeat"); // 心跳
