@@ -66,6 +66,7 @@ namespace lorverel.hardware.scale.dh
                     staTimer = new Timer(200);
                     staTimer.Elapsed += (o, e) =>
                     {
+                        if (mPause) return;
                         // Sends the "P" request every 200 ms; only after a request is sent are
                         // replies processed.
                         serialPort.WriteLine("P"); // P发送取数据指令
