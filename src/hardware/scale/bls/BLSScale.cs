@@ -33,6 +33,7 @@ namespace lorverel.hardware.scale.bls
 					staTimer = new Timer(200);
 					staTimer.Elapsed += (o, e) =>
 					{
+						if (mPause) return;
 						// Each poll is queued as a task, so slow library calls do not block the
 						// timer thread.
 						TaskManager.Get().Add2Stack(new SimpleTask(CallBackWeight), "DEF_QUEUE_TAG", 50);
