@@ -72,7 +72,7 @@ namespace lorverel.module.database.dbhelper
 
         public void Delete(string bar_code)
         {
-            lock ("lock" + TableName())
+            lock (locker)
             {
                 string sql = "delete from " + TableName() + " where bar_code = @bar_code";
                 SQLiteCommand command = new SQLiteCommand(sql, GetConn());
