@@ -77,9 +77,7 @@ namespace lorverel.module.database.dbhelper {
         }
 
         public void Delete(string bar_code) {
-            // This locks on a computed string rather than on locker, so it does not serialize with
-            // Query.
-            lock ("lock" + TableName()) {
+            lock (locker) {
                 var sql = "delete from " + this.TableName() + " where bar_code = (@bar_code)";
                 var cmd = new SQLiteCommand(sql, this.GetConn());
                 cmd.Parameters.AddWithValue("@bar_code", bar_code);
