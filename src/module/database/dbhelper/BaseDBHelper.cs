@@ -135,7 +135,7 @@ namespace lorverel.module.database.dbhelper
                 SQLiteConnection conn = GetConn();
                 String sql = "select * from sqlite_master WHERE type='table' AND name='" + this.TableName() + "';";
                 SQLiteCommand command = new SQLiteCommand(sql, conn);
-                SQLiteDataReader rdr = command.ExecuteReader();
+                using SQLiteDataReader rdr = command.ExecuteReader();
                 bool has = rdr.HasRows;
                 return has;
             }
