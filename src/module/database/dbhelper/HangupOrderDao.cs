@@ -31,7 +31,7 @@ namespace lorverel.module.database.dbhelper
             string sql = "select * from " + TableName() + " where staff_no = @staff_no";
             SQLiteCommand command = new SQLiteCommand(sql, conn);
             command.Parameters.AddWithValue("@staff_no", staffNo);
-            SQLiteDataReader reader = command.ExecuteReader();
+            using SQLiteDataReader reader = command.ExecuteReader();
             while (reader.Read())
             {
                 HangupOrderTableModel model = new HangupOrderTableModel();
