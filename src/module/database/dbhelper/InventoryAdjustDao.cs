@@ -59,7 +59,7 @@ namespace lorverel.module.database.dbhelper
                     sql += " where " + where;
                 }
                 SQLiteCommand command = new SQLiteCommand(sql, GetConn());
-                SQLiteDataReader reader = command.ExecuteReader();
+                using SQLiteDataReader reader = command.ExecuteReader();
                 while (reader.Read())
                 {
                     string json = reader.GetString(1);
