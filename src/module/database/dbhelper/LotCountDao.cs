@@ -64,7 +64,7 @@ namespace lorverel.module.database.dbhelper {
                     sql += " where " + where;
                 }
                 var cmd = new SQLiteCommand(sql, this.GetConn());
-                var reader = cmd.ExecuteReader();
+                using var reader = cmd.ExecuteReader();
                 while (reader.Read()) {
                     // Column 1 is content, which relies on the column order in
                     // CreateTableIfNoExists.
