@@ -52,8 +52,7 @@ namespace lorverel.module.database.dbhelper {
                 // not guarantee a stable row order between pages.
                 sql += $" limit {limit} offset {offset}";
                 var cmd = new SQLiteCommand(sql, this.GetConn());
-                // The reader is not disposed here, so it stays open until it is collected.
-                var reader = cmd.ExecuteReader();
+                using var reader = cmd.ExecuteReader();
 
 
                 while (reader.Read()) {
