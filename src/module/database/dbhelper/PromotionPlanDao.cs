@@ -48,9 +48,7 @@ namespace lorverel.module.database.dbhelper {
             var list = new List<tablemodel.PromotionPlanTableModel>();
             var sql = "select * from " + this.TableName();
             var cmd = new SQLiteCommand(sql, conn);
-            // Unlike the activity query, this reader is not disposed, so it stays open until it is
-            // collected.
-            var reader = cmd.ExecuteReader();
+            using var reader = cmd.ExecuteReader();
             while (reader.Read()) {
                 var model = new tablemodel.PromotionPlanTableModel();
                 model.id = reader.GetInt32(0);
