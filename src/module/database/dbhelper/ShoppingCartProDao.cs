@@ -66,7 +66,7 @@ namespace lorverel.module.database.dbhelper
             string sql = "select * from " + TableName() +" where staff_no = @staffNo";
             SQLiteCommand cmd = new System.Data.SQLite.SQLiteCommand(sql, connection);
             cmd.Parameters.AddWithValue("@staffNo", staffNo);
-            SQLiteDataReader reader = cmd.ExecuteReader();
+            using SQLiteDataReader reader = cmd.ExecuteReader();
             while (reader.Read())
             {
                 // Column 2 is content_json in the table layout created above.
