@@ -1,4 +1,5 @@
 using System.Text.Json.Nodes;
+using lorverel.module.database.dbhelper;
 using lorverel.module.runnable.task;
 using lorverel.module.setting;
 using lorverel.module.shop;
@@ -70,6 +71,30 @@ public class SettingsTests
         finally
         {
             (g.DeviceSetting.ReceiptBottoInfo, g.CashierSetting.EraseUnit, g.AiSetting.IsReportAIProName, g.ThirdPartySetting.IsAutoAcceptOrder) = old;
+        }
+    }
+
+    /// <summary>
+    /// A setting row written by ShopConfigDao.Insert carries no expiry (NULL): it is read back with all the others
+    /// after a restart.
+    /// </summary>
+    [Fact]
+    public void SettingInsertedWithoutExpiryIsReadBackAfterARestart()
+    {
+        LogIn();
+        var dao = DaoManager.Get().ShopConfigDao("1001");
+        dao.Insert(new Pair<string, string>("NO_EXPIRY_KEY", "不过期"));
+        try
+        {
+            LocalData.Init("1001");
+
+            Assert.Equal("不过期", LocalData.Get("NO_EXPIRY_KEY", ""));
+            Assert.NotEqual("", LocalData.Get("TOKEN", ""));
+        }
+        finally
+        {
+            dao.Delete("vkey = 'NO_EXPIRY_KEY'");
+            LocalData.Init("1001");
         }
     }
 

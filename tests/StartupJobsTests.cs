@@ -1,3 +1,4 @@
+using System.Data.SQLite;
 using System.Net.Http;
 using System.Text.Json.Nodes;
 using lorverel.@global;
@@ -251,6 +252,30 @@ public class StartupJobsTests : IClassFixture<StartupJobsLogin>
         finally
         {
             dao.DeleteByNo(broken);
+        }
+    }
+
+    [Fact]
+    public void OfflineOrderStoredBeforeTheConfirmColumnIsStillFound()
+    {
+        var no = "OFF" + DateTime.Now.ToString("HHmmssfff") + "4";
+        var dao = DaoManager.Get().OfflineOrderDao();
+        // a row written before isManuallyAffirm was added holds NULL there
+        using (var conn = new SQLiteConnection(BaseDBHelper<OffLineOrder>.DATA_SOURCE + "/1001_" + BaseDBHelper<OffLineOrder>.DB_NAME))
+        {
+            conn.Open();
+            var cmd = new SQLiteCommand("INSERT INTO offline_order (no,content,order_type) VALUES(@no,@content,0)", conn);
+            cmd.Parameters.AddWithValue("@no", no);
+            cmd.Parameters.AddWithValue("@content", Base64Utils.encode(OrderJson(no)));
+            cmd.ExecuteNonQuery();
+        }
+        try
+        {
+            Assert.Contains(dao.QueryAll(), o => o.no == no && !o.isManuallyAffirm);
+        }
+        finally
+        {
+            dao.DeleteByNo(no);
         }
     }
 
