@@ -302,6 +302,44 @@ public class CartTests
         Assert.Contains(kept["paymethod_list"].AsArray(), p => (string)p["name"] == "微信收款码记账" && decimal.Parse(p["price"].ToString()) == 12.5m);
     }
 
+    // ---- promotions and member points on the cart ----
+
+    const string Always = "\"timelimit\":{\"start_time\":1700000000,\"end_time\":4102444800,\"time_slot\":[],\"cycle_type\":\"day\"}";
+
+    static void Activities(params string[] activities) =>
+        PromotionManager.Get().Replace(activities.Select(a => JsonUtils.FromJson<PromotionActivity>("{\"activity_name\":\"活动\"," + Always + "," + a + "}")).ToList());
+
+    [Fact]
+    public void LoggingOutTakesThePointsLineAlong()
+    {
+        var cart = CartTill.Cart();
+        var order = cart.GetOrder();
+        order.LoginMember(CartTill.Member(bonus: 500));
+        var cola = new OrderPro(CartTill.Pro(CartTill.Cola)) { Num = 2, trade_bonus = 100, trade_price = 2 };
+        cola.SetUseBonus(true);
+        order.pro_list.Add(cola);
+        order.recountDiscountPrice();
+        Assert.Equal(200f, order.getBonusTrade());
+
+        order.LogoutMenber();
+        order.recountDiscountPrice();
+
+        Assert.Null(order.getBonusTradePay());
+        Assert.Equal(6f, order.getUnpaidPrice());
+    }
+
+    [Fact]
+    public void AnActivityWithoutTemplateTypeLeavesTheOthersWorking()
+    {
+        var cart = CartTill.Cart();
+        Activities("\"id\":\"9102\",\"template_id\":\"1\",\"condition_type\":\"all\"",
+                   "\"id\":\"9103\",\"template_id\":\"1\",\"template_type\":\"打折促销\",\"condition_type\":\"all\",\"discount_rate\":0.5");
+
+        CartTill.Scan(CartTill.Cola, 2);
+
+        Assert.Equal(3f, cart.GetOrder().GetPayByName("打折")?.price);
+    }
+
     /// <summary>Asks the stand-in directly (checks only).</summary>
     static JsonNode Stand(string path, params (string, string)[] form)
     {
