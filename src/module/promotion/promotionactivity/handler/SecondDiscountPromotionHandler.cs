@@ -93,6 +93,9 @@ namespace lorverel.module.promotion.promotionactivity.handler {     /**
                 if ( !productNum.ContainsKey( proAndStyle ) ) {
                     continue;
                 }
+                if ( !isOnSale( pro ) ) {
+                    continue;
+                }
                 if ( !string.IsNullOrEmpty( pro.PromotionId ) || pro.IsGift || pro.IsDiscounted() || pro.HasReduceOfPromotion() ) {
                     continue;
                 }
@@ -156,6 +159,9 @@ namespace lorverel.module.promotion.promotionactivity.handler {     /**
                 OrderPro pro = pros[i];
                 string proAndStyle = pro.ProId + pro.StyleId;
                 if ( !globalResultProductNum.ContainsKey( proAndStyle ) ) {
+                    continue;
+                }
+                if ( !isOnSale( pro ) ) {
                     continue;
                 }
                 if ( !string.IsNullOrEmpty( pro.PromotionId ) || pro.IsGift || pro.IsDiscounted() ) {
