@@ -214,6 +214,8 @@ namespace lorverel.module.promotion.promotionactivity.handler
                 
                 // The same eligibility test is repeated here, so lines split off below and
                 // inserted later are skipped once their block is used up.
+                if (!isOnSale(pro))
+                    continue;
                 if (!(string.IsNullOrEmpty(pro.PromotionId) && !pro.IsGift && !pro.IsDiscounted() && !pro.IsMarkdownOfPromotion()) || pro.IsUnDiscount())
                 {
                     continue;
