@@ -289,6 +289,19 @@ public class PromotionTests : IDisposable
         Assert.Equal(DecimalUtils.Trim(Order.getTotalPrice() - reduce, 2), Order.getUnpaidPrice());
     }
 
+    [Fact]
+    public void MeetPriceReduceOfConditionProductsCountsOnlyThem()
+    {
+        Load("满减活动", "\"condition_type\":\"product\",\"pro_condition\":[{\"proid\":\"2005\",\"sku_no\":\"0\",\"bar_code\":\"6901234567894\"}]," +
+                         "\"full_fold\":[{\"count\":50,\"rate\":5}]");
+
+        CartTill.Scan(CartTill.Cola, 20);
+        Assert.Equal(0f, Pay("满减优惠"));
+
+        CartTill.Scan(CartTill.Chocolate);
+        Assert.Equal(5f, Pay("满减优惠"));
+    }
+
     // ---- 量贩特价 / 超量特价 ----
 
     [Theory]
@@ -395,6 +408,36 @@ public class PromotionTests : IDisposable
         Assert.Equal(1, mCart.GetPros().Count(p => p.IsGift));
         Assert.Equal(3f, Pay("赠送"));
         Assert.Equal(6f, Order.getUnpaidPrice());
+    }
+
+    [Fact]
+    public void ALineOfTheGiftProductLargerThanTheGiftStaysPaid()
+    {
+        CartTill.Pro(CartTill.Sprite);
+        Load("搭赠促销", "\"condition_type\":\"product\",\"pro_condition\":[" + Cola + ",\"num\":2,\"group_id\":\"1\"}],\"pro_result\":[" + Sprite + ",\"num\":1,\"group_id\":\"1\"}]");
+
+        CartTill.Scan(CartTill.Sprite, 3);
+        CartTill.Scan(CartTill.Cola, 2);
+
+        Assert.Equal(1f, Assert.Single(mCart.GetGiftPros()).Num);
+        Assert.DoesNotContain(mCart.GetPros(), p => p.IsGift);
+        Assert.Equal(15f, Order.getUnpaidPrice());
+    }
+
+    [Fact]
+    public void WeighedLineOfACategoryGroupKeepsItsWeight()
+    {
+        CartTill.Pro(CartTill.Sprite);
+        Load("搭赠促销", "\"condition_type\":\"category\",\"condition_list\":[{\"id\":\"131\",\"per_order_limit\":2,\"subset_cat_ids\":[\"131\"]}]," +
+                         "\"pro_result\":[" + Sprite + ",\"num\":1,\"group_id\":\"1\"}]");
+        var banana = CartTill.Pro(CartTill.Banana);
+        banana.num = "2.5";
+
+        mCart.addPro(new OrderPro(banana), false);
+
+        Assert.Single(mCart.GetGiftPros());
+        Assert.Equal(2.5f, mCart.GetPros().Sum(p => p.Num));
+        Assert.Equal(16.5f, Order.getUnpaidPrice());
     }
 
     // ---- 积分换购 ----
