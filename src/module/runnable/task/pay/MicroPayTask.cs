@@ -251,7 +251,7 @@ namespace lorverel.module.runnable.task.pay {
                     mTryCount++;
                 } else {
                     string tran_sts = respData.respData?.tranSts;
-                    bool isSuccess = respData.respData.bizCode.Equals("0000");
+                    bool isSuccess = respData.respData?.bizCode == "0000";
                     switch (tran_sts) {
                         case "SUCCESS" when isSuccess:
                             break;
@@ -261,7 +261,7 @@ namespace lorverel.module.runnable.task.pay {
                                 return LoopQuery(tqPayNo, true);
                             }
                         default: {
-                                var err = respData.respData.bizMsg;
+                                var err = respData.respData?.bizMsg;
                                 if (IsEmpty(err)) err = "支付失败，取消支付";
                                 var status = string.Format("刷码支付失败：{0},单号{1},金额：{2},付款码：{3}", err, mOrderNo, mPrice, authCode);
                                 LogHelper.Info(status);
