@@ -301,15 +301,15 @@ namespace lorverel.view.dialog
                         return;
                     }
 
-                    var tranSts = resultDirect.respData.tranSts;
-                    var bizCode = resultDirect.respData.bizCode.Equals("0000");
+                    var tranSts = resultDirect.respData?.tranSts;
+                    var bizCode = resultDirect.respData?.bizCode == "0000";
                     // The provider refund counts as failed when bizCode is not "0000". It also
                     // fails when a non-empty tranSts is anything other than "REFUNDSUC". An empty
                     // tranSts with bizCode "0000" is treated as success.
                     if ((StringExtensions.NotEmpty(tranSts) && !tranSts.Equals("REFUNDSUC")) || !bizCode)
                     {
                         mLock = false;
-                        Toast.WaringGlobal("天阙发起退款失败：" + resultDirect.respData.bizMsg);
+                        Toast.WaringGlobal("天阙发起退款失败：" + resultDirect.respData?.bizMsg);
                         return;
                     }
                     // REPLACE is used so that repeated keys overwrite rather than fail. The
