@@ -292,21 +292,20 @@ namespace lorverel.view.dialog
                     catch (Exception transEx)
                     {
                         LogHelper.Warn(String.Format("天阙发起退款失败，退款单号：{0}，金额：{1}", this._orderNo, amt), transEx);
-                        // The exception is rethrown after logging, so it leaves Refund and the
-                        // click handler. No toast is shown on this path.
-                        throw new Exception("天阙发起退款失败:" + transEx.Message);
+                        ToastWaring("天阙发起退款失败:" + transEx.Message, 2);
+                        return;
                     }
 
-                    var tranSts = response.respData.tranSts;
+                    var tranSts = response.respData?.tranSts;
 
-                    var isSuccess = response.respData.bizCode.Equals("0000");
+                    var isSuccess = response.respData?.bizCode == "0000";
 
                     // The refund counts as accepted only when bizCode is "0000" and tranSts is
                     // empty or "REFUNDSUC". Any other status shows bizMsg and stops before the
                     // order is scrapped on the server.
                     if ((!tranSts.NotEmpty() || tranSts.Equals("REFUNDSUC")) == false || isSuccess == false)
                     {
-                        ToastWaring("天阙发起退款失败：" + response.respData.bizMsg, 2);
+                        ToastWaring("天阙发起退款失败：" + response.respData?.bizMsg, 2);
                         return;
                     }
 
