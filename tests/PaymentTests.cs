@@ -398,6 +398,19 @@ public class PaymentTests : IClassFixture<TillLogin>
         Assert.Equal(pay.pay_no, order.pay_list.Single(p => p.type == "支付").pay_no);
     }
 
+    [Fact]
+    public void MemberDebtLeavesTheWalletAsItIs()
+    {
+        var order = Till.NewSale();
+        Till.Scan(Till.Chocolate);
+        order.LoginMember(Till.Member("V0001"));
+        var before = DecimalUtils.Trim(order.member.wallet, 2);
+
+        Till.Pay(order, "会员挂账", 58);
+
+        Assert.Equal(before, DecimalUtils.Trim(order.member.wallet, 2), 2);
+    }
+
     [Theory]
     [InlineData(null, "余额支付", "请先登录会员")]
     [InlineData("V0002", "余额支付", "余额不足，当前余额：0.00")]
