@@ -129,6 +129,7 @@ public partial class StockInquiryFragment: BaseUserControl, IKeyboardEventListen
     }
     public void OnEnter()
     {
+      NowPage = 1;
       SearchText = crlSearch?.Text ?? "";
       LoadingProStock();
       // The search text is kept in SearchText before the box is cleared, so this request and later
