@@ -101,7 +101,15 @@ namespace lorverel.view.dialog
             {
                 return;
             }
-            string str = e.TryGetWebMessageAsString();
+            string str;
+            try
+            {
+                str = e.TryGetWebMessageAsString();
+            }
+            catch (ArgumentException)
+            {
+                return;
+            }
             var param = JsonUtils.FromJson<RequestHttp>(str, false);
             string p1Name = param.name;
             string p2Url = param.url;
