@@ -143,7 +143,15 @@ namespace lorverel.view.control.menumain
             // Messages from any page whose scheme and host differ from the report URL are dropped
             // before parsing, so a page navigated elsewhere cannot reach token, serial or storage.
             if (!IsReportOrigin(e.Source)) return;
-            string v = e.TryGetWebMessageAsString();
+            string v;
+            try
+            {
+                v = e.TryGetWebMessageAsString();
+            }
+            catch (ArgumentException)
+            {
+                return;
+            }
             var h = JsonUtils.FromJson<RequestHttp>(v);
             var message = h.name;
             // A message with no name is ignored and gets no reply.
