@@ -74,7 +74,15 @@ public partial class MemberMenuFragment : BaseUserControl
     private void WebView2WebMessageReceived(object sender, CoreWebView2WebMessageReceivedEventArgs e)
     {
         if (!IsPageOrigin(e.Source)) return;
-        string data = e.TryGetWebMessageAsString();
+        string data;
+        try
+        {
+            data = e.TryGetWebMessageAsString();
+        }
+        catch (ArgumentException)
+        {
+            return;
+        }
         RequestHttp request = JsonUtils.FromJson<RequestHttp>(data, false);
         string name = request.name;
         if(!name.NotEmpty()) return;
