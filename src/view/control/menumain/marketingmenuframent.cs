@@ -66,7 +66,15 @@ public partial class MarketingMenuFrament : BaseUserControl
         // Messages from any other scheme and host are dropped before parsing, so a page navigated
         // elsewhere cannot read the token, serial or stored values.
         if (!IsPageOrigin(e.Source)) return;
-        string data = e.TryGetWebMessageAsString();
+        string data;
+        try
+        {
+            data = e.TryGetWebMessageAsString();
+        }
+        catch (ArgumentException)
+        {
+            return;
+        }
         RequestHttp request = JsonUtils.FromJson<RequestHttp>(data, false);
         string name = request.name;
         if(!name.NotEmpty()) return;
