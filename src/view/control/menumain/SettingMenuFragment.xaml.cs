@@ -318,7 +318,15 @@ namespace lorverel.view.control.menumain
                 return;
 
             // 获取传递对象，将传递过来的进行JSON序列化
-            var json = e.TryGetWebMessageAsString();
+            string json;
+            try
+            {
+                json = e.TryGetWebMessageAsString();
+            }
+            catch (ArgumentException)
+            {
+                return;
+            }
             // 序列化自定义对象
             RequestHttp requestHttp = JsonUtils.FromJson<RequestHttp>(json);
 
