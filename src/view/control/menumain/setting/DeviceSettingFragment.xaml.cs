@@ -171,11 +171,11 @@ namespace lorverel.view.control.menumain.setting
                 LedUtils.Get().Test(port, rate);
             };
 
-            rbTitckPriint.Click += ank;
-            rbScale.Click += ank;
-            rbPriceTag.Click += ank;
-            rbGuestDisplay.Click += ank;
-            rbScaleTag.Click += ank;
+            rbTitckPriint.Click += ShowCheckedDevicePanel;
+            rbScale.Click += ShowCheckedDevicePanel;
+            rbPriceTag.Click += ShowCheckedDevicePanel;
+            rbGuestDisplay.Click += ShowCheckedDevicePanel;
+            rbScaleTag.Click += ShowCheckedDevicePanel;
 
             btSave.Click += (sender, args) =>
             {
@@ -632,7 +632,7 @@ namespace lorverel.view.control.menumain.setting
         /// Shows exactly one panel for the checked device kind. The final branch covers the barcode
         /// scale choice, which is also the case when none of the others is checked.
         /// </summary>
-        private void ank(object sender, RoutedEventArgs args)
+        private void ShowCheckedDevicePanel(object sender, RoutedEventArgs args)
         {
             if (rbTitckPriint.IsChecked.GetValueOrDefault())
             {
