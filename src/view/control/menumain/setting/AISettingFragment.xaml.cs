@@ -78,8 +78,8 @@ public partial class AISettingFragment : BaseUserControl, INotifyPropertyChanged
       tbIsShow.Visibility = Visibility.Visible;
     }
 
-    cbOpenAIScale.Checked += ams;
-    cbOpenAIScale.Unchecked += ams;
+    cbOpenAIScale.Checked += ShowAIConfigPanel;
+    cbOpenAIScale.Unchecked += ShowAIConfigPanel;
     // Clicks that leave the box checked are marked handled here; the Checked and Unchecked
     // handlers above show or hide the AI options.
     cbOpenAIScale.Click += (sender, args) =>
@@ -266,7 +266,7 @@ public partial class AISettingFragment : BaseUserControl, INotifyPropertyChanged
   /// <summary>
   /// Shows the service and learning-data buttons only while the AI scale box is checked.
   /// </summary>
-  private void ams(object sender, RoutedEventArgs args)
+  private void ShowAIConfigPanel(object sender, RoutedEventArgs args)
   {
     spAIConfig.Visibility = cbOpenAIScale.IsChecked is true
       ? Visibility.Visible
