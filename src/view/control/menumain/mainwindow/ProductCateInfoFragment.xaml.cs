@@ -245,7 +245,7 @@ namespace lorverel.view.control.menumain.mainwindow
         }
         private void SearchTextChange(object sender, TextChangedEventArgs e)
         {
-            att();
+            SearchProducts();
         }
 
         /**
@@ -535,7 +535,7 @@ namespace lorverel.view.control.menumain.mainwindow
             }
         }
         /*搜索*/
-        private void att()
+        private void SearchProducts()
         {
             RunOnUiThread(() =>
             {
