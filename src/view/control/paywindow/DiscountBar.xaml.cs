@@ -355,11 +355,11 @@ namespace lorverel.view.control.paywindow
                                 if (result.IsSucceed)
                                 {
 
-                                    BonusPayOrder dada = result.Data;
-                                    PayMethod method = PayMethod.newBonusPayMethod(dada);
+                                    BonusPayOrder bonusPayOrder = result.Data;
+                                    PayMethod method = PayMethod.newBonusPayMethod(bonusPayOrder);
                                     // The member's balance is replaced with the remaining amount
                                     // the server returns, not reduced locally.
-                                    member.bonus = DecimalUtils.Trim(dada.left_amount.ToFloat(), 2);
+                                    member.bonus = DecimalUtils.Trim(bonusPayOrder.left_amount.ToFloat(), 2);
                                     mOrder.pay_list.Add(method);
                                     mEventBus.NotifyForPayOnce(method);
                                     mEventBus.NotifyForOrderDataChanged();
