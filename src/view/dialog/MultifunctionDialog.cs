@@ -295,9 +295,9 @@ namespace lorverel.view.dialog
                             var orderNo = GetPayNoUtile.GetPayNo();
                             paramsMap.Put("orderNo", orderNo);
                             paramsMap.Put("amt", inPrice);
-                            var sdid = DirectPayChannelUtils.Get().storeId;
-                            if (sdid.NotEmpty())
-                                paramsMap.Put("storeId", sdid);
+                            var storeId = DirectPayChannelUtils.Get().storeId;
+                            if (storeId.NotEmpty())
+                                paramsMap.Put("storeId", storeId);
                             paramsMap.Put("refundPass", "000000");
                             paramsMap.Put("trmIp", NetInfo.GetLocalIPAddress());
                             GetRefundResult result;
