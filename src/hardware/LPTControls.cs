@@ -1,6 +1,6 @@
 using System;
 using System.Runtime.InteropServices;
-using op = lorverel.@global.Global;
+using Global = lorverel.@global.Global;
 
 namespace lorverel.hardware 
 {
@@ -101,7 +101,7 @@ namespace lorverel.hardware
         {
             // Encodes the text with TICKET_ENCODING, so characters it cannot represent are
             // replaced before they reach the device.
-            return Write(op.TICKET_ENCODING.GetBytes(text));
+            return Write(Global.TICKET_ENCODING.GetBytes(text));
         }
 
         /// <summary>
