@@ -249,8 +249,8 @@ namespace lorverel.view.control.menumain.reportmenu
                 ChartSeries.Clear();
                 ChartSerieValues.Clear();
                 var stats = data.result;
-                var lachDateTime = new List<System.DateTime>();
-                var lachDouble = new ChartValues<decimal>();
+                var pointTimes = new List<System.DateTime>();
+                var pointValues = new ChartValues<decimal>();
                 var format = "yyyy-MM-dd";
                 // A single-day query returns timestamps with a time of day, while a multi-day
                 // query returns dates only. ParseExact throws if new_date does not match the
@@ -262,16 +262,16 @@ namespace lorverel.view.control.menumain.reportmenu
                 {
                     var tDateTime = DateTime.ParseExact(stat.new_date, format, CultureInfo.InvariantCulture);
                     var tDecimal = DecimalUtils.Trim2decimal(stat.value,2);
-                    lachDouble.Add(tDecimal);
-                    lachDateTime.Add(tDateTime);
+                    pointValues.Add(tDecimal);
+                    pointTimes.Add(tDateTime);
                     // This applies only to a single-day query that returns exactly one point. A
                     // zero point is added one hour earlier so the line has two points to draw. For
                     // example, 14:00 gets a 13:00 point with value 0. Hour 0 wraps to 23 on the
                     // same date.
                     if (!(stats is { Count: 1 } && IsSameDate))continue;
-                    lachDouble.Insert(0, decimal.Zero);
+                    pointValues.Insert(0, decimal.Zero);
                     var preDateTime = new DateTime(tDateTime.Year, tDateTime.Month, tDateTime.Day, tDateTime.Hour > 0 ? tDateTime.Hour - 1 : 23, tDateTime.Minute, tDateTime.Second);
-                    lachDateTime.Insert(0, preDateTime);
+                    pointTimes.Insert(0, preDateTime);
                 }
                 // The old axis is removed before a new one with labels for this result is added.
                 Chart.AxisX.Clear();
@@ -279,7 +279,7 @@ namespace lorverel.view.control.menumain.reportmenu
                 {
                     Chart.AxisX.Add(new Axis
                     {
-                        Labels = lachDateTime.Select(x => x.ToLongTimeString()).ToArray(),
+                        Labels = pointTimes.Select(x => x.ToLongTimeString()).ToArray(),
                         LabelFormatter = value => DateTime.FromOADate(value).ToLongTimeString()
                     });
                 }
@@ -287,20 +287,20 @@ namespace lorverel.view.control.menumain.reportmenu
                 {
                     Chart.AxisX.Add(new Axis
                     {
-                        Labels = lachDateTime.Select(x => x.ToShortDateString()).ToArray(),
+                        Labels = pointTimes.Select(x => x.ToShortDateString()).ToArray(),
                         LabelFormatter = value => DateTime.FromOADate(value).ToShortDateString()
                     });
                 }
                 AxisY.MinValue = 0;
                 // The Y axis is pinned from 0 up to the largest value. When there are no points,
                 // NaN leaves the maximum to the chart.
-                AxisY.MaxValue = lachDouble.Count > 0 ? (double) lachDouble.Max(s => DecimalUtils.Trim(s, 2)) : double.NaN;
+                AxisY.MaxValue = pointValues.Count > 0 ? (double) pointValues.Max(s => DecimalUtils.Trim(s, 2)) : double.NaN;
                 var seriesCollection = new SeriesCollection
                 {
                     new LineSeries
                     {
                         Title = "交易金额",
-                        Values = lachDouble,
+                        Values = pointValues,
                     }
                 };
                 ChartSeries = seriesCollection;
