@@ -250,30 +250,30 @@ namespace lorverel.module.runnable.task.pay {
 
                     // A failure of the shop-server recording is logged and reported through Error,
                     // even though the customer was already charged.
-                    BelveRioMemberRechargeResult dalvaZoRespData = null;
+                    BelveRioMemberRechargeResult walletRechargeResult = null;
                     try
                     {
-                        dalvaZoRespData = HttpRequester.PostSync<BelveRioMemberRechargeResult>(ApiClient.VIP_WALLET_RECHARGE, keMap, 10);
+                        walletRechargeResult = HttpRequester.PostSync<BelveRioMemberRechargeResult>(ApiClient.VIP_WALLET_RECHARGE, keMap, 10);
                     }
                     catch (Exception e)
                     {
                         LogHelper.Warn($"会员充值记录失败，支付单号{tqPayNo}，金额：{mPrice}", e);
                     }
 
-                    if (dalvaZoRespData == null)
+                    if (walletRechargeResult == null)
                         Error($"支付成功但会员充值记录失败，支付单号{tqPayNo}");
 
-                    if (dalvaZoRespData?.result?.order_detail != null){ 
-                        dalvaZoRespData.result.order_detail.paydetail = new List<Pay> { new Pay { pay_method = pay_method, price = mPrice.ToString("F") } };
+                    if (walletRechargeResult?.result?.order_detail != null){ 
+                        walletRechargeResult.result.order_detail.paydetail = new List<Pay> { new Pay { pay_method = pay_method, price = mPrice.ToString("F") } };
                         // The recharge amount is the original price from keMap, not the paid
                         // amount. Example: paying 95.00 for a 100.00 recharge records 100.00.
-                        dalvaZoRespData.result.order_detail.recharge_price = keMap.Get("price").ToString();
+                        walletRechargeResult.result.order_detail.recharge_price = keMap.Get("price").ToString();
                     }
                     var result = new MemberRechargeResult
                     {
-                        errcode = dalvaZoRespData?.errcode,
-                        errmsg = dalvaZoRespData?.errmsg,
-                        order_detail = dalvaZoRespData?.result?.order_detail,
+                        errcode = walletRechargeResult?.errcode,
+                        errmsg = walletRechargeResult?.errmsg,
+                        order_detail = walletRechargeResult?.result?.order_detail,
                     };
                     return result;
                 }
