@@ -245,8 +245,7 @@ namespace lorverel.module.runnable.task.pay {
                             break;
                     }
 
-                    var pay_method = type;
-                    keMap.Put("pay_method", pay_method);
+                    keMap.Put("pay_method", type);
 
                     // A failure of the shop-server recording is logged and reported through Error,
                     // even though the customer was already charged.
@@ -264,7 +263,7 @@ namespace lorverel.module.runnable.task.pay {
                         Error($"支付成功但会员充值记录失败，支付单号{tqPayNo}");
 
                     if (walletRechargeResult?.result?.order_detail != null){ 
-                        walletRechargeResult.result.order_detail.paydetail = new List<Pay> { new Pay { pay_method = pay_method, price = mPrice.ToString("F") } };
+                        walletRechargeResult.result.order_detail.paydetail = new List<Pay> { new Pay { pay_method = type, price = mPrice.ToString("F") } };
                         // The recharge amount is the original price from keMap, not the paid
                         // amount. Example: paying 95.00 for a 100.00 recharge records 100.00.
                         walletRechargeResult.result.order_detail.recharge_price = keMap.Get("price").ToString();
