@@ -609,10 +609,10 @@ namespace lorverel.view.window
             } else {
                 mOrder.change_price = 0;
             }
-            var tibis = DecimalUtils.Trim2decimal((double)(uallPaid - iprice));
+            var leftUnpaid = DecimalUtils.Trim2decimal((double)(uallPaid - iprice));
             // Scan-code payment is let through even above the unpaid amount, because the micro-pay
             // dialog takes its amount from the input bar itself.
-            if (tibis < 0 && !payMethod.Equals("刷码支付")) {
+            if (leftUnpaid < 0 && !payMethod.Equals("刷码支付")) {
                 Toast.WaringGlobal("支付金额不能大于待付金额", 2);
             } else {
                 // The untrimmed typed amount is kept as a second value next to the amount actually
