@@ -135,9 +135,8 @@ namespace lorverel.module.runnable.task
                         _ => "移动支付"
                     };
 
-                    var pay_desc = payDesc;
 
-                    KeMap.Put("pay_method", pay_desc);
+                    KeMap.Put("pay_method", payDesc);
 
                     BelveRioMemberRechargeResult httpRes = null;
 
@@ -156,17 +155,17 @@ namespace lorverel.module.runnable.task
                     {
                         // Overwrites the pay details with the single confirmed method and the
                         // price sent in the request.
-                        httpRes.result.order_detail.paydetail = new List<Pay>() { new Pay() { pay_method = pay_desc } };
+                        httpRes.result.order_detail.paydetail = new List<Pay>() { new Pay() { pay_method = payDesc } };
                         httpRes.result.order_detail.recharge_price = KeMap.Get("price").ToString();
                     }
 
                     // 保留存量的逻辑
-                    MemberRechargeResult mlStockApiResult = new MemberRechargeResult();
-                    mlStockApiResult.errcode = httpRes?.errcode;
-                    mlStockApiResult.errmsg = httpRes?.errmsg;
-                    mlStockApiResult.order_detail = httpRes?.result?.order_detail;
+                    MemberRechargeResult rechargeResult = new MemberRechargeResult();
+                    rechargeResult.errcode = httpRes?.errcode;
+                    rechargeResult.errmsg = httpRes?.errmsg;
+                    rechargeResult.order_detail = httpRes?.result?.order_detail;
 
-                    return mlStockApiResult;
+                    return rechargeResult;
                 }
             }
 
