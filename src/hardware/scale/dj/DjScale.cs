@@ -210,7 +210,6 @@ namespace lorverel.hardware.scale.dj
             weight = sArray[2];
 
             // ----------
-            string average2 = average;
             string weight2 = sign + weight;
             if (mPause)
             {
@@ -219,7 +218,7 @@ namespace lorverel.hardware.scale.dj
             float weightK = DecimalUtils.Trim(weight2, 4) * 1000;
             // 回调信息  
             mListener?.OnGet(weightK);
-            if (average2 == "S")
+            if (average == "S")
             {
                 mListener?.OnKeep(weightK);
                 mIsKeep = true;
@@ -228,7 +227,7 @@ namespace lorverel.hardware.scale.dj
             {
                 mIsKeep = false;
             }
-            if (average2 == "U") mListener?.OnFloating();
+            if (average == "U") mListener?.OnFloating();
         }
 
     }
