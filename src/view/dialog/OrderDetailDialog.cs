@@ -242,7 +242,6 @@ namespace lorverel.view.dialog
             // previous attempt's payment.
             mTQListPay?.Clear();
 
-            List<RefundPay> listZZ = new List<RefundPay>();
             if (mOrder?.paymethod_list != null)
             {
 
@@ -253,8 +252,6 @@ namespace lorverel.view.dialog
                 {
                     mTQListPay.Add(new lorverel.module.order.model.RefundPay(pay));
                 }
-
-                listZZ.AddRange(mOrder.paymethod_list.Where(payMethod => payMethod.type.Equals("支付")).Select(payMethod => new lorverel.module.order.model.RefundPay(payMethod)));
             }
 
             //天阙退款
