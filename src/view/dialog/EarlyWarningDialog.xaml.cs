@@ -216,7 +216,7 @@ public partial class EarlyWarningDialog : BaseDialog, IKeyboardEventListener
         if (tbInStockWarn.IsChecked == true)
         {
             ////获取设置预警的权限
-            var auth = ShopConfigUtils.Get().GetStaffAuth("402");
+            var auth = ShopConfigUtils.Get().GetStaffAuth(@global.Constant.AUTH_STOCK_WARNING);
             if (auth)
             {
                 var stockWarn = tbSafeStock.Text;

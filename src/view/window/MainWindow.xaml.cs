@@ -306,7 +306,7 @@ namespace lorverel.view.window
             {
                 // Staff permission code 104 controls opening the cash drawer by hand. Each manual
                 // opening is reported.
-                if (ShopConfigUtils.Get().GetStaffAuth("104"))
+                if (ShopConfigUtils.Get().GetStaffAuth(Constant.AUTH_OPEN_CASHBOX))
                 {
                     CashBoxUtils.OpenCashBox();
                     Reporter.Get().openCashBoxManual();

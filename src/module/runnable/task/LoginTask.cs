@@ -144,7 +144,7 @@ namespace lorverel.module.runnable.task
 
 
             LoadingHint?.Invoke("正在加载店铺配置，请稍后...");
-            @global.Global.IsShowProCostAuthority = ShopConfigUtils.Get().GetStaffAuth("207");
+            @global.Global.IsShowProCostAuthority = ShopConfigUtils.Get().GetStaffAuth(@global.Constant.AUTH_SHOW_COST_PRICE);
             return RESULT_OK;
         }
 

@@ -157,7 +157,7 @@ namespace lorverel.view.control.paywindow
 
         public void OrderDiscountOrBargain()
         {
-            if (ShopConfigUtils.Get().GetStaffAuth("102"))
+            if (ShopConfigUtils.Get().GetStaffAuth(@global.Constant.AUTH_ORDER_FOR_DISSCOUNT))
             {
                 // Any entry typed "支付" blocks repricing, because a new total would no longer match
                 // the money already taken.

@@ -463,7 +463,7 @@ namespace lorverel.view.control.menumain.mainwindow
             }
 
             if (Math.Abs(tbUnitPrice.Text.Trim(2) - mOrderProPrice) > 0.01 &&
-                !ShopConfigUtils.Get().GetStaffAuth("101"))
+                !ShopConfigUtils.Get().GetStaffAuth(@global.Constant.AUTH_PRODUCT_FOR_CHANGE))
             {
                 Toast.WaringGlobal("没有修改单价的权限");
                 return;

@@ -106,7 +106,7 @@ namespace lorverel.view.control.menumain.mainwindow
             //新建非标产品
             tbCreatNotSamplePro.OnClickDown( (sender, args) =>
             {
-                if (ShopConfigUtils.Get().GetStaffAuth("201"))//检查本地员工权限
+                if (ShopConfigUtils.Get().GetStaffAuth(@global.Constant.AUTH_CREAT_PRODUCT))//检查本地员工权限
                 {
                     CreatNotSampleProDialog();
                 }

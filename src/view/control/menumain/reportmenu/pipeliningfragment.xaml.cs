@@ -319,7 +319,7 @@ namespace lorverel.view.control.menumain.reportmenu
                     // Staff who have permission 304 but not 303 only see their own orders. If the
                     // logged-in staff number is not found, the filter uses an empty staff_id and
                     // the operator combo box is ignored.
-                    if (ShopConfigUtils.Get().GetStaffAuth("304") && !ShopConfigUtils.Get().GetStaffAuth("303"))
+                    if (ShopConfigUtils.Get().GetStaffAuth(@global.Constant.AUTH_SHOW_ONLY_BILL_FLOW) && !ShopConfigUtils.Get().GetStaffAuth(@global.Constant.AUTH_SHOW_ALL_BILL_FLOW))
                     {
                         //无权限
                         string no = LocalData.Get("STAFF_NO", "");
@@ -394,7 +394,7 @@ namespace lorverel.view.control.menumain.reportmenu
 
                         // Without permission 303 the operator filter is hidden. The query is then
                         // restricted by the 304 branch or not filtered by operator.
-                        if(!ShopConfigUtils.Get().GetStaffAuth("303")) RunOnUiThread(() => {
+                        if(!ShopConfigUtils.Get().GetStaffAuth(@global.Constant.AUTH_SHOW_ALL_BILL_FLOW)) RunOnUiThread(() => {
                             this.cbOperator.Visibility = Visibility.Collapsed;
                         });
 

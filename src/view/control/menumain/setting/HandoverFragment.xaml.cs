@@ -31,7 +31,7 @@ namespace lorverel.view.control.menumain.setting
         {
             // The sales summary panel is shown only to staff with that permission; the data is
             // still loaded either way.
-            gShowSellPriceInfo.Visibility = ShopConfigUtils.Get().GetStaffAuth("601") ? Visibility.Visible : Visibility.Collapsed;
+            gShowSellPriceInfo.Visibility = ShopConfigUtils.Get().GetStaffAuth(@global.Constant.AUTH_SHOW_HANDOVER_PRICE) ? Visibility.Visible : Visibility.Collapsed;
             LoadHandoverReport();
             LoadHandoverHistoryList();
             this.crlKeyboard.SetListener(this);

@@ -47,7 +47,7 @@ public partial class StockInquiryFragment: BaseUserControl, IKeyboardEventListen
       // Permission "408" gates the average stock price column header; without it the header is
       // hidden but keeps its layout space.
       if(!module.shop.ShopConfigUtils.Get()
-                .GetStaffAuth("408"))
+                .GetStaffAuth(@global.Constant.AUTH_STOCK_AVERAGE_PRICE))
         tbStockAveragePrice.Visibility = Visibility.Hidden;
 
       LoadingProStock();
@@ -294,7 +294,7 @@ public partial class StockInquiryFragment: BaseUserControl, IKeyboardEventListen
       // Permission "404" controls stock receiving; the adjust, count and alert actions below check
       // "405", "406" and "402".
       if (module.shop.ShopConfigUtils.Get()
-                .GetStaffAuth("404"))
+                .GetStaffAuth(@global.Constant.AUTH_STOCK_INSTOCK))
       {
         var dialog = new AdjustProductStockDialog(pro, "商品入库",
                               Window.GetWindow(this));
@@ -326,7 +326,7 @@ public partial class StockInquiryFragment: BaseUserControl, IKeyboardEventListen
           DataContext: Product pro
         })
         return;
-      if (module.shop.ShopConfigUtils.Get().GetStaffAuth("405"))
+      if (module.shop.ShopConfigUtils.Get().GetStaffAuth(@global.Constant.AUTH_STOCK_ADJUST))
       {
         var dialog = new AdjustProductStockDialog(pro, "库存调整",
                               Window.GetWindow(this));
@@ -357,7 +357,7 @@ public partial class StockInquiryFragment: BaseUserControl, IKeyboardEventListen
         })
         return;
       if (module.shop.ShopConfigUtils.Get()
-                .GetStaffAuth("406"))
+                .GetStaffAuth(@global.Constant.AUTH_BATCH_CHECK))
       {
         var dialog = new AdjustProductStockDialog(pro, "库存盘点",
                               Window.GetWindow(this));
@@ -388,7 +388,7 @@ public partial class StockInquiryFragment: BaseUserControl, IKeyboardEventListen
         })
         return;
       if (module.shop.ShopConfigUtils.Get()
-                .GetStaffAuth("402"))
+                .GetStaffAuth(@global.Constant.AUTH_STOCK_WARNING))
       {
         new EarlyWarningDialog(pro, Window.GetWindow(this)).ShowDialog();
       }
