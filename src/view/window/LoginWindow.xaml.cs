@@ -427,12 +427,12 @@ namespace lorverel.view.window
                     int type = res.Data;
                     switch (type)
                     {
-                        case 0:
+                        case LoginTask.RESULT_OK:
                             //登录成功
                             Global.sOfflineMode = false;
                             GotoMainWindow();
                             break;
-                        case 1:
+                        case LoginTask.RESULT_OFFLINE:
                             //弹窗，是否离线登录
                             showLodingEndInfo();
                             AlertDialog("找不到可用网络，是否以离线模式登录?", OfflineLogin, () =>
@@ -803,7 +803,7 @@ namespace lorverel.view.window
                     int type = res.Data;
                     switch (type)
                     {
-                        case 0:
+                        case LoginTask.RESULT_OK:
                             //登录成功
                             Global.sOfflineMode = false;
                             if (Debug.isSyviRio)
@@ -814,7 +814,7 @@ namespace lorverel.view.window
                         case -999:
                             AlertDialog("查询不到当前收银机的信息,请前往后台收银机启用该收银机");
                             break;
-                        case 1:
+                        case LoginTask.RESULT_OFFLINE:
                             //弹窗，是否离线登录
                             AlertDialog("找不到可用网络，是否以离线模式登录?", OfflineLogin, () =>
                             {
@@ -824,7 +824,7 @@ namespace lorverel.view.window
 
                     }
                     isLogining = false;
-                    if (type != 0)
+                    if (type != LoginTask.RESULT_OK)
                     {
                         btTqRenter.Content = tqRenterContent;
                         btTqRenter.IsEnabled = true;
