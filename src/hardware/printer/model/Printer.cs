@@ -68,9 +68,9 @@ namespace lorverel.hardware.printer.model
             Printer printer = new Printer(Constant.PRINTER_TYPE_LPT);
             printer.type = GlobalSetting.Get().DeviceSetting.PrintType switch
             {
-                1 => Constant.PRINTER_TYPE_USB,
-                2 => Constant.PRINTER_TYPE_NET,
-                3 => Constant.PRINTER_TYPE_SER,
+                SettingPrintType.USB => Constant.PRINTER_TYPE_USB,
+                SettingPrintType.NET => Constant.PRINTER_TYPE_NET,
+                SettingPrintType.SER => Constant.PRINTER_TYPE_SER,
                 _ => printer.type
             };
             printer.spe = GlobalSetting.Get().DeviceSetting.PrintSpe;

@@ -41,7 +41,7 @@ namespace lorverel.module.runnable.task
             }
 
             DeviceSetting deviceConfig = GlobalSetting.Get().DeviceSetting;
-            if( deviceConfig.PrintType == 1 ) {
+            if( deviceConfig.PrintType == SettingPrintType.USB ) {
                 string usbPrinterName = mPort ?? GlobalSetting.Get().DeviceSetting.UsbPrinterName;
                 if( !IsEmpty( usbPrinterName ) ) {
                     RawPrinterHelper.OpenCashBox( usbPrinterName );
