@@ -18,8 +18,8 @@ namespace lorverel.util
         /// </summary>
         public static string GetStringByKey(Key key)
         {
-            if (key >= Key.D0 && key <= Key.D9) return ((int)(key - Key.D0)).ToString();
-            if (key >= Key.NumPad0 && key <= Key.NumPad9) return ((int)(key - Key.NumPad0)).ToString();
+            if (key >= Key.D0 && key <= Key.D9) return (key - Key.D0).ToString();
+            if (key >= Key.NumPad0 && key <= Key.NumPad9) return (key - Key.NumPad0).ToString();
             switch (key)
             {
                 case Key.None: return "";

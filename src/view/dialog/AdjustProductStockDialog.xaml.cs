@@ -39,7 +39,7 @@ namespace lorverel.view.dialog
 
         private readonly SolidColorBrush BrushUnselect = new SolidColorBrush { Color = Colors.LightGray };
         private readonly SolidColorBrush BrushSelect = new SolidColorBrush
-            { Color = Color.FromRgb((byte)255, (byte)102, (byte)51) };
+            { Color = Color.FromRgb(255, 102, 51) };
 
         public AdjustProductStockDialog(Product pro, string type, Window owner = null) : base(owner)
         {

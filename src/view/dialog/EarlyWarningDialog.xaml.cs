@@ -29,7 +29,7 @@ public partial class EarlyWarningDialog : BaseDialog, IKeyboardEventListener
 
     SolidColorBrush BrushUnselect = new SolidColorBrush { Color = Colors.LightGray };
     SolidColorBrush BrushSelect = new SolidColorBrush
-        { Color = Color.FromRgb((byte)255, (byte)102, (byte)51) };
+        { Color = Color.FromRgb(255, 102, 51) };
 
     bool mRestInput = true;
 

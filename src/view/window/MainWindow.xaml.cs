@@ -132,7 +132,7 @@ namespace lorverel.view.window
                 {
                     TaskManager.Get().Add2Stack(new SimpleTask(delegate
                     {
-                        RunOnUiThread((Action)delegate { ScaleManager.Get().RegisterWatcher(this); });
+                        RunOnUiThread(delegate { ScaleManager.Get().RegisterWatcher(this); });
                     }), "DEF_QUEUE_TAG", 50);
                 }
                 else

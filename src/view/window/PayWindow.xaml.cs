@@ -282,7 +282,7 @@ namespace lorverel.view.window
             }
             
             var autoPayMethod = (mOrder?.pay_list.Any((method) => method.type.Equals("优惠") && method.Name.Equals("抹零")))!.Value;
-            var needAlert = (bool)autoPayMethod!;
+            var needAlert = autoPayMethod;
             var pays = mOrder!.GetPayTypePayMethod();
             // With no real payments, only an auto-added rounding line ("抹零") needs undoing before
             // the window closes.

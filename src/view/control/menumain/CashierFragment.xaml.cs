@@ -247,8 +247,8 @@ namespace lorverel.view.control.menumain
         {
             // Ctrl and Alt combinations are commands, not typing.
             if ((System.Windows.Input.Keyboard.Modifiers & (ModifierKeys.Control | ModifierKeys.Alt)) != 0) return null;
-            if (key >= Key.D0 && key <= Key.D9) return ((int)(key - Key.D0)).ToString();
-            if (key >= Key.NumPad0 && key <= Key.NumPad9) return ((int)(key - Key.NumPad0)).ToString();
+            if (key >= Key.D0 && key <= Key.D9) return (key - Key.D0).ToString();
+            if (key >= Key.NumPad0 && key <= Key.NumPad9) return (key - Key.NumPad0).ToString();
             if (key >= Key.A && key <= Key.Z)
             {
                 var upper = System.Windows.Input.Keyboard.IsKeyToggled(Key.CapsLock) ^ ((System.Windows.Input.Keyboard.Modifiers & ModifierKeys.Shift) != 0);

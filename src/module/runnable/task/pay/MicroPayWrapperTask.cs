@@ -70,7 +70,7 @@ namespace lorverel.module.runnable.task.pay {
                         // 30.00 due with a 10.00 coupon leaves 20.00 to charge.
                         if (DecimalUtils.Trim2decimal(goPay, 2) >= DecimalUtils.Trim2decimal(couponFee, 2)) {
                             var checkParams = queryParams.Put("no", method.card_no)
-                                .Put("total_fee", (float)DecimalUtils.parse2fen(mOrder.getTotalPrice())).Put("pay_method", "支付宝支付")
+                                .Put("total_fee", DecimalUtils.parse2fen(mOrder.getTotalPrice())).Put("pay_method", "支付宝支付")
                                 .Put("trade_no", tradeNo);
                             var checkResult = HttpRequester.PostSync<VerifyCouponResult>(ApiClient.VERIFY_COUPON_BY_NO_CPT, checkParams);
                             if (checkResult.IsSucceed()) {
@@ -78,7 +78,7 @@ namespace lorverel.module.runnable.task.pay {
                                 TaskManager.RunOnUiThread(() => { Toast.SuccessGlobal("已为顾客自动核销一张优惠券：" + method.name, 2); });
                                 ActionVerifyCoupon?.Invoke(method);
                                 //扣掉优惠卷金额再进行微信什么的支付
-                                mMicroPayTask.mPrice = (float)DecimalUtils.Trim(goPay - couponFee, 2);
+                                mMicroPayTask.mPrice = DecimalUtils.Trim(goPay - couponFee, 2);
                             }
                             else {
                                 throw new Exception(checkResult.getErrMsg());

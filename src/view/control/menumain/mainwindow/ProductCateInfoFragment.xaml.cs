@@ -497,7 +497,7 @@ namespace lorverel.view.control.menumain.mainwindow
             // Touching an item also raises a mouse-up afterwards. touchUsed is set by the touch
             // handler so that this mouse-up skips one add and the item goes into the sale only
             // once.
-            if ((ItemsControl.ContainerFromElement((ListBox)lbProductList, e.OriginalSource as DependencyObject) is not ListBoxItem item)) return;
+            if ((ItemsControl.ContainerFromElement(lbProductList, e.OriginalSource as DependencyObject) is not ListBoxItem item)) return;
             NoCodePro data = item.DataContext as NoCodePro;
             if (data != null)
             {
