@@ -272,4 +272,16 @@ public class OrderReportTests
         Assert.True(res.IsSucceed(), res.getErrMsg());
         Assert.NotNull(res.result);
     }
+
+    /// <summary>A guarded step is allowed as the login's AUTH_LIST says, or for half an hour once the right was lent.</summary>
+    [Fact]
+    public void StaffRightsFollowTheAuthListAndLentRights()
+    {
+        NetPrinter.Login();
+
+        Assert.False(AuthManager.Get().unable("退货"));
+        Assert.True(AuthManager.Get().unable("赠品"));
+        AuthManager.Get().impower("赠品");
+        Assert.True(AuthManager.Get().able("赠品", false));
+    }
 }

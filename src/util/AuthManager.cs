@@ -66,7 +66,9 @@ namespace lorverel.util
 
         public bool able(string authName, bool defValue = false)
         {
-            return true;
+            if (mTempAuth.ContainsKey(authName) && mTempAuth.Get(authName) > DateUtils.getTimeStamp()) return true;
+            Auth auth = getAuthByName(authName);
+            return auth == null ? defValue : auth.able();
         }
 
         public bool unable(string authName)
