@@ -226,6 +226,30 @@ public class CoreTests : IClassFixture<CoreLogin>
         Assert.Equal(0, runs.Count(r => r != 1));
     }
 
+    /// <summary>Over the cap the oldest waiting tasks go; the running one finishes and the newest follow it.</summary>
+    [Fact]
+    public void AStackOverItsCapDropsTheOldestWaitingTasks()
+    {
+        var tag = "CORE_" + Guid.NewGuid().ToString("N");
+        var ran = new List<int>();
+        using var gate = new ManualResetEventSlim();
+        using var done = new CountdownEvent(3);
+        for (var i = 0; i < 5; i++)
+        {
+            var n = i;
+            TaskManager.Get().Add2Stack(new SimpleTask(() =>
+            {
+                if (n == 0) gate.Wait(5000);
+                lock (ran) ran.Add(n);
+                done.Signal();
+            }), tag, 4);
+        }
+        gate.Set();
+        Assert.True(done.Wait(10000), "栈停住了：有任务没有执行");
+        Thread.Sleep(300);
+        Assert.Equal(new[] { 0, 3, 4 }, ran);
+    }
+
     // ---- BaseTask: how a task's failure becomes its result ----
 
     [Theory]

@@ -57,15 +57,14 @@ namespace lorverel.module.runnable
 				mMapMaxNum.Put(queueTag, maxCount, KeyAlreadyExistAction.REPLACE);
 				var mLastQueue = me.Get(queueTag);
 				mLastQueue.Add(task);
-				// Over the cap, about half the list is trimmed from the front. Removing while i
-				// climbs skips every other item: with 51 items, 25 removals take the items at
-				// indices 0, 2, 4 and so on.
+				// Over the cap, the oldest half of the waiting tasks is dropped; the running task at
+				// index 0 stays. With 51 items, the items at indices 1 to 25 go.
 				if (mLastQueue.Count > maxCount)
 				{
-					for (var i = 0; i < mLastQueue.Count / 2; i++)
+					for (var i = mLastQueue.Count / 2; i > 0; i--)
 					{
-						mLastQueue[i]?.OnDiscard();
-						mLastQueue.RemoveAt(i);
+						mLastQueue[1]?.OnDiscard();
+						mLastQueue.RemoveAt(1);
 					}
 				}
 				// Only the first task added to an empty list starts the chain; later ones wait for
