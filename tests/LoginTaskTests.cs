@@ -1,3 +1,4 @@
+using lorverel.module.database.dbhelper;
 using lorverel.module.runnable.task;
 using lorverel.module.shop;
 using lorverel.util;
@@ -18,6 +19,8 @@ public class LoginTaskTests
         Assert.Equal(LoginTask.RESULT_OK, result.Data);
         Assert.Equal("1001", ShopConfigUtils.Get().GetShopId());
         Assert.NotEmpty(LocalData.Get("TOKEN", ""));
+        // the offline login data keeps the password's MD5 only
+        Assert.All(DaoManager.Get().LocalStaffInfoDao().QueryAll("1001"), info => Assert.Equal("", info.psw));
     }
 
     [Fact]

@@ -128,7 +128,7 @@ namespace lorverel.module.runnable.task
             {
                 shopid = _shopId,
                 staffid = _staffNo,
-                psw = _password,
+                psw = "",
                 pswMd5 = md5,
                 token = result.jwt_token,
                 sessionsid = result.sessionid,
