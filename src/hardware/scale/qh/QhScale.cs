@@ -303,8 +303,7 @@ namespace lorverel.hardware.scale.qh {
             // The command built by the library must fit in 10 bytes. A length above 10 or below
             // zero makes Array.Copy throw.
             byte[] ptr = new byte[10];
-            // tare() sends the clear-tare command. RemoveTare sends the getKeyTare command.
-            int length = QhDll.getKeyClearTare(ref ptr[0], ptr.Length);
+            int length = QhDll.getKeyTare(ref ptr[0], ptr.Length);
             byte[] sendData = new byte[length];
             Array.Copy(ptr, sendData, length);
             sp.Write(sp.PortIndex, sendData);

@@ -145,7 +145,7 @@ namespace lorverel.hardware.scale.zkyt
 
         public void tare()
         {
-            ZKYTDll.clear_tare_stdcall(new StringBuilder());
+            ZKYTDll.send_tare_stdcall(new StringBuilder());
         }
 
         public void zero()
