@@ -112,6 +112,7 @@ namespace lorverel.hardware.scale.zq
 
         public void close()
         {
+            if (mIsOpen) ZqDll.EB_Disconnect();
             mIsOpen = false;
             staTimer?.Stop();
             if (loopTask != null)
@@ -153,8 +154,7 @@ namespace lorverel.hardware.scale.zq
 
         public void zero()
         {
-            // zero() calls EB_SetNetWeight, and tare() above calls EB_ClearTare.
-            ZqDll.EB_SetNetWeight();
+            ZqDll.EB_SetZero();
         }
 
         public bool isWeighKeep()
