@@ -189,6 +189,21 @@ public class PromotionTests : IDisposable
         Assert.Equal(29f, Pay("打折"));
     }
 
+    [Fact]
+    public void ProductWithoutABrandStillTakesAProductActivityListedAfterABrandOne()
+    {
+        var brand = JsonUtils.FromJson<PromotionActivity>("{\"id\":\"9004\",\"template_id\":\"1\",\"template_type\":\"打折促销\",\"condition_type\":\"brand\"," +
+            Always + ",\"discount_rate\":0.5,\"condition_list\":[{\"id\":\"81\"}]}");
+        var product = JsonUtils.FromJson<PromotionActivity>("{\"id\":\"9005\",\"template_id\":\"1\",\"template_type\":\"打折促销\",\"condition_type\":\"product\"," +
+            Always + ",\"discount_rate\":0.8,\"pro_result\":[" + Cola + "}]}");
+        PromotionManager.Get().Replace(new List<PromotionActivity> { brand, product });
+
+        // 可口可乐 has no brand: the brand key is passed over and the product key matches
+        CartTill.Scan(CartTill.Cola);
+
+        Assert.Equal(0.6f, Pay("打折"));
+    }
+
     // ---- 第二件打折 / 第二件特价 ----
 
     [Theory]

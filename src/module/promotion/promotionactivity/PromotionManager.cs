@@ -262,8 +262,8 @@ namespace lorverel.module.promotion.promotionactivity
                 };
 
                 // A key that is neither "all" nor a known type, or a product missing that field,
-                // ends the search with false, even if later keys might have matched.
-                if (string.IsNullOrEmpty(flag)) return false;
+                // is skipped, so later keys can still match.
+                if (string.IsNullOrEmpty(flag)) continue;
                 var value = item.Value;
                 // Stored values are comma-wrapped, so this is an exact item match; for example,
                 // "12" does not match ",123,".
