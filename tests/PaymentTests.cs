@@ -552,6 +552,19 @@ public class PaymentTests : IClassFixture<TillLogin>
         Assert.Equal(3f, DecimalUtils.Trim(big.price, 2));
     }
 
+    [Fact]
+    public void CouponIsCappedAtTheGoodsOutsideItsSingleExcludedCategory()
+    {
+        var order = Till.NewSale();
+        Till.Scan(Till.Cola);      // 3.00, category 111
+        Till.Scan(Till.Chocolate); // 58.00, category 121
+        var v = new Voucher { no = "E", price = "20", limit = "0", status = "未使用", except_cate_id = "121" };
+
+        Assert.True(CouponUtils.isEnable(v, order));
+
+        Assert.Equal(3f, DecimalUtils.Trim(v.price, 2));
+    }
+
     // ---- whole-order discount, rounding off ----
 
     [Fact]

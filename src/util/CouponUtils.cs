@@ -75,7 +75,7 @@ namespace lorverel.util
             if (!string.IsNullOrEmpty(except_cate_id))
             {
                 listPro += order.pro_list
-                    .Where(pro => !except_cate_id.Contains(pro.CateId + ",") && !except_cate_id.Contains("," + pro.CateId))
+                    .Where(pro => !("," + except_cate_id + ",").Contains("," + pro.CateId + ","))
                     .Sum(pro => pro.GetRealPrice());
             }
 
