@@ -264,6 +264,17 @@ public class PromotionTests : IDisposable
         Assert.Equal(1.8f, Pay("打折"));
     }
 
+    [Fact]
+    public void MeetCountDiscountOfACombinationCountsALineOnceWhateverItsResultEntries()
+    {
+        Load("满折促销", "\"condition_type\":\"product\",\"combination\":\"1\",\"pro_condition\":[" + Cola + "}],\"pro_result\":[" +
+                         Cola + "}," + Cola + "}],\"full_fold\":[{\"count\":3,\"rate\":0.8}]");
+
+        CartTill.Scan(CartTill.Cola, 2);
+
+        Assert.Equal(0f, Pay("打折"));
+    }
+
     [Theory]
     [InlineData(1, 0f)]
     [InlineData(2, 11.6f)]   // 2 x 58.00 reach 100.00: both at 90%

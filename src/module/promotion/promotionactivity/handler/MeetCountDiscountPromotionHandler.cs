@@ -305,7 +305,7 @@ namespace lorverel.module.promotion.promotionactivity.handler
 
             List<OrderPro> filterPros = new List<OrderPro>();
             // This cross join pairs each result entry with each eligible line, then keeps pairs
-            // whose proid matches. A line matched by two result entries is counted twice.
+            // whose proid matches. A line matched by two result entries is counted once.
             var filters = from proPro in proResult
                 from pro in pros
                 where isOnSale(pro)
@@ -314,7 +314,7 @@ namespace lorverel.module.promotion.promotionactivity.handler
                 select new {promotionPro = proPro, pro};
 
             var optionalPros = filters.Select(b => new {b, cur = b.pro.ProId + b.pro.StyleId})
-                .Where(b => b.b.promotionPro.proid.Equals(b.b.pro.ProId)).Select(b => b.b.pro);
+                .Where(b => b.b.promotionPro.proid.Equals(b.b.pro.ProId)).Select(b => b.b.pro).Distinct();
 
             foreach (OrderPro pro in optionalPros)
             {
