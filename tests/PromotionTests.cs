@@ -275,6 +275,19 @@ public class PromotionTests : IDisposable
         Assert.Equal(0f, Pay("打折"));
     }
 
+    [Fact]
+    public void MeetCountDiscountOfACombinationNotSharedWithMembersDropsTheMemberPrice()
+    {
+        Load("满折促销", "\"condition_type\":\"product\",\"combination\":\"1\",\"pro_condition\":[" + Cola + "}],\"pro_result\":[" +
+                         Cola + "}],\"full_fold\":[{\"count\":2,\"rate\":0.5}]");
+        Order.LoginMember(CartTill.Member(priceLevel: 1));
+
+        CartTill.Scan(CartTill.Cola, 2);
+
+        // 2 x 3.00 at 50%, not 2 x 2.80 (会员价) at 50%
+        Assert.Equal(3f, Order.getUnpaidPrice());
+    }
+
     [Theory]
     [InlineData(1, 0f)]
     [InlineData(2, 11.6f)]   // 2 x 58.00 reach 100.00: both at 90%

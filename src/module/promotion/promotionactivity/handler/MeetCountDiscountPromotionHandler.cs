@@ -355,6 +355,14 @@ namespace lorverel.module.promotion.promotionactivity.handler
                 {
                     foreach (OrderPro pro in filterPros)
                     {
+                        if (!bShareVip)
+                        {
+                            if (pro.UseVipPrice())
+                            {
+                                pro.CancelVipPrice();
+                            }
+                        }
+
                         SetDiscount(pro, fullFold.rate, "满件折扣");
                     }
 
