@@ -210,6 +210,21 @@ public class MemberTests : IClassFixture<TillLogin>
         Assert.Equal("积分退款失败：支付单不存在：BP-UNKNOWN", res.ErrMsg);
     }
 
+    /// <summary>A points pay whose refund the server refuses stays on the order.</summary>
+    [Fact]
+    public void APointsPayTheServerRefusesStaysOnTheOrder()
+    {
+        var order = Till.NewSale();
+        Till.Scan(Till.Cola);
+        var pay = new PayMethod("积分支付", 1, 1) { pay_no = "BP-UNKNOWN" };
+        OrderManager.Get().AddPay(pay);
+
+        var res = new RefundByOrderTask(order, pay).Exec();
+
+        Assert.False(res.IsSucceed);
+        Assert.Contains(pay, order.pay_list);
+    }
+
     [Theory]
     [InlineData("V0002", 2f, "积分不足，需要200积分")]
     [InlineData("V0001", 0f, "错误的金额：0.00")]

@@ -99,8 +99,6 @@ namespace lorverel.module.runnable.task.refund
                 }
                 else if (pay.isBonusPay())
                 {
-                    // Bonus payments are removed before the refund call, unlike the other kinds.
-                    mOrder.pay_list.Remove(pay);
                     string pay_no = pay.pay_no;
                     if (!string.IsNullOrEmpty(pay_no))
                     {
@@ -123,6 +121,7 @@ namespace lorverel.module.runnable.task.refund
                             memberB.bonus = result_.data.bonus;
                         }
                     }
+                    mOrder.pay_list.Remove(pay);
                 }
                 else if (pay.is_coupon && pay.coupon_id.NotEmpty())
                 {
