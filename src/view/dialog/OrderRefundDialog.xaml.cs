@@ -324,7 +324,7 @@ namespace lorverel.view.dialog
                     var jsonObj = JsonUtils.ToJson(saveList);
 
                     // The server is told only after the provider has already refunded the money.
-                    // If this save fails, only a warning is shown and the lock stays set.
+                    // If this save fails, a warning is shown and the lock is cleared.
                     HttpRequester.Post(ApiClient.TQ_REFUND, new ParamsMap().Put("refund_list", jsonObj),
                         (RefundResult data) =>
                         {
@@ -347,8 +347,14 @@ namespace lorverel.view.dialog
                             }
                             else
                             {
+                                mLock = false;
                                 Toast.WaringGlobal("退款失败,请稍后重试：" + data.getErrMsg());
                             }
+                        }, msg =>
+                        {
+                            mLock = false;
+                            if (isClosed) return;
+                            Toast.WaringGlobal(msg);
                         });
                 }
                 else
