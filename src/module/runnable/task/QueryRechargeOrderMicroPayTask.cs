@@ -143,11 +143,13 @@ namespace lorverel.module.runnable.task
                     try
                     {
                         // The recharge is posted only after the payment is confirmed; a failed
-                        // post leaves httpRes null and yields an empty result instead of throwing.
+                        // post is logged and reported as a failure of the task.
                         httpRes = net.HttpRequester.HttpRequester.PostSync<BelveRioMemberRechargeResult>(ApiClient.VIP_WALLET_RECHARGE, KeMap);
                     }
-                    catch (System.Exception)
+                    catch (System.Exception e)
                     {
+                        LogHelper.Warn("会员充值记录失败，支付单号" + no, e);
+                        Error("支付成功但会员充值记录失败，支付单号" + no, "1");
                     }
 
                     // 会员卡充值成功，提交处理结果
