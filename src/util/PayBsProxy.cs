@@ -337,6 +337,30 @@ namespace lorverel.util
 
                     }
 
+                    else
+
+                    {
+
+                        //手输密码
+
+                        var d = new view.dialog.InputDialog.InputNumDialog(owner);
+
+                        d.SetAction(psw => {
+
+                            if (!psw.Equals(pwd))
+
+                                return false;
+
+                            ShowDiacountDialog(order, owner, ac);
+
+                            return true;
+
+                        });
+
+                        d.ShowDialog();
+
+                    }
+
                 }
 
                 else
