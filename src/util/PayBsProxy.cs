@@ -450,8 +450,7 @@ namespace lorverel.util
 
         /// <summary>
         /// Undoes one pay line. Paid card, wallet, points and voucher pays are refunded on the
-        /// server first. A failed refund throws TaskException and leaves the line in place, except
-        /// for points.
+        /// server first. A failed refund throws TaskException and leaves the line in place.
         /// </summary>
         public static void RemovePayMethod(Window window, Order mOrder, PayMethod pay) {
 
@@ -566,15 +565,15 @@ namespace lorverel.util
 
             else if (pay.isBonusPay()) {
 
-                // The points line is removed before the refund call, so it is gone even if the
-                // refund then throws.
-                mOrder.pay_list.Remove(pay);
-
                 string bonusNo = pay.pay_no;
 
-                if (string.IsNullOrEmpty(bonusNo))
+                if (string.IsNullOrEmpty(bonusNo)) {
+
+                    mOrder.pay_list.Remove(pay);
 
                     return;
+
+                }
 
                 ParamsMap map = new ParamsMap();
 
@@ -596,6 +595,9 @@ namespace lorverel.util
                     throw new TaskException("积分退款失败：" + baseResult.getErrMsg(), "1");
 
                 }
+
+                // The points line is removed only once its refund has succeeded.
+                mOrder.pay_list.Remove(pay);
 
 
 
