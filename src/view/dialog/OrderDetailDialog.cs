@@ -349,6 +349,12 @@ namespace lorverel.view.dialog
 
                     HttpRequester.Post<RefundResult>(ApiClient.TQ_ORDER_SCRAP, Map("scrap_list", JsonUtils.ToJson(scrapList)), (data) =>
                     {
+                        if (!data.IsSucceed())
+                        {
+                            ToastWaring(data.errmsg, 2);
+                            return;
+                        }
+
                         Reporter.Get().WithdrawOrder("订单撤单，订单号" + orderNo);
 
                         PrintManager.Get().PrintTQrderByMap(_map, false, true);
@@ -357,7 +363,10 @@ namespace lorverel.view.dialog
                         // refund during the 1-second delay before closing.
                         this.IsEnabled = false;
                         PostDelay(Close, 1000, true);
-                    }, null);
+                    }, (msg) =>
+                    {
+                        ToastWaring(msg, 2);
+                    });
                 }
                 else
                 {
