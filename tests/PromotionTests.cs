@@ -252,6 +252,19 @@ public class PromotionTests : IDisposable
     }
 
     [Fact]
+    public void MeetCountDiscountLeavesAHandPricedLineOfTheItemAtItsPrice()
+    {
+        Load("满折促销", "\"condition_type\":\"all\",\"full_fold\":[{\"count\":3,\"rate\":0.8}]");
+        var cola = CartTill.Scan(CartTill.Cola);
+        cola.IsHandChangePrice = true;
+        cola.Price = 2f;
+
+        CartTill.Scan(CartTill.Cola, 3, merge: false);
+
+        Assert.Equal(1.8f, Pay("打折"));
+    }
+
+    [Fact]
     public void MeetCountDiscountOfACombinationPoolsItsProducts()
     {
         Load("满折促销", "\"condition_type\":\"product\",\"combination\":\"1\",\"pro_condition\":[" + Cola + "}," + Sprite + "}],\"pro_result\":[" +
