@@ -208,20 +208,7 @@ public class MemberTests : IClassFixture<TillLogin>
 
         Assert.False(res.IsSucceed);
         Assert.Equal("积分退款失败：支付单不存在：BP-UNKNOWN", res.ErrMsg);
-    }
-
-    /// <summary>A points pay whose refund the server refuses stays on the order.</summary>
-    [Fact]
-    public void APointsPayTheServerRefusesStaysOnTheOrder()
-    {
-        var order = Till.NewSale();
-        Till.Scan(Till.Cola);
-        var pay = new PayMethod("积分支付", 1, 1) { pay_no = "BP-UNKNOWN" };
-        OrderManager.Get().AddPay(pay);
-
-        var res = new RefundByOrderTask(order, pay).Exec();
-
-        Assert.False(res.IsSucceed);
+        // the refused points pay stays on the order
         Assert.Contains(pay, order.pay_list);
     }
 
