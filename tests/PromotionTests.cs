@@ -433,6 +433,21 @@ public class PromotionTests : IDisposable
     }
 
     [Fact]
+    public void AColaGivenByHandDoesNotCountTowardBuyTwoGetAGift()
+    {
+        CartTill.Pro(CartTill.Sprite);
+        Load("搭赠促销", "\"condition_type\":\"product\",\"pro_condition\":[" + Cola + ",\"num\":2,\"group_id\":\"1\"}],\"pro_result\":[" + Sprite + ",\"num\":1,\"group_id\":\"1\"}]");
+        var given = CartTill.Scan(CartTill.Cola);
+        given.SetGift(true);
+        mCart.editPro(given);
+
+        CartTill.Scan(CartTill.Cola, 1, false);
+
+        Assert.Empty(mCart.GetGiftPros());
+        Assert.Equal(("普通赠送", ""), (given.GiftFrom, given.PromotionId ?? ""));
+    }
+
+    [Fact]
     public void BuyTwoOfACategoryGroupGetAGift()
     {
         CartTill.Pro(CartTill.Sprite);

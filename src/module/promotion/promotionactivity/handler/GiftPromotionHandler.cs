@@ -702,21 +702,19 @@ namespace lorverel.module.promotion.promotionactivity.handler
             bool isSupplier = type.Equals("supplier");
             bool isPro = type.Equals("product");
 
-            // Product conditions match on product id plus style id against the condition map. This
-            // check comes before the tagging and gift checks, so a line already tagged by this
-            // promotion still counts in the sums.
+            // Only untagged, non-gift lines qualify, and only if they are undiscounted or carry
+            // just a member discount ("会员折扣") and no promotion reduction. setup withdraws this
+            // promotion's own tags first.
+            if (!(TextUtils.isEmpty(pro.PromotionId) && (!pro.IsDiscounted() || pro.DiscountFrom.Equals("会员折扣")) && !pro.HasReduceOfPromotion()) || pro.IsGift)
+            {
+                return false;
+            }
+
+            // Product conditions match on product id plus style id against the condition map.
             if (isPro)
             {
                 string key = pro.ProId + pro.StyleId;
                 return getProMap().ContainsKey(key);
-            }
-
-            // For non-product conditions, only untagged, non-gift lines qualify, and only if they
-            // are undiscounted or carry just a member discount ("会员折扣") and no promotion
-            // reduction.
-            if (!(TextUtils.isEmpty(pro.PromotionId) && (!pro.IsDiscounted() || pro.DiscountFrom.Equals("会员折扣")) && !pro.HasReduceOfPromotion()) || pro.IsGift)
-            {
-                return false;
             }
 
             string id = type switch
