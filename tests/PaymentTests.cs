@@ -211,6 +211,13 @@ public class PaymentTests : IClassFixture<TillLogin>
 
             // counter code + amount in fen (5 digits) + EAN-13 check digit
             Assert.Equal("1234567058009", order.shoppe_code);
+
+            // 1160.00 needs 6 digits: no code rather than a longer one with a wrong check digit
+            order = Till.NewSale();
+            Till.Scan(Till.Chocolate).AddNum(19);
+            Till.Pay(order, "现金支付", 1160);
+            Assert.True(new FinishOrderTask(order).Exec().IsSucceed);
+            Assert.Empty(order.shoppe_code ?? "");
         }
         finally
         {

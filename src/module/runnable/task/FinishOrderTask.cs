@@ -42,13 +42,17 @@ namespace lorverel.module.runnable.task {
 				if (shopCode.NotEmpty()) {
 					// The shoppe code must be 7 digits, plus a 5-digit amount in fen, so the code
 					// fed to the EAN-13 check digit has 12 digits. For example, 12.34 gives
-					// "01234". Any failure here is only logged, and the sale still finishes.
+					// "01234"; 1000.00 or more does not fit and gives no code. Any failure here is
+					// only logged, and the sale still finishes.
 					if (shopCode.Length != 7) {
 						Error("专柜码长度异常:" + shopCode.Length, "1");
 					}
 					var payPrice = mOrder.getPayTypePrice();
 					//生成芯码，总消费 单位分
 					var son_shopcode = DecimalUtils.parse2fen(payPrice).ToString().PadLeft(5, '0');
+					if (son_shopcode.Length != 5) {
+						Error("专柜码金额超长:" + payPrice, "1");
+					}
 					var m_shopcode = shopCode + son_shopcode;
 					//校验位
 					var check_shopcode = m_shopcode + EncryptUtils.GetEAN13CheckCode(m_shopcode);
