@@ -80,6 +80,8 @@ namespace lorverel.view.dialog
         /// </summary>
         private void Refund()
         {
+            // A return is ignored until the order detail has loaded.
+            if (mOrder == null) return;
             // Local orders are judged by type, IsRefundOrder and direct_payment. Server orders are
             // judged only by has_refund, where any non-zero value blocks the action.
             if (IsLoadLocal)
@@ -446,7 +448,7 @@ namespace lorverel.view.dialog
         private void OnLoadDetailSuccess(OnlineOrder order)
         {
             // mOrder is assigned before the null check, so a response without an order leaves
-            // mOrder null. Return, cancel and print then stop or fail early.
+            // mOrder null. Return, cancel and print then stop early.
             mOrder = order;
             if (order == null) return;
 
