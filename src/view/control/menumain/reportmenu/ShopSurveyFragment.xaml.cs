@@ -243,6 +243,8 @@ namespace lorverel.view.control.menumain.reportmenu
             paramsMap.Put("_search", "[" + JsonUtils.ToJson(array1) + "]");//2021-02-01 00:00:00,2021-07-01 00:00:00
             // This asks the hourly stat for the turnover amount field.
             paramsMap.Put("item", "original_price");
+            // The callback parses with the range of its own request, not one picked since.
+            var isSameDate = IsSameDate;
             HttpRequester.Post<OrderStatResult>(ApiClient.ORDER_STAT_BY_HOURNEW, paramsMap, data =>
             {
                 if (!data.IsSucceed()) return;
@@ -255,7 +257,7 @@ namespace lorverel.view.control.menumain.reportmenu
                 // A single-day query returns timestamps with a time of day, while a multi-day
                 // query returns dates only. ParseExact throws if new_date does not match the
                 // chosen format.
-                if (IsSameDate)
+                if (isSameDate)
                     format = "yyyy-MM-dd HH:mm:ss";
 
                 foreach (var stat in stats)
@@ -268,14 +270,14 @@ namespace lorverel.view.control.menumain.reportmenu
                     // zero point is added one hour earlier so the line has two points to draw. For
                     // example, 14:00 gets a 13:00 point with value 0. Hour 0 wraps to 23 on the
                     // same date.
-                    if (!(stats is { Count: 1 } && IsSameDate))continue;
+                    if (!(stats is { Count: 1 } && isSameDate))continue;
                     pointValues.Insert(0, decimal.Zero);
                     var preDateTime = new DateTime(tDateTime.Year, tDateTime.Month, tDateTime.Day, tDateTime.Hour > 0 ? tDateTime.Hour - 1 : 23, tDateTime.Minute, tDateTime.Second);
                     pointTimes.Insert(0, preDateTime);
                 }
                 // The old axis is removed before a new one with labels for this result is added.
                 Chart.AxisX.Clear();
-                if (IsSameDate)
+                if (isSameDate)
                 {
                     Chart.AxisX.Add(new Axis
                     {
