@@ -420,7 +420,7 @@ namespace lorverel.view.control.menumain.mainwindow
             // A null or empty list gives an empty page, so the product list is cleared rather than
             // failing.
             if (!(list != null && list.Count > 0)) return new List<NoCodePro>();
-            if (page < NewCateMaxPage)
+            if (page * PageSize < list.Count)
             {
                 return list.GetRange((page - 1) * PageSize, PageSize);
             }
